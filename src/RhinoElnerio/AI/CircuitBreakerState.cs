@@ -89,4 +89,6 @@ namespace RhinoElnerio.AI
                 : CircuitBreakerVerdict.None;
         }
     }
+
+    public enum CircuitBreakerVerdict { None, Warning, Tripped }
 }

@@ -93,4 +93,6 @@ namespace RhinoElnerio.AI
                 "Codex configuration validated. The Rhino connection has not yet been tested.");
         }
     }
+
+    internal enum CodexValidationStatus { Unavailable, Failed, Passed }
 }

@@ -1,0 +1,2 @@
+// Stand-in for Grasshopper: only the members Rhino Elnerio calls.
+namespace Grasshopper { }
