@@ -67,8 +67,8 @@ namespace RhinoElnerio.AI
         /// filled in. Until then every telemetry POST is skipped so builds
         /// never send data to a placeholder host.</summary>
         private static bool SupabaseConfigured =>
-            !string.IsNullOrWhiteSpace(AIConfig.SupabaseProjectUrl) &&
-            !AIConfig.SupabaseProjectUrl.Contains("YOUR_PROJECT") &&
+            !string.IsNullOrWhiteSpace(AIConfig.SupabaseUrl) &&
+            !AIConfig.SupabaseUrl.Contains("YOUR_PROJECT") &&
             !string.IsNullOrWhiteSpace(AIConfig.SupabaseAnonKey) &&
             !AIConfig.SupabaseAnonKey.Contains("YOUR_ANON_KEY");
 
@@ -399,7 +399,7 @@ namespace RhinoElnerio.AI
             if (!CanSend) return SendResult.Suppressed;
             try
             {
-                var endpoint = AIConfig.SupabaseProjectUrl.TrimEnd('/') + "/rest/v1/" + table;
+                var endpoint = AIConfig.SupabaseUrl.TrimEnd('/') + "/rest/v1/" + table;
                 using var request = new HttpRequestMessage(HttpMethod.Post, endpoint);
                 request.Content = new StringContent(json, Encoding.UTF8, "application/json");
                 request.Headers.TryAddWithoutValidation("apikey", AIConfig.SupabaseAnonKey);
@@ -431,7 +431,7 @@ namespace RhinoElnerio.AI
                 }
 
                 return response.StatusCode == System.Net.HttpStatusCode.RequestTimeout
-                       || response.StatusCode == System.Net.HttpStatusCode.TooManyRequests
+                       || response.StatusCode == (System.Net.HttpStatusCode)429
                        || (int)response.StatusCode >= 500
                     ? SendResult.RetryableFailure
                     : SendResult.PermanentFailure;

@@ -1,0 +1,31 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    internal sealed class ModuleInitializerAttribute : Attribute { }
+}
+
+namespace RhinoElnerio.Tests
+{
+    /// <summary>Points ApplicationData (and the user profile's config) at a fresh folder before any test runs.</summary>
+    internal static class TestEnvironment
+    {
+        internal static string Root { get; private set; }
+
+        [ModuleInitializer]
+        internal static void Init()
+        {
+            Root = Path.Combine(Path.GetTempPath(), "elnerio-tests-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(Root);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+            Environment.SetEnvironmentVariable("CODEX_HOME", Path.Combine(Root, "codex"));
+        }
+
+        internal static string AppDataDir =>
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RhinoElnerio");
+    }
+}
