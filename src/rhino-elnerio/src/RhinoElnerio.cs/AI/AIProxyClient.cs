@@ -1473,6 +1473,43 @@ namespace RhinoElnerio.AI
         }
 
         /// <summary>
+        /// Reads the proxy's SSE stream (Anthropic Messages events) into the assembled message;
+        /// the proxy's error events surface as friendly messages.
+        /// </summary>
+        private async Task<JObject> ParseSSEStream(
+            HttpResponseMessage response,
+            Action<string> onTextDelta,
+            Action<string, string, JObject> onToolUse,
+            CancellationToken ct)
+        {
+            using (response)
+            using (var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
+            using (var reader = new ProxyEventReader(stream))
+            {
+                return await ParseAnthropicByokStream(reader, onTextDelta, onToolUse, ct).ConfigureAwait(false);
+            }
+        }
+
+        private sealed class ProxyEventReader : StreamReader
+        {
+            public ProxyEventReader(Stream stream) : base(stream, Encoding.UTF8) { }
+
+            public override async Task<string> ReadLineAsync()
+            {
+                var line = await base.ReadLineAsync().ConfigureAwait(false);
+                if (line != null && line.StartsWith("data:", StringComparison.Ordinal) && line.Contains("\"error\""))
+                {
+                    JObject evt = null;
+                    try { evt = JObject.Parse(line.Substring(5).Trim()); } catch (JsonException) { }
+                    if (evt?["type"]?.ToString() == "error")
+                        throw new HttpRequestException(GetFriendlyErrorMessage(
+                            evt["error"]?["type"]?.ToString() ?? "", evt["error"]?["message"]?.ToString()));
+                }
+                return line;
+            }
+        }
+
+        /// <summary>
         /// Maps SSE error event types to user-friendly messages.
         /// </summary>
         private static string GetFriendlyErrorMessage(string errorType, string message)
