@@ -40,7 +40,6 @@ namespace Eto.Forms
         public string ToolTip { get; set; }
         public Color BackgroundColor { get; set; }
         public Cursor Cursor { get; set; }
-        public ContextMenu ContextMenu { get; set; }
         public bool HasFocus { get; private set; }
 
         public event EventHandler<KeyEventArgs> KeyDown;

@@ -158,7 +158,9 @@ namespace Eto.Forms
 
     public class Expander : Panel
     {
-        public Control Header { get; set; }
+        private Control _header;
+        public Control Header { get => _header; set { _header = value; Adopt(value); } }
+        public override IEnumerable<Control> VisualControls => new[] { _header }.Where(c => c != null).Concat(base.VisualControls);
         public bool Expanded { get; set; }
         public event EventHandler<EventArgs> ExpandedChanged;
     }
