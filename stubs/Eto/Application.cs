@@ -86,19 +86,16 @@ namespace Eto.Forms
 
         /// <summary>Seconds between ticks.</summary>
         public double Interval { get; set; } = 1;
-        public bool Started { get; private set; }
         public event EventHandler<EventArgs> Elapsed;
 
         public void Start()
         {
-            Started = true;
             _clock.Restart();
             lock (_running) if (!_running.Contains(this)) _running.Add(this);
         }
 
         public void Stop()
         {
-            Started = false;
             lock (_running) _running.Remove(this);
         }
 

@@ -9,7 +9,6 @@ using Eto.Drawing;
 namespace Eto.Forms
 {
     public enum WrapMode { None, Word, Character }
-    public enum TextAlignment { Left, Center, Right }
 
     public abstract class TextControl : Control
     {
@@ -34,7 +33,6 @@ namespace Eto.Forms
     public class Label : TextControl
     {
         public WrapMode Wrap { get; set; } = WrapMode.Word;
-        public TextAlignment TextAlignment { get; set; }
         public VerticalAlignment VerticalAlignment { get; set; }
     }
 
@@ -59,35 +57,23 @@ namespace Eto.Forms
     {
         public string PlaceholderText { get; set; }
         public bool ReadOnly { get; set; }
-        public int MaxLength { get; set; }
-        public TextAlignment TextAlignment { get; set; }
-        public bool ShowBorder { get; set; } = true;
         public int CaretIndex { get; set; }
         public void SelectAll() { }
     }
 
     public class PasswordBox : TextControl
     {
-        public char PasswordChar { get; set; } = '*';
         public bool ReadOnly { get; set; }
-        public int MaxLength { get; set; }
     }
 
     public class TextArea : TextControl
     {
         public bool ReadOnly { get; set; }
         public bool Wrap { get; set; } = true;
-        public bool AcceptsReturn { get; set; } = true;
-        public bool AcceptsTab { get; set; }
         public int CaretIndex { get; set; }
         public string SelectedText { get; set; } = "";
         public void Append(string text, bool scrollToCursor = false) => Text += text;
-        public void ScrollToEnd() { }
         public void SelectAll() { }
-    }
-
-    public class RichTextArea : TextArea
-    {
     }
 
     public class CheckBox : TextControl
@@ -98,7 +84,6 @@ namespace Eto.Forms
             get => _checked;
             set { if (_checked == value) return; _checked = value; CheckedChanged?.Invoke(this, EventArgs.Empty); }
         }
-        public bool ThreeState { get; set; }
         public event EventHandler<EventArgs> CheckedChanged;
     }
 
@@ -118,7 +103,7 @@ namespace Eto.Forms
         public static implicit operator ListItem(string text) => new ListItem { Text = text };
     }
 
-    /// <summary>Shared behaviour of DropDown, ComboBox, ListBox and RadioButtonList.</summary>
+    /// <summary>The behaviour of DropDown: items, a data store and the selection.</summary>
     public abstract class ListControl : Control
     {
         private int _selectedIndex = -1;
@@ -136,8 +121,6 @@ namespace Eto.Forms
             set { _dataStore = value; SelectedIndex = -1; }
         }
 
-        public Func<object, string> ItemTextBinding { get; set; }
-
         public int SelectedIndex
         {
             get => _selectedIndex;
@@ -146,7 +129,6 @@ namespace Eto.Forms
                 if (value == _selectedIndex) return;
                 _selectedIndex = value;
                 SelectedIndexChanged?.Invoke(this, EventArgs.Empty);
-                SelectedValueChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 
@@ -169,10 +151,9 @@ namespace Eto.Forms
         }
 
         public string ItemText(object item) =>
-            ItemTextBinding != null ? ItemTextBinding(item) : item is IListItem li ? li.Text : item?.ToString();
+item is IListItem li ? li.Text : item?.ToString();
 
         public event EventHandler<EventArgs> SelectedIndexChanged;
-        public event EventHandler<EventArgs> SelectedValueChanged;
     }
 
     public class ListItemCollection : Collection<IListItem>
@@ -183,33 +164,6 @@ namespace Eto.Forms
     }
 
     public class DropDown : ListControl { }
-
-    public class ComboBox : ListControl
-    {
-        private string _text = "";
-        public string Text { get => _text; set { _text = value ?? ""; TextChanged?.Invoke(this, EventArgs.Empty); } }
-        public bool ReadOnly { get; set; }
-        public bool AutoComplete { get; set; }
-        public event EventHandler<EventArgs> TextChanged;
-    }
-
-    public class ListBox : ListControl { }
-
-    public class RadioButtonList : ListControl
-    {
-        public Orientation Orientation { get; set; }
-    }
-
-    public class NumericStepper : Control
-    {
-        private double _value;
-        public double Value { get => _value; set { if (_value == value) return; _value = value; ValueChanged?.Invoke(this, EventArgs.Empty); } }
-        public double MinValue { get; set; } = double.MinValue;
-        public double MaxValue { get; set; } = double.MaxValue;
-        public int DecimalPlaces { get; set; }
-        public double Increment { get; set; } = 1;
-        public event EventHandler<EventArgs> ValueChanged;
-    }
 
     public class ProgressBar : Control
     {
@@ -222,7 +176,6 @@ namespace Eto.Forms
     public class Drawable : Panel
     {
         public event EventHandler<PaintEventArgs> Paint;
-        public bool CanFocus { get; set; }
         public void Invalidate() { }
     }
 
@@ -238,8 +191,6 @@ namespace Eto.Forms
     {
         public Uri Url { get; set; }
         public string Html { get; private set; }
-        public string DocumentTitle { get; private set; }
-        public bool BrowserContextMenuEnabled { get; set; }
 
         public event EventHandler<WebViewLoadedEventArgs> DocumentLoaded;
         public event EventHandler<WebViewLoadingEventArgs> DocumentLoading;
@@ -253,7 +204,6 @@ namespace Eto.Forms
         }
 
         public string ExecuteScript(string script) => null;
-        public System.Threading.Tasks.Task<string> ExecuteScriptAsync(string script) => System.Threading.Tasks.Task.FromResult<string>(null);
     }
 
     public class WebViewLoadedEventArgs : EventArgs

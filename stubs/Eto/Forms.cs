@@ -39,23 +39,11 @@ namespace Eto.Forms
         public Size Size { get; set; } = new Size(-1, -1);
         public string ToolTip { get; set; }
         public Color BackgroundColor { get; set; }
-        public Cursor Cursor { get; set; }
-        public bool HasFocus { get; private set; }
 
         public event EventHandler<KeyEventArgs> KeyDown;
-        public event EventHandler<KeyEventArgs> KeyUp;
         public event EventHandler<MouseEventArgs> MouseDown;
-        public event EventHandler<MouseEventArgs> MouseUp;
-        public event EventHandler<MouseEventArgs> MouseDoubleClick;
-        public event EventHandler<MouseEventArgs> MouseEnter;
-        public event EventHandler<MouseEventArgs> MouseLeave;
-        public event EventHandler<MouseEventArgs> MouseWheel;
-        public event EventHandler<EventArgs> GotFocus;
-        public event EventHandler<EventArgs> LostFocus;
         public event EventHandler<EventArgs> SizeChanged;
-        public event EventHandler<EventArgs> LoadComplete;
         public event EventHandler<EventArgs> Shown;
-        public event EventHandler<EventArgs> UnLoad;
 
         /// <summary>The child controls, in order.</summary>
         public virtual IEnumerable<Control> VisualControls => Enumerable.Empty<Control>();
@@ -70,21 +58,15 @@ namespace Eto.Forms
             Parent = null;
         }
 
-        public virtual void Focus() { HasFocus = true; GotFocus?.Invoke(this, EventArgs.Empty); }
+        public virtual void Focus() { }
 
         public virtual void OnKeyDown(KeyEventArgs e) => KeyDown?.Invoke(this, e);
-        public virtual void OnKeyUp(KeyEventArgs e) => KeyUp?.Invoke(this, e);
         public virtual void OnMouseDown(MouseEventArgs e) => MouseDown?.Invoke(this, e);
-        public virtual void OnMouseUp(MouseEventArgs e) => MouseUp?.Invoke(this, e);
-        public virtual void OnMouseDoubleClick(MouseEventArgs e) => MouseDoubleClick?.Invoke(this, e);
-        public virtual void OnLoadComplete(EventArgs e) => LoadComplete?.Invoke(this, e);
         public virtual void OnShown(EventArgs e) => Shown?.Invoke(this, e);
-        public virtual void OnUnLoad(EventArgs e) => UnLoad?.Invoke(this, e);
 
-        /// <summary>Host side: raises LoadComplete and Shown on this control and all its children.</summary>
+        /// <summary>Host side: raises Shown on this control and all its children.</summary>
         public void RaiseShownTree()
         {
-            OnLoadComplete(EventArgs.Empty);
             OnShown(EventArgs.Empty);
             foreach (var child in VisualControls.ToList())
                     child.RaiseShownTree();
@@ -119,15 +101,7 @@ namespace Eto.Forms
         public bool ExpandContentWidth { get; set; } = true;
         public bool ExpandContentHeight { get; set; } = true;
         public BorderType Border { get; set; }
-        public Point ScrollPosition { get; set; }
-        public Size ScrollSize { get; set; }
-        public event EventHandler<EventArgs> Scroll;
     }
 
     public enum BorderType { Bezel, Line, None }
-
-    public class GroupBox : Panel
-    {
-        public string Text { get; set; }
-    }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Eto.Forms keyboard, mouse, cursor and menu types: only the members Rhino Elnerio calls.
+// Stand-in for Eto.Forms keyboard, mouse and menu types: only the members Rhino Elnerio calls.
 using System;
 using System.Collections.ObjectModel;
 using Eto.Drawing;
@@ -31,7 +31,6 @@ namespace Eto.Forms
         public Keys Modifiers => KeyData & Keys.ModifierMask;
         public bool Shift => (KeyData & Keys.Shift) != 0;
         public bool Control => (KeyData & Keys.Control) != 0;
-        public bool Alt => (KeyData & Keys.Alt) != 0;
         public char? KeyChar { get; }
         public KeyEventType KeyEventType { get; }
         public bool Handled { get; set; }
@@ -42,32 +41,17 @@ namespace Eto.Forms
 
     public class MouseEventArgs : EventArgs
     {
-        public MouseEventArgs(MouseButtons buttons, Keys modifiers, PointF location, SizeF? delta = null, float pressure = 1f)
+        public MouseEventArgs(MouseButtons buttons, Keys modifiers, PointF location)
         {
             Buttons = buttons;
             Modifiers = modifiers;
             Location = location;
-            Delta = delta ?? new SizeF();
         }
 
         public MouseButtons Buttons { get; }
         public Keys Modifiers { get; }
         public PointF Location { get; }
-        public SizeF Delta { get; }
         public bool Handled { get; set; }
-    }
-
-    public class Cursor
-    {
-        public string Name { get; }
-        public Cursor(string name) { Name = name; }
-    }
-
-    public static class Cursors
-    {
-        public static Cursor Default { get; } = new Cursor("Default");
-        public static Cursor Pointer { get; } = new Cursor("Pointer");
-        public static Cursor IBeam { get; } = new Cursor("IBeam");
     }
 
     public abstract class MenuItem : Widget
@@ -83,11 +67,6 @@ namespace Eto.Forms
         public ButtonMenuItem() { }
         public ButtonMenuItem(EventHandler<EventArgs> click) { Click += click; }
         public Collection<MenuItem> Items { get; } = new Collection<MenuItem>();
-    }
-
-    public class CheckMenuItem : MenuItem
-    {
-        public bool Checked { get; set; }
     }
 
     public class SeparatorMenuItem : MenuItem { }

@@ -24,9 +24,8 @@ namespace Eto.Forms
     public class TableCell
     {
         public Control Control { get; set; }
-        public bool ScaleWidth { get; set; }
         public TableCell() { }
-        public TableCell(Control control, bool scaleWidth = false) { Control = control; ScaleWidth = scaleWidth; }
+        public TableCell(Control control, bool scaleWidth = false) { Control = control; }
         public static implicit operator TableCell(Control control) => new TableCell(control);
         public static implicit operator TableCell(string text) => new TableCell(new Label { Text = text });
     }
@@ -53,7 +52,6 @@ namespace Eto.Forms
         public static TableLayout Horizontal(params TableCell[] cells) => new TableLayout(new TableRow(cells));
         public static TableLayout Horizontal(int spacing, params TableCell[] cells) =>
             new TableLayout(new TableRow(cells)) { Spacing = new Size(spacing, spacing) };
-        public static TableRow AutoSized(Control control, Padding? padding = null, bool centered = false) => new TableRow(control);
 
         public override void Remove(Control child)
         {
@@ -85,7 +83,6 @@ namespace Eto.Forms
         public int Spacing { get; set; }
         public Padding Padding { get; set; }
         public HorizontalAlignment HorizontalContentAlignment { get; set; }
-        public VerticalAlignment VerticalContentAlignment { get; set; }
 
         public StackLayout() { Items = new LayoutList<StackLayoutItem>(i => Adopt(i?.Control)); }
         public StackLayout(params StackLayoutItem[] items) : this() { Items.AddRange(items.Where(i => i != null)); }
@@ -101,42 +98,14 @@ namespace Eto.Forms
     public class DynamicLayout : Container
     {
         private readonly List<Control> _controls = new List<Control>();
-        public Size? DefaultSpacing { get; set; }
-        public Padding? DefaultPadding { get; set; }
         public Padding Padding { get; set; }
         public Size Spacing { get; set; }
 
         public void Add(Control control, bool? xscale = null, bool? yscale = null) { if (control != null) { _controls.Add(control); Adopt(control); } }
         public void AddRow(params Control[] controls) { foreach (var c in controls) Add(c); }
-        public void AddSeparateRow(params Control[] controls) { foreach (var c in controls) Add(c); }
-        public void BeginVertical() { }
-        public void EndVertical() { }
-        public void BeginHorizontal() { }
-        public void EndHorizontal() { }
-        public void AddSpace() { }
         public override void Remove(Control child) => _controls.Remove(child);
 
         public override IEnumerable<Control> VisualControls => _controls;
-    }
-
-    public class PixelLayout : Container
-    {
-        private readonly List<Control> _controls = new List<Control>();
-        public void Add(Control control, int x, int y) { _controls.Add(control); Adopt(control); }
-        public void Add(Control control, Point location) => Add(control, location.X, location.Y);
-        public void Move(Control control, int x, int y) { }
-        public override void Remove(Control child) => _controls.Remove(child);
-        public override IEnumerable<Control> VisualControls => _controls;
-    }
-
-    public class Splitter : Container
-    {
-        private Control _panel1, _panel2;
-        public Control Panel1 { get => _panel1; set { _panel1 = value; Adopt(value); } }
-        public Control Panel2 { get => _panel2; set { _panel2 = value; Adopt(value); } }
-        public Orientation Orientation { get; set; }
-        public int Position { get; set; }
-        public override IEnumerable<Control> VisualControls => new[] { _panel1, _panel2 }.Where(c => c != null);
     }
 
     public class TabPage : Panel
@@ -150,7 +119,6 @@ namespace Eto.Forms
     {
         public LayoutList<TabPage> Pages { get; }
         public int SelectedIndex { get; set; }
-        public TabPage SelectedPage { get => SelectedIndex >= 0 && SelectedIndex < Pages.Count ? Pages[SelectedIndex] : null; set => SelectedIndex = Pages.IndexOf(value); }
         public event EventHandler<EventArgs> SelectedIndexChanged;
         public TabControl() { Pages = new LayoutList<TabPage>(p => Adopt(p)); }
         public override IEnumerable<Control> VisualControls => Pages;

@@ -17,10 +17,7 @@ namespace Eto.Forms
         public Window Owner { get; set; }
         public Point Location { get; set; }
         public bool Resizable { get; set; } = true;
-        public bool Minimizable { get; set; } = true;
-        public bool Maximizable { get; set; } = true;
         public bool Topmost { get; set; }
-        public bool ShowInTaskbar { get; set; } = true;
         public WindowState WindowState { get; set; }
         public WindowStyle WindowStyle { get; set; }
         public bool IsOpen { get; private set; }
@@ -28,7 +25,7 @@ namespace Eto.Forms
         public event EventHandler<EventArgs> Closed;
         public event EventHandler<CancelEventArgs> Closing;
 
-        /// <summary>Lists the window as open and raises LoadComplete/Shown on its tree.</summary>
+        /// <summary>Lists the window as open and raises Shown on its tree.</summary>
         protected void Open()
         {
             if (IsOpen) return;
@@ -45,12 +42,9 @@ namespace Eto.Forms
             if (e.Cancel) return;
             IsOpen = false;
             Application.RemoveOpen(this);
-            OnUnLoad(EventArgs.Empty);
             Closed?.Invoke(this, EventArgs.Empty);
         }
 
-        public void BringToFront() { }
-        public void Minimize() => WindowState = WindowState.Minimized;
     }
 
     public class Form : Window
@@ -62,7 +56,6 @@ namespace Eto.Forms
     {
         public Button DefaultButton { get; set; }
         public Button AbortButton { get; set; }
-        public DialogDisplayMode DisplayMode { get; set; }
 
         public void ShowModal() => ShowModal(null);
         public void ShowModal(Control owner)
@@ -72,9 +65,6 @@ namespace Eto.Forms
             if (IsOpen) base.Close();
         }
     }
-
-    [Flags]
-    public enum DialogDisplayMode { Default = 0, Attached = 1, Separate = 2, Navigation = 4 }
 
     public class Dialog<T> : Dialog
     {

@@ -1,9 +1,9 @@
 // Stand-in for the Rhino host program: since nothing is drawn, these words act on the open panels, forms,
 // dialogs and menus (Eto.Forms.Application.OpenWindows):
 //   show            prints each open window's control tree, every control numbered
-//   click N         clicks button, link or menu item N (other controls get a primary mouse down/up)
+//   click N         clicks button, link or menu item N (other controls get a primary mouse down)
 //   type N text     sets the text of text box N (raising TextChanged)
-//   pick N item     selects an item of drop-down/combo/list/radio list/tab control N, by text or index
+//   pick N item     selects an item of drop-down or tab control N, by text or index
 //   check N         toggles check box N
 //   key N Keys      raises KeyDown on control N, e.g. "key 5 Enter", "key 5 Shift+Enter"
 //   close N         closes open window N (the [N] of show)
@@ -97,13 +97,10 @@ namespace RhinoHost
                 case ListControl l:
                     var items = l.ShownItems;
                     var shownItems = items.Select((o, i) => (i == l.SelectedIndex ? "*" : "") + i + ":" + l.ItemText(o));
-                    var text = l is ComboBox cbx ? " " + Quote(cbx.Text) : "";
-                    return $"{text} [{string.Join(" | ", shownItems)}]";
-                case NumericStepper ns: return $" {ns.Value}";
+                    return $" [{string.Join(" | ", shownItems)}]";
                 case ProgressBar pb: return $" {pb.Value}/{pb.MaxValue}";
                 case WebView wv: return $" {wv.Url}{(wv.Html != null ? $" (html {wv.Html.Length} chars)" : "")}";
                 case Window win: return " " + Quote(win.Title);
-                case GroupBox g: return " " + Quote(g.Text);
                 case TabPage tp: return " " + Quote(tp.Text);
                 case TabControl tc: return $" (page {tc.SelectedIndex})";
                 case Expander ex: return ex.Expanded ? " (expanded)" : " (collapsed)";
@@ -184,7 +181,6 @@ namespace RhinoHost
                 case Control c when !(c is Button) && !(c is LinkButton) && Usable(c):
                     var at = new PointF(1, 1);
                     c.OnMouseDown(new MouseEventArgs(MouseButtons.Primary, Keys.None, at));
-                    c.OnMouseUp(new MouseEventArgs(MouseButtons.Primary, Keys.None, at));
                     break;
             }
         }
@@ -208,7 +204,6 @@ namespace RhinoHost
                     var t = (TextControl)target;
                     if (Usable(t)) t.Text = text;
                     break;
-                case ComboBox cb when Usable(cb): cb.Text = text; break;
                 default: Console.WriteLine("[Rhino] That control takes no typing."); break;
             }
         }

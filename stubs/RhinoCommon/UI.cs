@@ -47,7 +47,6 @@ namespace Rhino.UI
             if (!s_panels.TryGetValue(panelId, out var reg) || !reg.Visible) return;
             reg.Visible = false;
             Eto.Forms.Application.RemoveOpen(reg.Instance);
-            reg.Instance.OnUnLoad(EventArgs.Empty);
         }
 
         public static bool IsPanelVisible(Guid panelId) => s_panels.TryGetValue(panelId, out var reg) && reg.Visible;
