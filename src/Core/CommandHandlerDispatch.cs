@@ -511,6 +511,13 @@ namespace RhinoElnerio
             return obj;
         }
 
+        private static T FindObjectOrThrow<T>(Guid id) where T : RhinoObject
+        {
+            var obj = FindObjectOrThrow(id);
+            if (obj is T typed) return typed;
+            throw new ArgumentException($"Object '{id}' is {obj.GetType().Name}, expected {typeof(T).Name}.");
+        }
+
         /// <summary>
         /// Reject paths containing double-quote, null, newline, or other
         /// characters that could cause shell/CLI injection.

@@ -8,7 +8,6 @@ using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Types;
 using Grasshopper.Kernel.Special;
 using RhinoElnerio.AI;
-using RhinoElnerio.Rhino;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Rhino;
@@ -51,23 +50,50 @@ namespace RhinoElnerio
         // ── Path guards ───────────────────────────────────────────────────────
         private static readonly char[] ForbiddenPathChars = { '\0', '<', '>', '|' };
 
-        private static readonly HashSet<string> GrasshopperCommands;
-        private static readonly HashSet<string> ScriptExecutionCommands;
-        private static readonly HashSet<string> ReadOnlyCommands;
-        private static readonly HashSet<string> StrictParamValidationTools;
-        private static readonly Lazy<Dictionary<string, HashSet<string>>> _allowedParamsCache;
+        private static readonly HashSet<string> GrasshopperCommands = new HashSet<string>
+        {
+            "open_grasshopper_definition", "close_grasshopper_definition", "run_grasshopper_definition",
+            "get_grasshopper_outputs", "set_grasshopper_input", "list_grasshopper_components",
+            "bake_grasshopper_objects", "list_available_gh_components", "create_grasshopper_definition_from_json",
+            "get_gh_definition_state", "add_gh_components", "connect_gh_components", "disconnect_gh_components",
+            "remove_gh_components", "refactor_gh_definition", "generate_gh_definition",
+        };
+        private static readonly HashSet<string> ScriptExecutionCommands = new HashSet<string>
+        {
+            "execute_python", "execute_csharp", "generate_script", "run_command",
+        };
+        // Inspection tools: they run outside any undo record (undo/redo must not open one).
+        private static readonly HashSet<string> ReadOnlyCommands = new HashSet<string>
+        {
+            "get_scene_info", "get_object_info", "get_selected_objects", "get_selected_objects_BG_CHECK",
+            "get_objects", "get_bounding_box", "get_brep_topology", "measure", "capture_viewport_image",
+            "capture_viewport", "filter_objects", "get_layers", "distance_between", "get_document_path",
+            "list_documents", "get_mesh_vertices", "evaluate_curve_at", "evaluate_surface_at",
+            "get_curve_control_points", "closest_point", "curve_curve_intersection",
+            "curve_surface_intersection", "divide_curve", "get_object_centroid", "check_collisions",
+            "list_groups", "get_user_text", "get_document_user_text", "get_block_definitions",
+            "get_view_info", "get_cplane", "lookup_rhinocommon_docs", "lookup_rhinoscriptsyntax_docs",
+            "lookup_building_code", "list_building_codes", "validate_against_code", "analyze_building_code",
+            "get_element_type", "list_bim_schemas", "filter_by_element_type", "get_lessons",
+            "list_user_skills", "is_grasshopper_open", "get_gh_definition_state",
+            "list_grasshopper_components", "get_grasshopper_outputs", "list_available_gh_components",
+            "discover_tools", "undo", "redo",
+        };
+        private static readonly HashSet<string> StrictParamValidationTools = new HashSet<string> { "filter_objects" };
+        private static readonly Lazy<Dictionary<string, HashSet<string>>> _allowedParamsCache =
+            new Lazy<Dictionary<string, HashSet<string>>>(BuildAllowedParams);
         private static DateTime _lastViewportCapture;
-        private static readonly TimeSpan ViewportCaptureMinInterval;
+        private static readonly TimeSpan ViewportCaptureMinInterval = TimeSpan.FromSeconds(5);
         private static string _mcpDeclaredSkill;
         private static DateTime _mcpDeclaredSkillAt;
-        private static readonly TimeSpan _mcpDeclaredSkillTtl;
+        private static readonly TimeSpan _mcpDeclaredSkillTtl = TimeSpan.FromMinutes(30);
         private const int MaxGHDefinitions = 20;
-        private static readonly Dictionary<string, GH_Document> _ghDefinitions;
-        private static readonly Dictionary<string, Dictionary<int, IGH_DocumentObject>> _ghObjectIdMaps;
+        private static readonly Dictionary<string, GH_Document> _ghDefinitions = new Dictionary<string, GH_Document>();
+        private static readonly Dictionary<string, Dictionary<int, IGH_DocumentObject>> _ghObjectIdMaps = new Dictionary<string, Dictionary<int, IGH_DocumentObject>>();
         private static int _ghDefinitionCounter;
         private static string _lastGhDefinitionId;
-        private static readonly HashSet<string> _adoptedDefinitionIds;
-        private static readonly Dictionary<string, string> _ghAliases;
+        private static readonly HashSet<string> _adoptedDefinitionIds = new HashSet<string>();
+        private static readonly Dictionary<string, string> _ghAliases = LoadGHAliases();
         private static Dictionary<string, List<object>> _ghConnectionExamples;
         private static System.Reflection.Assembly _vectorizeAsm;
         private static bool _vectorizeChecked;
@@ -75,8 +101,10 @@ namespace RhinoElnerio
         private static JObject _bimSchemas;
         private static JObject _rhinocommonApi;
         private static JObject _rhinoscriptsyntaxApi;
-        private static readonly string UserSkillsDir;
-        private static readonly string UserTechniquesDir;
+        private static readonly string UserSkillsDir = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RhinoElnerio", "skills");
+        private static readonly string UserTechniquesDir = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RhinoElnerio", "techniques");
 
         private static readonly Dictionary<string, Func<JObject, object>> _handlers =
             new Dictionary<string, Func<JObject, object>>
@@ -212,17 +240,7 @@ namespace RhinoElnerio
                     return new { rotated = true };
                 },
 
-                ["scale_object"] = p =>
-                {
-                    var g = GetGuid(p, "id");
-                    FindObjectOrThrow(g);
-                    var factor = GetPoint(Require(p, "scale"));
-                    var center = p["center"] != null ? GetPoint(p["center"]) : Point3d.Origin;
-                    var xform = Transform.Scale(center, factor.X);
-                    Doc.Objects.Transform(g, xform, true);
-                    Doc.Views.Redraw();
-                    return new { scaled = true };
-                },
+                ["scale_object"] = ScaleObject,
 
                 ["copy_object"] = p =>
                 {
@@ -329,17 +347,7 @@ namespace RhinoElnerio
                     return new { index = idx };
                 },
 
-                ["set_object_color"] = p =>
-                {
-                    var g = GetGuid(p, "id");
-                    var obj = FindObjectOrThrow(g);
-                    int r = Require(p, "r").Value<int>(), green = Require(p, "g").Value<int>(), b = Require(p, "b").Value<int>();
-                    obj.Attributes.ObjectColor = System.Drawing.Color.FromArgb(r, green, b);
-                    obj.Attributes.ColorSource = ObjectColorSource.ColorFromObject;
-                    obj.CommitChanges();
-                    Doc.Views.Redraw();
-                    return new { colored = true };
-                },
+                ["set_object_color"] = SetObjectColor,
 
                 ["set_object_layer"] = p =>
                 {
@@ -354,23 +362,11 @@ namespace RhinoElnerio
                     return new { layer_changed = true };
                 },
 
-                ["undo"] = p =>
-                {
-                    Doc.Undo();
-                    return new { undone = true };
-                },
+                ["undo"] = Undo,
 
-                ["redo"] = p =>
-                {
-                    Doc.Redo();
-                    return new { redone = true };
-                },
+                ["redo"] = Redo,
 
-                ["get_scene_info"] = p =>
-                {
-                    var objs = Doc.Objects.Select(o => new { o.Id, type = o.ObjectType.ToString() }).ToList();
-                    return new { object_count = Doc.Objects.Count, layer_count = Doc.Layers.Count, objects = objs };
-                },
+                ["get_scene_info"] = GetSceneInfo,
 
                 ["create_room"] = p =>
                 {
@@ -585,6 +581,197 @@ namespace RhinoElnerio
                 ["execute_plan"] = ExecutePlan,
                 ["run_command"] = RunCommand,
                 ["generate_script"] = GenerateScript,
+
+                // ── ToolDefinitions tools served by the other partial files ──
+                ["get_object_info"] = GetObjectInfo,
+                ["capture_viewport_image"] = CaptureViewportImage,
+                ["save_document"] = SaveDocument,
+                ["open_document"] = OpenDocument,
+                ["new_document"] = NewDocument,
+                ["save_document_as"] = SaveDocumentAs,
+                ["get_document_path"] = GetDocumentPath,
+                ["add_point"] = AddPoint,
+                ["add_line"] = AddLine,
+                ["add_polyline"] = AddPolyline,
+                ["add_circle"] = AddCircle,
+                ["add_arc"] = AddArc,
+                ["add_ellipse"] = AddEllipse,
+                ["add_box"] = AddBox,
+                ["add_sphere"] = AddSphere,
+                ["add_cylinder"] = AddCylinder,
+                ["add_cone"] = AddCone,
+                ["add_torus"] = AddTorus,
+                ["add_nurbs_curve"] = AddNurbsCurve,
+                ["add_interp_curve"] = AddInterpCurve,
+                ["offset_curve"] = OffsetCurve,
+                ["trim_curve"] = TrimCurve,
+                ["split_curve_at_parameter"] = SplitCurveAtParameter,
+                ["split_curve_at_point"] = SplitCurveAtPoint,
+                ["extend_curve"] = ExtendCurve,
+                ["fillet_curves"] = FilletCurves,
+                ["project_curve_to_brep"] = ProjectCurveToBrep,
+                ["project_curve_to_plane"] = ProjectCurveToPlane,
+                ["rebuild_curve"] = RebuildCurve,
+                ["offset_curve_on_surface"] = OffsetCurveOnSurface,
+                ["extrude_curve"] = ExtrudeCurve,
+                ["add_loft"] = AddLoft,
+                ["sweep1"] = Sweep1,
+                ["sweep2"] = Sweep2,
+                ["revolve"] = Revolve,
+                ["add_patch"] = AddPatch,
+                ["add_network_surface"] = AddNetworkSurface,
+                ["offset_surface"] = OffsetSurface,
+                ["extract_isocurve"] = ExtractIsocurve,
+                ["extract_wireframe"] = ExtractWireframe,
+                ["extrude_curve_to_point"] = ExtrudeCurveToPoint,
+                ["add_planar_surface"] = AddPlanarSurface,
+                ["boolean_union"] = BooleanUnion,
+                ["boolean_difference"] = BooleanDifference,
+                ["boolean_intersection"] = BooleanIntersection,
+                ["fillet_edges"] = FilletEdges,
+                ["chamfer_edges"] = ChamferEdges,
+                ["cap_planar_holes"] = CapPlanarHoles,
+                ["split_brep"] = SplitBrep,
+                ["trim_brep"] = TrimBrep,
+                ["shell"] = Shell,
+                ["pipe"] = Pipe,
+                ["mirror_object"] = MirrorObject,
+                ["array_linear"] = ArrayLinear,
+                ["array_polar"] = ArrayPolar,
+                ["array_rectangular"] = ArrayRectangular,
+                ["scale_1d"] = Scale1D,
+                ["scale_2d"] = Scale2D,
+                ["align_objects"] = AlignObjects,
+                ["distribute_objects"] = DistributeObjects,
+                ["orient_objects"] = OrientObjects,
+                ["apply_transform"] = ApplyTransform,
+                ["get_layers"] = GetLayers,
+                ["add_layer"] = AddLayer,
+                ["delete_layer"] = DeleteLayer,
+                ["set_layer_color"] = SetLayerColor,
+                ["set_layer_visibility"] = SetLayerVisibility,
+                ["get_objects"] = GetObjects,
+                ["delete_object"] = DeleteObject,
+                ["set_object_name"] = SetObjectName,
+                ["join"] = Join,
+                ["explode"] = Explode,
+                ["create_group"] = CreateGroup,
+                ["add_to_group"] = AddToGroup,
+                ["ungroup"] = Ungroup,
+                ["list_groups"] = ListGroups,
+                ["remove_from_group"] = RemoveFromGroup,
+                ["measure"] = Measure,
+                ["set_user_text"] = SetUserText,
+                ["get_user_text"] = GetUserText,
+                ["set_document_user_text"] = SetDocumentUserText,
+                ["get_document_user_text"] = GetDocumentUserText,
+                ["select_objects"] = SelectObjects,
+                ["deselect_all"] = DeselectAll,
+                ["filter_objects"] = FilterObjects,
+                ["hide_objects"] = HideObjects,
+                ["lock_objects"] = LockObjects,
+                ["get_bounding_box"] = GetBoundingBox,
+                ["get_brep_topology"] = GetBrepTopology,
+                ["get_curve_control_points"] = GetCurveControlPoints,
+                ["evaluate_curve_at"] = EvaluateCurveAt,
+                ["evaluate_surface_at"] = EvaluateSurfaceAt,
+                ["closest_point"] = ClosestPointCmd,
+                ["curve_curve_intersection"] = CurveCurveIntersection,
+                ["curve_surface_intersection"] = CurveSurfaceIntersection,
+                ["divide_curve"] = DivideCurve,
+                ["get_object_centroid"] = GetObjectCentroid,
+                ["distance_between"] = DistanceBetween,
+                ["check_collisions"] = CheckCollisions,
+                ["export_file"] = ExportFile,
+                ["import_file"] = ImportFile,
+                ["set_display_mode"] = SetDisplayMode,
+                ["zoom_extents"] = ZoomExtents,
+                ["set_view"] = SetView,
+                ["set_view_camera"] = SetViewCamera,
+                ["get_view_info"] = GetViewInfo,
+                ["zoom_selected"] = ZoomSelected,
+                ["add_named_view"] = AddNamedView,
+                ["restore_named_view"] = RestoreNamedView,
+                ["set_background_color"] = SetBackgroundColor,
+                ["duplicate_and_transform"] = DuplicateAndTransform,
+                ["create_mesh"] = CreateMesh,
+                ["create_planar_mesh"] = CreatePlanarMesh,
+                ["mesh_from_surface"] = MeshFromSurface,
+                ["mesh_boolean_union"] = MeshBooleanUnion,
+                ["mesh_boolean_difference"] = MeshBooleanDifference,
+                ["mesh_boolean_intersection"] = MeshBooleanIntersection,
+                ["join_meshes"] = JoinMeshes,
+                ["mesh_to_nurbs"] = MeshToNurbs,
+                ["mesh_offset"] = MeshOffset,
+                ["mesh_subdivide"] = MeshSubdivide,
+                ["mesh_reduce"] = MeshReduce,
+                ["mesh_repair"] = MeshRepair,
+                ["mesh_smooth"] = MeshSmooth,
+                ["get_mesh_vertices"] = GetMeshVertices,
+                ["set_mesh_vertex"] = SetMeshVertex,
+                ["add_material_to_object"] = AddMaterialToObject,
+                ["add_material_to_layer"] = AddMaterialToLayer,
+                ["set_material_color"] = SetMaterialColor,
+                ["set_material_transparency"] = SetMaterialTransparency,
+                ["set_material_shine"] = SetMaterialShine,
+                ["get_cplane"] = GetCPlane,
+                ["set_cplane"] = SetCPlane,
+                ["set_cplane_to_world"] = SetCPlaneToWorld,
+                ["set_cplane_to_3_points"] = SetCPlaneTo3Points,
+                ["open_grasshopper_definition"] = OpenGrasshopperDefinition,
+                ["close_grasshopper_definition"] = CloseGrasshopperDefinition,
+                ["run_grasshopper_definition"] = RunGrasshopperDefinition,
+                ["get_grasshopper_outputs"] = GetGrasshopperOutputs,
+                ["set_grasshopper_input"] = SetGrasshopperInput,
+                ["list_grasshopper_components"] = ListGrasshopperComponents,
+                ["bake_grasshopper_objects"] = BakeGrasshopperObjects,
+                ["list_available_gh_components"] = ListAvailableGHComponents,
+                ["get_gh_definition_state"] = GetGHDefinitionState,
+                ["remove_gh_components"] = RemoveGHComponents,
+                ["refactor_gh_definition"] = RefactorGHDefinition,
+                ["save_lesson"] = SaveLesson,
+                ["get_lessons"] = GetLessons,
+                ["delete_lesson"] = DeleteLesson,
+                ["list_user_skills"] = ListUserSkills,
+                ["save_user_skill"] = SaveUserSkill,
+                ["export_skills"] = ExportSkills,
+                ["import_skill"] = ImportSkill,
+                ["export_skill"] = ExportSkill,
+                ["preview_geometry"] = PreviewGeometry,
+                ["confirm_preview"] = ConfirmPreview,
+                ["cancel_preview"] = CancelPreview,
+                ["lookup_building_code"] = LookupBuildingCode,
+                ["list_building_codes"] = ListBuildingCodes,
+                ["validate_against_code"] = ValidateAgainstCode,
+                ["lookup_rhinocommon_docs"] = LookupRhinoCommonDocs,
+                ["lookup_rhinoscriptsyntax_docs"] = LookupRhinoscriptsyntaxDocs,
+                ["set_element_type"] = SetElementType,
+                ["get_element_type"] = GetElementType,
+                ["list_bim_schemas"] = ListBimSchemas,
+                ["filter_by_element_type"] = FilterByElementType,
+                ["load_reference_image"] = LoadReferenceImage,
+                ["trace_image_to_curves"] = TraceImageToCurves,
+                ["sample_image_region"] = SampleImageRegion,
+                ["generate_gh_definition"] = GenerateGhDefinition,
+                ["create_grasshopper_definition_from_json"] = CreateGrasshopperDefinition,
+                ["add_gh_components"] = AddGHComponents,
+                ["connect_gh_components"] = ConnectGHComponents,
+
+                // ── Tools outside ToolDefinitions (MCP relay, documents, meta) ──
+                ["save_technique"] = SaveUserTechnique,
+                ["capture_viewport"] = CaptureViewport,
+                ["list_documents"] = ListDocuments,
+                ["switch_document"] = SwitchDocument,
+                ["is_grasshopper_open"] = IsGrasshopperOpen,
+                ["disconnect_gh_components"] = DisconnectGHComponents,
+                ["submit_feedback"] = SubmitFeedback,
+                ["wait_for_user_prompt"] = WaitForUserPrompt,
+                ["display_assistant_message"] = DisplayAssistantMessage,
+                ["exit_mcp_relay"] = ExitMcpRelay,
+                ["mcp_context_primed"] = MarkContextPrimed,
+                ["declare_intent"] = DeclareIntent,
+                ["discover_tools"] = DiscoverToolsDispatch,
+                ["execute_tool"] = ExecuteToolDispatch,
             };
 
         // ── Expanded Drafting Helpers ─────────────────────────────────────────
