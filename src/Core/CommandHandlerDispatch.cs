@@ -308,30 +308,30 @@ namespace RhinoElnerio
             var toolParams = p["arguments"] as JObject ?? new JObject();
 
             if (!_handlers.TryGetValue(toolName, out var toolHandler))
-                return Error($"Unknown tool: '{toolName}'. Use discover_tools to see available tools.");
+                return JObject.Parse(Error($"Unknown tool: '{toolName}'. Use discover_tools to see available tools."));
 
             // The wrapped tool goes through the same policy checks as a direct call.
             var validationError = ToolContracts.Validate(toolName, toolParams);
             if (validationError != null)
-                return JsonConvert.SerializeObject(validationError);
+                return validationError;
 
             if (GrasshopperCommands.Contains(toolName) && !IsGrasshopperLoaded())
-                return Error("Grasshopper is not open. Please open Grasshopper in Rhino first (command: _Grasshopper), then retry. Do NOT use Grasshopper tools when Grasshopper is closed — it will crash Rhino. Use direct modeling tools (add_box, extrude_curve, boolean_union, execute_python, etc.) instead.");
+                return JObject.Parse(Error("Grasshopper is not open. Please open Grasshopper in Rhino first (command: _Grasshopper), then retry. Do NOT use Grasshopper tools when Grasshopper is closed — it will crash Rhino. Use direct modeling tools (add_box, extrude_curve, boolean_union, execute_python, etc.) instead."));
 
             if (ScriptExecutionCommands.Contains(toolName) &&
                 !RhinoElnerio.AI.AIConfig.Load().ScriptExecutionEnabled)
-                return Error("Script execution is disabled in Settings. Use named modeling tools instead (add_box, extrude_curve, boolean_union, etc.). The user has chosen secure mode with no arbitrary code execution.");
+                return JObject.Parse(Error("Script execution is disabled in Settings. Use named modeling tools instead (add_box, extrude_curve, boolean_union, etc.). The user has chosen secure mode with no arbitrary code execution."));
 
             if (BridgeExecution.IsReadOnly &&
                 !RhinoElnerio.AI.ToolDefinitions.ConsultToolNames.Contains(toolName))
-                return RequestLedger.Failure("READ_ONLY_POLICY", "This session permits inspection only.");
+                return JObject.Parse(RequestLedger.Failure("READ_ONLY_POLICY", "This session permits inspection only."));
 
             if (!RhinoElnerio.AI.ToolDefinitions.ConsultToolNames.Contains(toolName))
             {
                 if (!DocumentTurn.CanWrite(Doc, BridgeExecution.CurrentTurn))
-                    return RequestLedger.Failure(
+                    return JObject.Parse(RequestLedger.Failure(
                         "DOCUMENT_BUSY",
-                        "An Elnerio panel turn owns this document. Wait for it to finish or stop it; this request was not executed.");
+                        "An Elnerio panel turn owns this document. Wait for it to finish or stop it; this request was not executed."));
                 BridgeExecution.CurrentTurn?.EnsureUndo();
             }
 

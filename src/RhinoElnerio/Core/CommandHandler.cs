@@ -405,9 +405,8 @@ namespace RhinoElnerio
                     if (p["points"] is JArray cpArr && cpArr.Count >= 3)
                     {
                         var pts = cpArr.Select(GetPoint).ToArray();
-                        var c = PolylineCurve.CreateControlPointCurve(pts);
-                        if (c.PointAtEnd.DistanceTo(c.PointAtStart) > 0.01)
-                            c.Append(new LineCurve(c.PointAtEnd, c.PointAtStart).ToNurbsCurve());
+                        var outline = pts[pts.Length - 1].DistanceTo(pts[0]) > 0.01 ? pts.Concat(new[] { pts[0] }) : pts;
+                        var c = new PolylineCurve(outline);
                         var breps = Brep.CreatePlanarBreps(c, Doc.ModelAbsoluteTolerance);
                         if (breps != null)
                         {

@@ -111,8 +111,9 @@ namespace RhinoElnerio
                         $"Disallowed operation '{name}': scripts have no file, network or process access. " +
                         "Use export_file/import_file/save_document_as for file I/O.");
 
+            var body = PythonImport.Replace(source, "");
             foreach (var (use, import, statement) in PythonRequiredImports)
-                if (use.IsMatch(source) && !import.IsMatch(source))
+                if (use.IsMatch(body) && !import.IsMatch(source))
                     return ScriptValidationResult.Fail("missing_import",
                         $"Missing required import: add '{statement}' at the top of the script.");
 
