@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using Newtonsoft.Json.Linq;
+using Rhino.Geometry;
 namespace RhinoElnerio;
 
 public static partial class CommandHandler

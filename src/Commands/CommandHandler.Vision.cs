@@ -339,7 +339,7 @@ namespace RhinoElnerio
                 while (found)
                 {
                     found = false;
-                    var last = chain[^1];
+                    var last = chain[chain.Count - 1];
                     long key = KeyOf(last.X, last.Y);
                     if (pointMap.TryGetValue(key, out var candidates))
                     {

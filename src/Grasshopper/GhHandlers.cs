@@ -68,7 +68,7 @@ namespace RhinoElnerio
                 var retained = requested.Where(e => !rejected.Contains(e.Index)).ToArray();
                 var removed = new HashSet<string>(replace ? retained.Select(e => e.Input) : Enumerable.Empty<string>());
                 var graph = existing.Where(e => !removed.Contains(e.Input)).Concat(retained).ToArray();
-                foreach (var edge in retained.Reverse())
+                foreach (var edge in Enumerable.Reverse(retained))
                 {
                     if (!Reachable(graph.Where(e => e != edge), edge.To, edge.From)) continue;
                     rejected.Add(edge.Index);

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Text.Json;
 using System.Threading.Channels;
 using Eto.Forms;
@@ -10,7 +13,6 @@ using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.UI;
-using RhinoElnerio.Windows;
 
 namespace RhinoElnerio;
 

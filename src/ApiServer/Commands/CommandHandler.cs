@@ -12,7 +12,6 @@ using Newtonsoft.Json.Linq;
 using Rhino;
 using Rhino.Geometry;
 using Rhino.Render;
-using RhinoElnerio.Forms;
 using Eto.Forms;
 using Eto.Drawing;
 using System;

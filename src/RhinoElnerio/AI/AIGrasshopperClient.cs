@@ -143,6 +143,23 @@ namespace RhinoElnerio.AI
         public System.Collections.Generic.List<GHValueDef> Values { get; set; }
     }
 
+    public class GHComponentDef
+    {
+        [JsonProperty("id")]              public string Id { get; set; }
+        [JsonProperty("type")]            public string Type { get; set; }
+        [JsonProperty("code")]            public string Code { get; set; }
+        [JsonProperty("script_inputs")]   public System.Collections.Generic.List<GHScriptParamDef> ScriptInputs { get; set; }
+        [JsonProperty("script_outputs")]  public System.Collections.Generic.List<GHScriptParamDef> ScriptOutputs { get; set; }
+        [JsonProperty("special_values")]  public System.Collections.Generic.Dictionary<string, object> SpecialValues { get; set; }
+    }
+
+    public class GHScriptParamDef
+    {
+        [JsonProperty("name")]    public string Name { get; set; }
+        [JsonProperty("type")]    public string Type { get; set; }
+        [JsonProperty("access")]  public string Access { get; set; }
+    }
+
     public class GHConnectionDef
     {
         [JsonProperty("from")]         public string From { get; set; }

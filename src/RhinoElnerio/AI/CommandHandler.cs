@@ -238,22 +238,6 @@ namespace RhinoElnerio
 
         // ─── Geometry / colour helper types ───────────────────────────
 
-        private struct Segment2d
-        {
-            public double X1;
-            public double Y1;
-            public double X2;
-            public double Y2;
-
-            public Segment2d(double x1, double y1, double x2, double y2)
-            {
-                X1 = x1;
-                Y1 = y1;
-                X2 = x2;
-                Y2 = y2;
-            }
-        }
-
         private class ColorRange
         {
             public string Name;
