@@ -154,3 +154,28 @@ namespace Rhino.ApplicationSettings
         public static Color ViewportBackgroundColor { get; set; } = Color.FromArgb(160, 160, 160);
     }
 }
+
+namespace Rhino.Display
+{
+    public enum PointStyle { Simple = 0, ControlPoint = 1, ActivePoint = 2, X = 3 }
+
+    /// <summary>Draws nothing: the stand-in's views are not drawn, so a conduit only keeps its Enabled state.</summary>
+    public abstract class DisplayConduit
+    {
+        public bool Enabled { get; set; }
+        protected virtual void DrawOverlay(DrawEventArgs e) { }
+    }
+
+    public class DrawEventArgs : EventArgs
+    {
+        public DisplayPipeline Display { get; } = new DisplayPipeline();
+    }
+
+    public class DisplayPipeline
+    {
+        public void DrawCurve(Geometry.Curve curve, Color color, int thickness) { }
+        public void DrawBrepWires(Geometry.Brep brep, Color color, int wireDensity) { }
+        public void DrawMeshWires(Geometry.Mesh mesh, Color color) { }
+        public void DrawPoint(Point3d point, PointStyle style, int radius, Color color) { }
+    }
+}

@@ -95,7 +95,7 @@ namespace RhinoElnerio.AI
                         SkillTracker.RecordExecution(declaredSkill,
                             success,
                             toolCallCount: 1,
-                            errorCount: success ? 0 : 1,
+                            failureCount: success ? 0 : 1,
                             errorCategories: success ? null :
                                 new List<string> { SessionTelemetry.CategorizeError(errorMessage) ?? "other" });
                     }

@@ -5,6 +5,8 @@ namespace RhinoElnerio;
 static class BridgeTarget {
     internal static string Validate(JObject target, string boot, uint? active, Func<uint, bool> exists) {
         if (target == null) return null;
+        if (target["server_instance_id"] == null && target["document_serial"] == null) // the target as reported (capabilities, observed_target)
+            target = new JObject { ["server_instance_id"] = target["instance_id"], ["document_serial"] = target["document_id"] };
         if (target["server_instance_id"]?.Type != JTokenType.String
             || target["document_serial"]?.Type != JTokenType.Integer) return RequestLedger.Failure(
             "INVALID_TARGET", "Expected listener identity and integer document serial.", "failed");

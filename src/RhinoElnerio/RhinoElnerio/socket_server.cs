@@ -373,7 +373,7 @@ namespace RhinoElnerio
             string result = await DispatchOnUiThread(json, timeoutMs);
             if (!(message["background"]?.Type == JTokenType.Boolean && (bool)message["background"] && (command == "get_scene_info" || command == "get_selected_objects")))
             {
-                var parsed = JObject.Parse(result); AI.McpActivity.Record(command ?? "unknown", parsed["success"]?.Value<bool>() ?? false, (string)parsed["error"], _instanceId);
+                var parsed = JObject.Parse(result); AI.McpActivity.Record(command ?? "unknown", parsed["success"]?.Value<bool>() ?? false, (string.IsNullOrEmpty(parsed["error"]?.ToString()) ? parsed["message"] : parsed["error"])?.ToString(), _instanceId);
             }
             return result;
         }
