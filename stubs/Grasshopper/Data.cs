@@ -14,7 +14,6 @@ namespace Grasshopper.Kernel.Data
     {
         private readonly int[] _indices;
         public GH_Path(params int[] path) { _indices = path?.ToArray() ?? new int[0]; }
-        public int[] Indices => _indices.ToArray();
         public bool Equals(GH_Path other) => other != null && _indices.SequenceEqual(other._indices);
         public override bool Equals(object obj) => Equals(obj as GH_Path);
         public override int GetHashCode() => _indices.Aggregate(17, (h, i) => h * 31 + i);

@@ -317,7 +317,6 @@ namespace Grasshopper.Kernel
             if (obj is GH_DocumentObject d) d.Document = null;
             return true;
         }
-        public IGH_DocumentObject FindObject(Guid id, bool topLevelOnly) => _objects.FirstOrDefault(o => o.InstanceGuid == id);
 
         /// <summary>Computes every object after the objects it is wired from; a cycle leaves its objects failed.</summary>
         public void NewSolution(bool expireAllObjects)
@@ -353,7 +352,6 @@ namespace Grasshopper.Kernel
     public class GH_DocumentServer : IEnumerable<GH_Document>
     {
         private readonly List<GH_Document> _docs = new List<GH_Document>();
-        public int DocumentCount => _docs.Count;
         public void AddDocument(GH_Document document) { if (document != null && !_docs.Contains(document)) _docs.Add(document); }
         public void RemoveDocument(GH_Document document) => _docs.Remove(document);
         public IEnumerator<GH_Document> GetEnumerator() => _docs.GetEnumerator();

@@ -21,7 +21,6 @@ namespace Rhino.Display
         public Guid Id { get; }
         public static DisplayModeDescription FindByName(string englishName) =>
             _modes.FirstOrDefault(m => string.Equals(m.EnglishName, englishName, StringComparison.OrdinalIgnoreCase));
-        public static DisplayModeDescription[] GetDisplayModes() => _modes.ToArray();
     }
 
     public class RhinoViewport
@@ -39,7 +38,6 @@ namespace Rhino.Display
         public double Camera35mmLensLength { get; set; } = 50;
         public bool IsParallelProjection { get; private set; }
         public bool IsPerspectiveProjection => !IsParallelProjection;
-        public System.Drawing.Size Size { get; set; } = new System.Drawing.Size(800, 600);
         public Plane ConstructionPlane() => _cplane;
         public void SetConstructionPlane(Plane plane) { _cplane = plane; }
         public void SetCameraLocation(Point3d cameraLocation, bool updateTargetLocation) { CameraLocation = cameraLocation; }
@@ -86,7 +84,6 @@ namespace Rhino.Display
             foreach (var o in Doc.Objects.GetSelectedObjects(false, false)) bb.Union(o.Geometry.GetBoundingBox(true));
             return ZoomTo(bb);
         }
-        public bool ZoomBoundingBox(BoundingBox box) => ZoomTo(box);
     }
 
     /// <summary>A saved camera (named views).</summary>
@@ -106,11 +103,9 @@ namespace Rhino.Display
         public RhinoViewport MainViewport { get; }
         public RhinoViewport ActiveViewport => MainViewport;
         public Guid ActiveViewportID => MainViewport.Id;
-        public int RedrawCount { get; private set; }
-        public void Redraw() { RedrawCount++; }
+        public void Redraw() { }
 
-        public Bitmap CaptureToBitmap() => CaptureToBitmap(MainViewport.Size);
-        /// <summary>Draws the background and each visible object's box outline, seen along the camera.</summary>
+                /// <summary>Draws the background and each visible object's box outline, seen along the camera.</summary>
         public Bitmap CaptureToBitmap(Size size)
         {
             if (size.Width <= 0 || size.Height <= 0) return null;

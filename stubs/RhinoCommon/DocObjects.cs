@@ -52,7 +52,6 @@ namespace Rhino.DocObjects
             foreach (var kv in _userStrings) c.Add(kv.Key, kv.Value);
             return c;
         }
-        public int UserStringCount => _userStrings.Count;
         public Color DrawColor(RhinoDoc document)
         {
             if (ColorSource == ObjectColorSource.ColorFromObject) return ObjectColor;
@@ -125,8 +124,6 @@ namespace Rhino.DocObjects
         public int Select(bool on, bool syncHighlight) => Select(on);
         public bool CommitChanges() => Document.Objects.ModifyAttributes(this, Attributes, true);
         public int[] GetGroupList() => _attributes.GetGroupList();
-        public string ShortDescription(bool plural) => ObjectType.ToString().ToLowerInvariant() + (plural ? "s" : "");
-        public GeometryBase DuplicateGeometry() => Geometry?.Duplicate();
         public override string ToString() => $"{ObjectType} {Id}";
     }
 
@@ -153,7 +150,6 @@ namespace Rhino.DocObjects
     public class ExtrusionObject : RhinoObject
     {
         internal ExtrusionObject(RhinoDoc d, Guid id, GeometryBase g, ObjectAttributes a) : base(d, id, g, a) { }
-        public Extrusion ExtrusionGeometry => (Extrusion)Geometry;
     }
     public class MeshObject : RhinoObject
     {
@@ -167,18 +163,15 @@ namespace Rhino.DocObjects
     public class TextObject : AnnotationObjectBase
     {
         internal TextObject(RhinoDoc d, Guid id, GeometryBase g, ObjectAttributes a) : base(d, id, g, a) { }
-        public TextEntity TextGeometry => (TextEntity)Geometry;
     }
     public class TextDotObject : RhinoObject
     {
         internal TextDotObject(RhinoDoc d, Guid id, GeometryBase g, ObjectAttributes a) : base(d, id, g, a) { }
-        public TextDot TextDotGeometry => (TextDot)Geometry;
     }
     public class InstanceObject : RhinoObject
     {
         internal InstanceObject(RhinoDoc d, Guid id, GeometryBase g, ObjectAttributes a) : base(d, id, g, a) { }
         private InstanceReferenceGeometry Ref => (InstanceReferenceGeometry)Geometry;
-        public Transform InstanceXform => Ref.Xform;
         public InstanceDefinition InstanceDefinition => Document.InstanceDefinitions.FindId(Ref.ParentIdefId);
         /// <summary>The definition's objects placed by this instance's transform (not in the document).</summary>
         public RhinoObject[] GetSubObjects()
@@ -216,7 +209,6 @@ namespace Rhino.DocObjects
             }
         }
         public bool CommitChanges() => true;
-        public override string ToString() => Name;
     }
 
     public class Material
@@ -226,14 +218,11 @@ namespace Rhino.DocObjects
         public Material(Material other)
         {
             Name = other.Name; DiffuseColor = other.DiffuseColor; Transparency = other.Transparency; Shine = other.Shine;
-            SpecularColor = other.SpecularColor; Reflectivity = other.Reflectivity;
         }
         public string Name { get; set; }
         public Color DiffuseColor { get; set; } = Color.White;
-        public Color SpecularColor { get; set; } = Color.White;
         public double Transparency { get; set; }
         public double Shine { get; set; }
-        public double Reflectivity { get; set; }
         public int Index { get; internal set; } = -1;
         public Guid Id { get; set; } = Guid.NewGuid();
         public bool IsDeleted { get; internal set; }
@@ -257,7 +246,6 @@ namespace Rhino.DocObjects
         public Guid Id { get; internal set; } = Guid.NewGuid();
         public bool IsDeleted { get; internal set; }
         public int ObjectCount => Members.Count;
-        public RhinoObject[] GetObjects() => Members.ToArray();
     }
 
     public class ViewInfo
@@ -268,10 +256,7 @@ namespace Rhino.DocObjects
 
     public class DimensionStyle
     {
-        public string Name { get; set; } = "Default";
         public int Index { get; internal set; }
-        public Guid Id { get; } = Guid.NewGuid();
-        public double TextHeight { get; set; } = 1.0;
     }
 
     public class HatchPattern
@@ -282,23 +267,9 @@ namespace Rhino.DocObjects
 
     public class Font
     {
-        private Font(string family) { FamilyName = family; QuartetName = family; }
-        public string FamilyName { get; }
-        public string QuartetName { get; }
-        public bool Bold { get; private set; }
-        public bool Italic { get; private set; }
+        private Font() { }
         public static Font FromQuartetProperties(string quartetName, bool bold, bool italic) =>
-            string.IsNullOrWhiteSpace(quartetName) ? null : new Font(quartetName) { Bold = bold, Italic = italic };
+            string.IsNullOrWhiteSpace(quartetName) ? null : new Font();
     }
 
-    public class ObjRef
-    {
-        private readonly RhinoObject _obj;
-        public ObjRef(RhinoObject rhinoObject) { _obj = rhinoObject; }
-        public Guid ObjectId => _obj?.Id ?? Guid.Empty;
-        public RhinoObject Object() => _obj;
-        public GeometryBase Geometry() => _obj?.Geometry;
-        public Curve Curve() => _obj?.Geometry as Curve;
-        public Brep Brep() => _obj?.Geometry as Brep;
-    }
 }

@@ -44,7 +44,6 @@ namespace Rhino.Geometry
     public class Leader : AnnotationBase
     {
         internal Leader(Plane plane, IEnumerable<Point3d> points, string text) { Plane = plane; Anchors.AddRange(points); PlainText = text; }
-        public Point3d[] Points3D => Anchors.ToArray();
     }
 
     public abstract class Dimension : AnnotationBase
@@ -109,7 +108,6 @@ namespace Rhino.Geometry
         protected override IEnumerable<Point3d> BoxPoints() => _boundary.Vertices;
         protected override void ApplyTransform(Transform xf) => _boundary.Transform(xf);
         protected override void CopyInternals() { _boundary = _boundary.DuplicateCurve(); }
-        public Curve[] Get3dCurves(bool outer) => outer ? new[] { _boundary.DuplicateCurve() } : new Curve[0];
         public static Hatch[] Create(IEnumerable<Curve> curves, int hatchPatternIndex, double rotationRadians, double scale, double tolerance)
         {
             var r = curves.Where(c => c != null && c.IsClosed && c.IsPlanar(Math.Max(tolerance, 1e-6)))

@@ -9,11 +9,9 @@ namespace Rhino.Geometry.Intersect
     public class IntersectionEvent
     {
         public Point3d PointA { get; internal set; }
-        public Point3d PointB { get; internal set; }
         public double ParameterA { get; internal set; }
         public double ParameterB { get; internal set; }
         public bool IsOverlap { get; internal set; }
-        public bool IsPoint => !IsOverlap;
     }
 
     public class CurveIntersections : IEnumerable<IntersectionEvent>
@@ -50,7 +48,7 @@ namespace Rhino.Geometry.Intersect
                     if (events.Any(ev => ev.PointA.DistanceTo(p) <= Math.Max(tolerance, 1e-9))) continue;
                     events.Add(new IntersectionEvent
                     {
-                        PointA = p, PointB = pb[j] + (pb[j + 1] - pb[j]) * t,
+                        PointA = p,
                         ParameterA = curveA.Domain.ParameterAt((i + s) / (pa.Count - 1)),
                         ParameterB = curveB.Domain.ParameterAt((j + t) / (pb.Count - 1)),
                     });

@@ -13,7 +13,6 @@ namespace Rhino.Geometry
         private Dictionary<string, string> _userStrings = new Dictionary<string, string>();
         public abstract ObjectType ObjectType { get; }
         public virtual bool IsValid => true;
-        public bool IsDocumentControlled => false;
         protected abstract IEnumerable<Point3d> BoxPoints();
         protected abstract void ApplyTransform(Transform xf);
         public virtual BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(BoxPoints());
@@ -43,7 +42,6 @@ namespace Rhino.Geometry
             foreach (var kv in _userStrings) c.Add(kv.Key, kv.Value);
             return c;
         }
-        public int UserStringCount => _userStrings.Count;
         public void Dispose() { }
         internal static double Tol => 1e-9;
     }
@@ -65,8 +63,6 @@ namespace Rhino.Geometry
     public enum CurveExtensionStyle { Line = 0, Arc = 1, Smooth = 2 }
     public enum CurveOffsetCornerStyle { None = 0, Sharp = 1, Round = 2, Smooth = 3, Chamfer = 4 }
     [Flags] public enum CurveSimplifyOptions { None = 0, SplitAtFullyMultipleKnots = 1, RebuildLines = 2, RebuildArcs = 4, RebuildRationals = 8, AdjustG1 = 16, Merge = 32, All = 63 }
-    public enum CurveKnotStyle { Uniform = 0, Chord = 1, ChordSquareRoot = 2 }
-    public enum CurveOrientation { Undefined = 0, Clockwise = -1, CounterClockwise = 1 }
     public enum PointContainment { Unset, Inside, Outside, Coincident }
 
     /// <summary>A curve held as a polyline of points over a parameter domain.</summary>
@@ -81,12 +77,9 @@ namespace Rhino.Geometry
         internal IReadOnlyList<Point3d> Vertices => Pts;
         public override bool IsValid => Pts.Count >= 2;
         public virtual int Degree => 1;
-        public virtual int SpanCount => Math.Max(1, Pts.Count - 1);
         public bool IsClosed => Pts.Count > 2 && Pts[0].DistanceTo(Pts[Pts.Count - 1]) <= 1e-8;
         public Point3d PointAtStart => Pts.Count > 0 ? Pts[0] : Point3d.Unset;
         public Point3d PointAtEnd => Pts.Count > 0 ? Pts[Pts.Count - 1] : Point3d.Unset;
-        public Vector3d TangentAtStart => TangentAt(Domain.T0);
-        public Vector3d TangentAtEnd => TangentAt(Domain.T1);
 
         private double SegmentPosition(double t)
         {
@@ -109,7 +102,6 @@ namespace Rhino.Geometry
             int i = Math.Min((int)Math.Floor(s), Pts.Count - 2);
             var v = Pts[i + 1] - Pts[i]; v.Unitize(); return v;
         }
-        public Vector3d CurvatureAt(double t) => Vector3d.Zero;
         public double GetLength() { double l = 0; for (int i = 1; i < Pts.Count; i++) l += Pts[i - 1].DistanceTo(Pts[i]); return l; }
         public double GetLength(Interval subdomain) => GetLength() * Math.Abs(Domain.NormalizedParameterAt(subdomain.T1) - Domain.NormalizedParameterAt(subdomain.T0));
 
@@ -130,10 +122,7 @@ namespace Rhino.Geometry
             }
             return Domain.T1;
         }
-        public Point3d PointAtLength(double length) => PointAt(ParamAtLength(length));
         public Point3d PointAtNormalizedLength(double length) => PointAt(ParamAtLength(length * GetLength()));
-        public bool NormalizedLengthParameter(double s, out double t) { t = ParamAtLength(s * GetLength()); return true; }
-        public bool LengthParameter(double length, out double t) { t = ParamAtLength(length); return true; }
 
         public bool ClosestPoint(Point3d testPoint, out double t)
         {
@@ -210,30 +199,17 @@ namespace Rhino.Geometry
             var pl = plane;
             return Pts.All(p => Math.Abs(pl.DistanceTo(p)) <= Math.Max(tolerance, 1e-9));
         }
-        public bool IsLinear() => IsLinear(1e-9);
         public bool IsLinear(double tolerance)
         {
             if (Pts.Count < 2) return false;
             var ln = new Line(PointAtStart, PointAtEnd);
             return Pts.All(p => ln.DistanceTo(p, false) <= Math.Max(tolerance, 1e-9));
         }
-        public bool IsPolyline() => true;
-        public bool IsArc() => this is ArcCurve;
-        public bool IsCircle() => this is ArcCurve a && a.IsCompleteCircle;
-        public bool TryGetPolyline(out Polyline polyline) { polyline = new Polyline(Pts); return Pts.Count >= 2; }
         public bool TryGetArc(out Arc arc) { if (this is ArcCurve a) { arc = a.Arc; return true; } arc = default; return false; }
         public bool TryGetArc(out Arc arc, double tolerance) => TryGetArc(out arc);
         public bool TryGetCircle(out Circle circle) { if (this is ArcCurve a && a.IsCompleteCircle) { circle = new Circle(a.Arc.Plane, a.Arc.Radius); return true; } circle = default; return false; }
         public bool TryGetCircle(out Circle circle, double tolerance) => TryGetCircle(out circle);
 
-        public CurveOrientation ClosedCurveOrientation() => ClosedCurveOrientation(Vector3d.ZAxis);
-        public CurveOrientation ClosedCurveOrientation(Vector3d up)
-        {
-            if (!IsClosed) return CurveOrientation.Undefined;
-            var n = Vector3d.Zero;
-            for (int i = 0; i < Pts.Count - 1; i++) n += Vector3d.CrossProduct(new Vector3d(Pts[i]), new Vector3d(Pts[i + 1]));
-            return n * up >= 0 ? CurveOrientation.CounterClockwise : CurveOrientation.Clockwise;
-        }
         public PointContainment Contains(Point3d testPoint) => Contains(testPoint, Plane.WorldXY, 1e-9);
         public PointContainment Contains(Point3d testPoint, Plane plane) => Contains(testPoint, plane, 1e-9);
         public PointContainment Contains(Point3d testPoint, Plane plane, double tolerance)
@@ -256,9 +232,6 @@ namespace Rhino.Geometry
         public virtual Curve DuplicateCurve() => (Curve)Duplicate();
         public NurbsCurve ToNurbsCurve() => NurbsCurve.FromPoints(Pts, Math.Max(1, Degree));
         public PolylineCurve ToPolyline(double tolerance, double angleTolerance, double minimumLength, double maximumLength) => new PolylineCurve(Pts);
-        public Curve[] DuplicateSegments() => Enumerable.Range(0, Math.Max(0, Pts.Count - 1)).Select(i => (Curve)new LineCurve(Pts[i], Pts[i + 1])).ToArray();
-        public bool ChangeClosedCurveSeam(double t) => true;
-        public bool MakeClosed(double tolerance) { if (!IsClosed && Pts.Count > 2) Pts.Add(Pts[0]); return true; }
 
         internal List<Point3d> PointsBetween(double t0, double t1)
         {
@@ -310,7 +283,6 @@ namespace Rhino.Geometry
             for (int i = 0; i < pointCount; i++) r.Add(PointAtNormalizedLength(i / (double)(pointCount - 1)));
             return NurbsCurve.FromPoints(r, degree);
         }
-        public Curve Fit(int degree, double fitTolerance, double angleTolerance) => Rebuild(Math.Max(2, Pts.Count), degree, false);
         /// <summary>Drops vertices that lie on the line through their neighbours (within the tolerance).</summary>
         public Curve Simplify(CurveSimplifyOptions options, double distanceTolerance, double angleToleranceRadians)
         {
@@ -387,7 +359,6 @@ namespace Rhino.Geometry
             return result.ToArray();
         }
         public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree) => NurbsCurve.FromPoints(points, degree);
-        public static Curve CreateInterpolatedCurve(IEnumerable<Point3d> points, int degree, CurveKnotStyle knots) => NurbsCurve.FromPoints(points, degree);
         public static Curve CreateControlPointCurve(IEnumerable<Point3d> points, int degree) => NurbsCurve.FromPoints(points, degree);
         public static Curve[] CreateFilletCurves(Curve curve0, Point3d point0, Curve curve1, Point3d point1, double radius, bool join, bool trim, bool arcExtension, double tolerance, double angleTolerance)
         {
@@ -415,12 +386,6 @@ namespace Rhino.Geometry
             for (int i = 0; i < c.Pts.Count; i++) c.Pts[i] = plane.ClosestPoint(c.Pts[i]);
             return c;
         }
-        public static Curve[] CreateBooleanUnion(IEnumerable<Curve> curves, double tolerance) => curves.ToArray();
-        public static double GetDistancesBetweenCurves(Curve a, Curve b, double tolerance, out double maxDistance, out double maxDistanceParameterA, out double maxDistanceParameterB, out double minDistance, out double minDistanceParameterA, out double minDistanceParameterB)
-        {
-            maxDistance = 0; minDistance = double.MaxValue; maxDistanceParameterA = maxDistanceParameterB = minDistanceParameterA = minDistanceParameterB = 0;
-            return 0;
-        }
     }
 
     public class LineCurve : Curve
@@ -435,9 +400,6 @@ namespace Rhino.Geometry
         public PolylineCurve() { }
         public PolylineCurve(IEnumerable<Point3d> points) { Pts.AddRange(points); Domain = new Interval(0, Math.Max(1, Pts.Count - 1)); }
         public int PointCount => Pts.Count;
-        public Point3d Point(int index) => Pts[index];
-        public void SetPoint(int index, Point3d p) { Pts[index] = p; }
-        public Polyline ToPolyline() => new Polyline(Pts);
         public static PolylineCurve CreateControlPointCurve(IEnumerable<Point3d> points) => new PolylineCurve(points);
     }
 
@@ -445,9 +407,8 @@ namespace Rhino.Geometry
     {
         private Arc _arc;
         public ArcCurve(Arc arc) { _arc = arc; Sample(); }
-        public ArcCurve(Circle circle) : this(new Arc(circle, 2 * Math.PI)) { }
-        public ArcCurve(Arc arc, double t0, double t1) : this(arc) { Domain = new Interval(t0, t1); }
-        private void Sample()
+        public ArcCurve(Circle circle) : this(new Arc(circle, new Interval(0, 2 * Math.PI))) { }
+                private void Sample()
         {
             Pts.Clear();
             int n = 64;
@@ -457,8 +418,6 @@ namespace Rhino.Geometry
         }
         public Arc Arc => _arc;
         public double Radius => _arc.Radius;
-        public double AngleRadians => _arc.Angle;
-        public double AngleDegrees => RhinoMath.ToDegrees(_arc.Angle);
         public bool IsCompleteCircle => Math.Abs(Math.Abs(_arc.Angle) - 2 * Math.PI) < 1e-9;
         public override int Degree => 2;
         protected override void ApplyTransform(Transform xf) { _arc.Transform(xf); base.ApplyTransform(xf); }
@@ -471,9 +430,7 @@ namespace Rhino.Geometry
         internal NurbsCurve() { }
         public override int Degree => _degree;
         public int Order => _degree + 1;
-        public bool IsRational => false;
         public NurbsCurvePointList Points => new NurbsCurvePointList(Pts);
-        public NurbsCurveKnotList Knots => new NurbsCurveKnotList(Pts.Count + _degree - 1);
         internal static NurbsCurve FromPoints(IEnumerable<Point3d> points, int degree)
         {
             var c = new NurbsCurve { _degree = Math.Max(1, degree) };
@@ -490,7 +447,6 @@ namespace Rhino.Geometry
             if (periodic && pts.Count > 0) pts.Add(pts[0]);
             return FromPoints(pts, degree);
         }
-        public bool MakePiecewiseBezier(bool setEndWeightsToOne) => true;
     }
 
     public class NurbsCurvePointList : IEnumerable<ControlPoint>
@@ -505,12 +461,6 @@ namespace Rhino.Geometry
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class NurbsCurveKnotList
-    {
-        internal NurbsCurveKnotList(int count) { Count = Math.Max(0, count); }
-        public int Count { get; }
-        public double this[int index] => Count <= 1 ? 0 : index / (double)(Count - 1);
-    }
 
     public struct ControlPoint
     {
@@ -527,8 +477,6 @@ namespace Rhino.Geometry
     {
         private readonly List<Curve> _segments = new List<Curve>();
         public PolyCurve() { }
-        public int SegmentCount => _segments.Count;
-        public Curve SegmentCurve(int index) => _segments[index];
         public bool Append(Curve curve)
         {
             _segments.Add(curve.DuplicateCurve());
@@ -536,8 +484,6 @@ namespace Rhino.Geometry
             else Pts.AddRange(curve.Vertices);
             return true;
         }
-        public bool Append(Line line) => Append(new LineCurve(line));
-        public bool Append(Arc arc) => Append(new ArcCurve(arc));
         public Curve[] Explode() => _segments.Select(s => s.DuplicateCurve()).ToArray();
         protected override void ApplyTransform(Transform xf) { base.ApplyTransform(xf); foreach (var s in _segments) s.Transform(xf); }
     }
@@ -554,7 +500,6 @@ namespace Rhino.Geometry
         protected override void ApplyTransform(Transform xf) { A = xf * A; B = xf * B; C = xf * C; D = xf * D; }
         public Interval Domain(int direction) => new Interval(0, direction == 0 ? Math.Max(A.DistanceTo(B), 1e-9) : Math.Max(A.DistanceTo(D), 1e-9));
         public bool IsClosed(int direction) => false;
-        public bool IsPeriodic(int direction) => false;
         public Point3d PointAt(double u, double v)
         {
             double s = Domain(0).NormalizedParameterAt(u), t = Domain(1).NormalizedParameterAt(v);
@@ -610,8 +555,6 @@ namespace Rhino.Geometry
     public class NurbsSurface : Surface
     {
         internal NurbsSurface(Point3d a, Point3d b, Point3d c, Point3d d) : base(a, b, c, d) { }
-        public int OrderU => 2;
-        public int OrderV => 2;
         public int Degree(int direction) => 1;
         public NurbsSurfacePointList Points => new NurbsSurfacePointList(this);
         internal static NurbsSurface FromBrep(Brep b) { var bb = b.GetBoundingBox(true); var c = bb.GetCorners(); return new NurbsSurface(c[0], c[1], c[2], c[3]); }
@@ -671,11 +614,9 @@ namespace Rhino.Geometry
         internal BrepFace(Brep brep, int index, Point3d[] q) : base(q[0], q[1], q[2], q[3]) { Brep = brep; FaceIndex = index; }
         public Brep Brep { get; }
         public int FaceIndex { get; }
-        public bool OrientationIsReversed => false;
         public int[] AdjacentEdges() => Enumerable.Range(0, Brep.Edges.Count).Where(i => Brep.Edges[i].AdjacentFaces().Contains(FaceIndex)).ToArray();
         public Brep DuplicateFace(bool duplicateMeshes) => Brep.FromQuads(new[] { new[] { A, B, C, D } });
         public Surface DuplicateSurface() => new NurbsSurface(A, B, C, D);
-        public Surface UnderlyingSurface() => DuplicateSurface();
         public Brep Split(IEnumerable<Curve> curves, double tolerance) => Brep.DuplicateBrep();
     }
 
@@ -686,17 +627,14 @@ namespace Rhino.Geometry
         public Brep Brep { get; }
         public int EdgeIndex { get; }
         public int[] AdjacentFaces() => _faces.ToArray();
-        public int TrimCount => _faces.Count;
         public EdgeAdjacency Valence => _faces.Count == 1 ? EdgeAdjacency.Naked : _faces.Count == 2 ? EdgeAdjacency.Interior : EdgeAdjacency.NonManifold;
-        public Curve EdgeCurve => new LineCurve(PointAtStart, PointAtEnd);
     }
 
     public enum EdgeAdjacency { None = 0, Naked = 1, Interior = 2, NonManifold = 3 }
 
     public class BrepVertex : Point
     {
-        internal BrepVertex(int index, Point3d location) : base(location) { VertexIndex = index; }
-        public int VertexIndex { get; }
+        internal BrepVertex(int index, Point3d location) : base(location) { }
     }
 
     public class BrepFaceList : IEnumerable<BrepFace>
@@ -808,12 +746,8 @@ namespace Rhino.Geometry
         public BrepFaceList Faces { get { BuildTopology(); return new BrepFaceList(_faces); } }
         public BrepEdgeList Edges { get { BuildTopology(); return new BrepEdgeList(_edges); } }
         public BrepVertexList Vertices { get { BuildTopology(); return new BrepVertexList(_vertices); } }
-        public BrepFaceList Surfaces => Faces;
-        public BrepEdgeList Curves3D => Edges;
         public bool IsSolid { get { BuildTopology(); return _edges.Count > 0 && _edges.All(e => e.AdjacentFaces().Length == 2); } }
         public bool IsManifold { get { BuildTopology(); return _edges.All(e => e.AdjacentFaces().Length <= 2); } }
-        public bool IsSurfaceManifold => IsManifold;
-        public BrepSolidOrientation SolidOrientation => IsSolid ? BrepSolidOrientation.Outward : BrepSolidOrientation.None;
 
         internal double QuadVolume()
         {
@@ -836,7 +770,6 @@ namespace Rhino.Geometry
         public Brep DuplicateBrep() => (Brep)Duplicate();
         public Curve[] DuplicateEdgeCurves() => Edges.Select(e => (Curve)new LineCurve(e.PointAtStart, e.PointAtEnd)).ToArray();
         public Curve[] DuplicateEdgeCurves(bool nakedOnly) => Edges.Where(e => !nakedOnly || e.Valence == EdgeAdjacency.Naked).Select(e => (Curve)new LineCurve(e.PointAtStart, e.PointAtEnd)).ToArray();
-        public Curve[] DuplicateNakedEdgeCurves(bool outer, bool inner) => DuplicateEdgeCurves(true);
         public Curve[] GetWireframe(int density) => DuplicateEdgeCurves();
         public Point3d ClosestPoint(Point3d testPoint)
         {
@@ -864,7 +797,6 @@ namespace Rhino.Geometry
             return CreateFromBox(bb);
         }
         public bool Join(Brep otherBrep, double tolerance, bool compact) { _quads.AddRange(otherBrep._quads.Select(q => (Point3d[])q.Clone())); _faces = null; return true; }
-        public bool MergeCoplanarFaces(double tolerance) => true;
         public void Compact() { }
         public Brep[] Split(Brep cutter, double intersectionTolerance) => SplitByBox(cutter.GetBoundingBox(true));
         public Brep[] Split(IEnumerable<Brep> cutters, double intersectionTolerance) { var bb = BoundingBox.Empty; foreach (var c in cutters) bb.Union(c.GetBoundingBox(true)); return SplitByBox(bb); }
@@ -894,9 +826,6 @@ namespace Rhino.Geometry
 
         public static Brep CreateFromBox(Box box) => box.ToBrep();
         public static Brep CreateFromBox(IEnumerable<Point3d> corners) { var c = corners.ToArray(); return c.Length == 8 ? CreateFromCorners(c) : null; }
-        public static Brep CreateFromSphere(Sphere sphere) => sphere.ToBrep();
-        public static Brep CreateFromCylinder(Cylinder cylinder, bool capBottom, bool capTop) => cylinder.ToBrep(capBottom, capTop);
-        public static Brep CreateFromCone(Cone cone, bool capBottom) => cone.ToBrep(capBottom);
         public static Brep CreateFromSurface(Surface surface) => surface?.ToBrep();
         public static Brep CreateFromMesh(Mesh mesh, bool trimmedTriangles)
         {
@@ -904,7 +833,6 @@ namespace Rhino.Geometry
             var v = mesh.Vertices;
             return FromQuads(mesh.Faces.Select(f => new[] { (Point3d)v[f.A], (Point3d)v[f.B], (Point3d)v[f.C], (Point3d)v[f.D] }));
         }
-        public static Brep CreateTrimmedPlane(Plane plane, Curve curve) => CreatePlanarBreps(curve, 1e-6)?.FirstOrDefault();
         public static Brep[] CreatePlanarBreps(Curve inputLoop, double tolerance) => CreatePlanarBreps(new[] { inputLoop }, tolerance);
         public static Brep[] CreatePlanarBreps(IEnumerable<Curve> inputLoops, double tolerance)
         {
@@ -1032,7 +960,6 @@ namespace Rhino.Geometry
             var z = bb.Center.Z; var c = bb.GetCorners();
             return FromQuads(new[] { new[] { new Point3d(c[0].X, c[0].Y, z), new Point3d(c[1].X, c[1].Y, z), new Point3d(c[2].X, c[2].Y, z), new Point3d(c[3].X, c[3].Y, z) } });
         }
-        public static Brep[] CreateFromRevSurface(RevSurface surface, bool capStart, bool capEnd) => new[] { surface.ToBrep() };
         public static Brep[] JoinBreps(IEnumerable<Brep> brepsToJoin, double tolerance)
         {
             var list = brepsToJoin.Where(b => b != null).ToList();
@@ -1041,10 +968,8 @@ namespace Rhino.Geometry
             foreach (var b in list) r._quads.AddRange(b._quads.Select(q => (Point3d[])q.Clone()));
             return new[] { r };
         }
-        public static Brep MergeBreps(IEnumerable<Brep> brepsToMerge, double tolerance) => JoinBreps(brepsToMerge, tolerance)?.FirstOrDefault();
     }
 
-    public enum BrepSolidOrientation { Unknown = -1, None = 0, Outward = 1, Inward = 2 }
 
     public enum ComponentIndexType { InvalidType = 0, BrepVertex = 1, BrepEdge = 2, BrepFace = 3, MeshVertex = 11, MeshFace = 13 }
 
@@ -1113,13 +1038,8 @@ namespace Rhino.Geometry
         public int Add(float x, float y, float z) { Items.Add(new Point3f(x, y, z)); return Items.Count - 1; }
         public int Add(Point3d vertex) => Add(vertex.X, vertex.Y, vertex.Z);
         public int Add(Point3f vertex) { Items.Add(vertex); return Items.Count - 1; }
-        public void AddVertices(IEnumerable<Point3d> vertices) { foreach (var v in vertices) Add(v); }
         public bool SetVertex(int index, Point3d vertex) { Items[index] = new Point3f((float)vertex.X, (float)vertex.Y, (float)vertex.Z); return true; }
         public bool SetVertex(int index, double x, double y, double z) => SetVertex(index, new Point3d(x, y, z));
-        public Point3d[] ToPoint3dArray() => Items.Select(p => (Point3d)p).ToArray();
-        public Point3f[] ToPoint3fArray() => Items.ToArray();
-        public bool CombineIdentical(bool ignoreNormals, bool ignoreAdditional) => true;
-        public int CullUnused() => 0;
         public void Clear() => Items.Clear();
         public IEnumerator<Point3f> GetEnumerator() => Items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
@@ -1133,16 +1053,6 @@ namespace Rhino.Geometry
         public int AddFace(int a, int b, int c) { Items.Add(new MeshFace(a, b, c)); return Items.Count - 1; }
         public int AddFace(int a, int b, int c, int d) { Items.Add(new MeshFace(a, b, c, d)); return Items.Count - 1; }
         public int AddFace(MeshFace face) { Items.Add(face); return Items.Count - 1; }
-        public void AddFaces(IEnumerable<MeshFace> faces) => Items.AddRange(faces);
-        public int TriangleCount => Items.Count(f => f.IsTriangle);
-        public int QuadCount => Items.Count(f => f.IsQuad);
-        public int ConvertQuadsToTriangles()
-        {
-            var r = new List<MeshFace>();
-            foreach (var f in Items) { if (f.IsQuad) { r.Add(new MeshFace(f.A, f.B, f.C)); r.Add(new MeshFace(f.A, f.C, f.D)); } else r.Add(f); }
-            int n = r.Count - Items.Count; Items.Clear(); Items.AddRange(r); return n;
-        }
-        public int CullDegenerateFaces() => 0;
         public int RemoveZeroAreaFaces(ref int fixedFaceCount) { fixedFaceCount = 0; return 0; }
         public void Clear() => Items.Clear();
         public IEnumerator<MeshFace> GetEnumerator() => Items.GetEnumerator();
@@ -1169,7 +1079,6 @@ namespace Rhino.Geometry
             foreach (var a in acc) { var n = a; n.Unitize(); Items.Add(new Vector3f((float)n.X, (float)n.Y, (float)n.Z)); }
             return true;
         }
-        public bool UnitizeNormals() => true;
         public void Clear() => Items.Clear();
         public IEnumerator<Vector3f> GetEnumerator() => Items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
@@ -1178,14 +1087,8 @@ namespace Rhino.Geometry
     public class MeshingParameters
     {
         public static MeshingParameters Default => new MeshingParameters();
-        public static MeshingParameters FastRenderMesh => new MeshingParameters();
-        public static MeshingParameters QualityRenderMesh => new MeshingParameters();
         public static MeshingParameters Minimal => new MeshingParameters();
         public double RelativeTolerance { get; set; }
-        public double MaximumEdgeLength { get; set; }
-        public double MinimumEdgeLength { get; set; }
-        public int GridMinCount { get; set; }
-        public bool SimplePlanes { get; set; }
     }
 
     public class Mesh : GeometryBase
@@ -1198,7 +1101,6 @@ namespace Rhino.Geometry
         public MeshVertexList Vertices => _vertices;
         public MeshFaceList Faces => _faces;
         public MeshNormalList Normals => _normals;
-        public MeshNormalList FaceNormals => _normals;
         public override bool IsValid => _vertices.Count > 0 && _faces.Count > 0 && _faces.All(f => f.A < _vertices.Count && f.B < _vertices.Count && f.C < _vertices.Count && f.D < _vertices.Count);
         protected override IEnumerable<Point3d> BoxPoints() => _vertices.Select(p => (Point3d)p);
         protected override void ApplyTransform(Transform xf)
@@ -1225,8 +1127,6 @@ namespace Rhino.Geometry
                 return count.Count > 0 && count.Values.All(c => c == 2);
             }
         }
-        public bool IsManifold(bool topologicalTest, out bool isOriented, out bool hasBoundary) { isOriented = true; hasBoundary = !IsClosed; return true; }
-        public bool IsManifold() => true;
         public bool Compact() => true;
         public bool Append(Mesh other)
         {
@@ -1238,9 +1138,7 @@ namespace Rhino.Geometry
         public void Append(IEnumerable<Mesh> meshes) { foreach (var m in meshes) Append(m); }
         public bool UnifyNormals() => true;
         public int UnifyNormals(bool countOnly) => 0;
-        public bool Weld(double angleToleranceRadians) => true;
         public bool FillHoles() => true;
-        public bool HealNakedEdges(double distance) => true;
         /// <summary>Keeps the first faces up to the count.</summary>
         public bool Reduce(int desiredPolygonCount, bool allowDistortion, int accuracy, bool normalizeSize)
         {
@@ -1280,9 +1178,6 @@ namespace Rhino.Geometry
             if (solidify) m.Append(this);
             return m;
         }
-        public Mesh[] SplitDisjointPieces() => new[] { DuplicateMesh() };
-        public Mesh[] ExplodeAtUnweldedEdges() => new[] { DuplicateMesh() };
-        public Polyline[] GetNakedEdges() => null;
         public double Volume() => VolumeMassProperties.Compute(this)?.Volume ?? 0;
         public bool IsPointInside(Point3d point, double tolerance, bool strictlyIn) => IsClosed && GetBoundingBox(true).Contains(point, strictlyIn);
         public Point3d ClosestPoint(Point3d testPoint)
@@ -1313,22 +1208,6 @@ namespace Rhino.Geometry
         }
         public static Mesh CreateFromBox(BoundingBox box, int xCount, int yCount, int zCount) => CreateFromBrep(Brep.CreateFromBox(box), MeshingParameters.Default)?.FirstOrDefault();
         public static Mesh CreateFromBox(Box box, int xCount, int yCount, int zCount) => CreateFromBrep(box.ToBrep(), MeshingParameters.Default)?.FirstOrDefault();
-        public static Mesh CreateFromPlane(Plane plane, Interval xInterval, Interval yInterval, int xCount, int yCount)
-        {
-            var m = new Mesh();
-            xCount = Math.Max(1, xCount); yCount = Math.Max(1, yCount);
-            for (int j = 0; j <= yCount; j++)
-                for (int i = 0; i <= xCount; i++)
-                    m.Vertices.Add(plane.PointAt(xInterval.ParameterAt(i / (double)xCount), yInterval.ParameterAt(j / (double)yCount)));
-            for (int j = 0; j < yCount; j++)
-                for (int i = 0; i < xCount; i++)
-                {
-                    int a = j * (xCount + 1) + i;
-                    m.Faces.AddFace(a, a + 1, a + xCount + 2, a + xCount + 1);
-                }
-            m.Normals.ComputeNormals();
-            return m;
-        }
         public static Mesh[] CreateFromBrep(Brep brep) => CreateFromBrep(brep, MeshingParameters.Default);
         public static Mesh[] CreateFromBrep(Brep brep, MeshingParameters meshingParameters)
         {
@@ -1350,7 +1229,6 @@ namespace Rhino.Geometry
             m.Normals.ComputeNormals();
             return m;
         }
-        public static Mesh CreateFromClosedPolyline(Polyline polyline) => CreateFromPlanarBoundary(new PolylineCurve(polyline), MeshingParameters.Default);
         private static Mesh[] BoolResult(BoundingBox box) => box.IsValid && box.Volume > 0 ? new[] { CreateFromBox(box, 1, 1, 1) } : null;
         private static BoundingBox BoxOf(IEnumerable<Mesh> meshes) { var bb = BoundingBox.Empty; foreach (var m in meshes) if (m != null) bb.Union(m.GetBoundingBox(true)); return bb; }
         public static Mesh[] CreateBooleanUnion(IEnumerable<Mesh> meshes) => BoolResult(BoxOf(meshes));
@@ -1374,10 +1252,8 @@ namespace Rhino.Geometry
         protected override void CopyInternals() { _mesh = _mesh.DuplicateMesh(); }
         public static SubD CreateFromMesh(Mesh mesh) => mesh == null ? null : new SubD(mesh.DuplicateMesh());
         public Brep ToBrep() => Brep.CreateFromMesh(_mesh, false);
-        public Brep ToBrep(SubDToBrepOptions options) => ToBrep();
     }
 
-    public class SubDToBrepOptions { public static SubDToBrepOptions Default => new SubDToBrepOptions(); }
 
     // ---------------------------------------------------------------- mass properties
 

@@ -17,9 +17,7 @@ namespace Rhino.Geometry
         public static Point3d Unset => new Point3d(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
         public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
         public double DistanceTo(Point3d other) => (this - other).Length;
-        public double DistanceToSquared(Point3d other) => (this - other).SquareLength;
         public void Transform(Transform xf) { this = xf * this; }
-        public bool EpsilonEquals(Point3d o, double eps) => Math.Abs(X - o.X) <= eps && Math.Abs(Y - o.Y) <= eps && Math.Abs(Z - o.Z) <= eps;
         public double this[int i] { get => i == 0 ? X : i == 1 ? Y : Z; set { if (i == 0) X = value; else if (i == 1) Y = value; else Z = value; } }
         public static Vector3d operator -(Point3d a, Point3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Point3d operator +(Point3d a, Vector3d b) => new Point3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
@@ -47,6 +45,7 @@ namespace Rhino.Geometry
         public static explicit operator Point3f(Point3d p) => new Point3f((float)p.X, (float)p.Y, (float)p.Z);
         public override string ToString() => FormattableString.Invariant($"{X},{Y},{Z}");
     }
+
 
     public struct Vector3f
     {
@@ -92,15 +91,6 @@ namespace Rhino.Geometry
         public bool Reverse() { X = -X; Y = -Y; Z = -Z; return true; }
         public void Transform(Transform xf) { this = xf * this; }
         public bool Rotate(double angle, Vector3d axis) { this = Geometry.Transform.Rotation(angle, axis, Point3d.Origin) * this; return true; }
-        public int IsParallelTo(Vector3d other, double angleTolerance = Math.PI / 180)
-        {
-            double a = VectorAngle(this, other);
-            if (a <= angleTolerance) return 1;
-            if (Math.PI - a <= angleTolerance) return -1;
-            return 0;
-        }
-        public bool IsPerpendicularTo(Vector3d other, double angleTolerance = Math.PI / 180) =>
-            Math.Abs(VectorAngle(this, other) - Math.PI / 2) <= angleTolerance;
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) =>
             new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
         public static double Multiply(Vector3d a, Vector3d b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
@@ -134,7 +124,6 @@ namespace Rhino.Geometry
         public const double ZeroTolerance = 2.3283064365386963e-10;
         public const double SqrtEpsilon = 1.490116119385e-8;
         public static bool IsValidDouble(double x) => x != UnsetValue && !double.IsNaN(x) && !double.IsInfinity(x);
-        public static double ToRadians(double degrees) => degrees * Math.PI / 180.0;
         public static double ToDegrees(double radians) => radians * 180.0 / Math.PI;
         public static double Clamp(double v, double lo, double hi) => v < lo ? lo : v > hi ? hi : v;
     }
@@ -149,10 +138,8 @@ namespace Rhino.Geometry
         public double Length => T1 - T0;
         public double Mid => (T0 + T1) / 2;
         public bool IsValid => RhinoMath.IsValidDouble(T0) && RhinoMath.IsValidDouble(T1);
-        public bool IsIncreasing => T1 > T0;
         public double ParameterAt(double normalized) => T0 + normalized * (T1 - T0);
         public double NormalizedParameterAt(double t) => T1 == T0 ? 0 : (t - T0) / (T1 - T0);
-        public bool IncludesParameter(double t) => t >= Min && t <= Max;
         public override string ToString() => FormattableString.Invariant($"{T0},{T1}");
     }
 
@@ -164,7 +151,6 @@ namespace Rhino.Geometry
         public Line(double x0, double y0, double z0, double x1, double y1, double z1) : this(new Point3d(x0, y0, z0), new Point3d(x1, y1, z1)) { }
         public double Length => From.DistanceTo(To);
         public Vector3d Direction => To - From;
-        public Vector3d UnitTangent { get { var d = Direction; d.Unitize(); return d; } }
         public bool IsValid => From.IsValid && To.IsValid && From != To;
         public Point3d PointAt(double t) => From + (To - From) * t;
         public double ClosestParameter(Point3d p)
@@ -213,8 +199,6 @@ namespace Rhino.Geometry
         public Plane(Point3d origin, Point3d xPoint, Point3d yPoint) : this(origin, xPoint - origin, yPoint - origin) { }
         public Plane(Plane other) { this = other; }
         public static Plane WorldXY => new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
-        public static Plane WorldYZ => new Plane(Point3d.Origin, Vector3d.YAxis, Vector3d.ZAxis);
-        public static Plane WorldZX => new Plane(Point3d.Origin, Vector3d.ZAxis, Vector3d.XAxis);
         public static Plane Unset => new Plane { Origin = Point3d.Unset, _x = Vector3d.Unset, _y = Vector3d.Unset, _z = Vector3d.Unset };
         public bool IsValid => Origin.IsValid && _z.IsValid && !_z.IsZero;
         public Point3d PointAt(double u, double v) => Origin + _x * u + _y * v;
@@ -236,7 +220,6 @@ namespace Rhino.Geometry
             this = new Plane(o, xp - o, yp - o);
             return true;
         }
-        public bool Flip() { var t = _x; _x = _y; _y = t; _z = -_z; return true; }
         public override string ToString() => $"Origin={Origin} XAxis={_x} YAxis={_y} ZAxis={_z}";
     }
 
@@ -249,9 +232,7 @@ namespace Rhino.Geometry
             M00 = M11 = M22 = M33 = diagonal;
         }
         public static Transform Identity => new Transform(1);
-        public static Transform ZeroTransformation => new Transform(0);
         public bool IsValid => true;
-        public bool IsIdentity => Equals(Identity);
 
         public double this[int row, int col]
         {
@@ -375,38 +356,7 @@ namespace Rhino.Geometry
                          m.M10 * v.X + m.M11 * v.Y + m.M12 * v.Z,
                          m.M20 * v.X + m.M21 * v.Y + m.M22 * v.Z);
 
-        public bool TryGetInverse(out Transform inverse)
-        {
-            // Gauss-Jordan on the 4x4 matrix.
-            var a = new double[4, 8];
-            for (int i = 0; i < 4; i++) { for (int j = 0; j < 4; j++) a[i, j] = Get(i, j); a[i, 4 + i] = 1; }
-            inverse = Identity;
-            for (int c = 0; c < 4; c++)
-            {
-                int piv = c;
-                for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r, c]) > Math.Abs(a[piv, c])) piv = r;
-                if (Math.Abs(a[piv, c]) < 1e-14) return false;
-                if (piv != c) for (int j = 0; j < 8; j++) { var t = a[c, j]; a[c, j] = a[piv, j]; a[piv, j] = t; }
-                double d = a[c, c];
-                for (int j = 0; j < 8; j++) a[c, j] /= d;
-                for (int r = 0; r < 4; r++)
-                {
-                    if (r == c) continue;
-                    double f = a[r, c];
-                    for (int j = 0; j < 8; j++) a[r, j] -= f * a[c, j];
-                }
-            }
-            for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) inverse.Set(i, j, a[i, 4 + j]);
-            return true;
-        }
 
-        public double[] ToFloatArray(bool rowDominant)
-        {
-            var r = new double[16];
-            for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[rowDominant ? i * 4 + j : j * 4 + i] = Get(i, j);
-            return r;
-        }
-        public override string ToString() => string.Join(",", ToFloatArray(true));
     }
 
     public struct BoundingBox
@@ -523,7 +473,6 @@ namespace Rhino.Geometry
             return true;
         }
         public Brep ToBrep() => Brep.CreateFromCorners(GetCorners());
-        public Extrusion ToExtrusion() => Extrusion.FromBrep(ToBrep());
     }
 
     public struct Circle
@@ -537,7 +486,6 @@ namespace Rhino.Geometry
         public Point3d Center => Plane.Origin;
         public Vector3d Normal => Plane.Normal;
         public double Diameter => 2 * Radius;
-        public double Circumference => 2 * Math.PI * Radius;
         public bool IsValid => Radius > 0 && Plane.IsValid;
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
         public BoundingBox BoundingBox { get { var c = this; return new BoundingBox(Enumerable.Range(0, 64).Select(i => c.PointAt(i * Math.PI * 2 / 64))); } }
@@ -556,7 +504,6 @@ namespace Rhino.Geometry
         public double Radius { get; set; }
         public Interval AngleDomain { get; set; }
         public Arc(Plane plane, double radius, double angleRadians) { Plane = plane; Radius = radius; AngleDomain = new Interval(0, angleRadians); }
-        public Arc(Circle circle, double angleRadians) : this(circle.Plane, circle.Radius, angleRadians) { }
         public Arc(Circle circle, Interval angleIntervalRadians) { Plane = circle.Plane; Radius = circle.Radius; AngleDomain = angleIntervalRadians; }
         public Arc(Point3d startPoint, Point3d pointOnInterior, Point3d endPoint)
         {
@@ -576,13 +523,9 @@ namespace Rhino.Geometry
         }
         public Point3d Center => Plane.Origin;
         public double Angle => AngleDomain.Length;
-        public double StartAngle => AngleDomain.T0;
-        public double EndAngle => AngleDomain.T1;
         public double Length => Math.Abs(Angle) * Radius;
         public bool IsValid => Radius > 0 && Angle != 0;
         public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
-        public Point3d StartPoint => PointAt(AngleDomain.T0);
-        public Point3d EndPoint => PointAt(AngleDomain.T1);
         public Point3d MidPoint => PointAt(AngleDomain.Mid);
         public BoundingBox BoundingBox { get { var a = this; return new BoundingBox(Enumerable.Range(0, 33).Select(i => a.PointAt(a.AngleDomain.ParameterAt(i / 32.0)))); } }
         public bool Transform(Transform xf)
@@ -626,7 +569,6 @@ namespace Rhino.Geometry
         public Vector3d Axis => BaseCircle.Normal;
         public Point3d Center => BaseCircle.Center;
         public bool IsValid => BaseCircle.IsValid && TotalHeight != 0;
-        public bool IsFinite => true;
         public Brep ToBrep(bool capBottom, bool capTop)
         {
             var c = BaseCircle; var h = TotalHeight; var r = c.Radius;
@@ -648,12 +590,10 @@ namespace Rhino.Geometry
         public double Radius { get; set; }
         public Cone(Plane plane, double height, double radius) { Plane = plane; Height = height; Radius = radius; }
         public bool IsValid => Radius > 0 && Height != 0;
-        public Point3d ApexPoint => Plane.Origin + Plane.Normal * Height;
-        public Point3d BasePoint => Plane.Origin;
         public Brep ToBrep(bool capBottom)
         {
             var c = new Circle(Plane, Radius);
-            var bb = c.BoundingBox; bb.Union(ApexPoint);
+            var bb = c.BoundingBox; bb.Union(Plane.Origin + Plane.Normal * Height);
             double slant = Math.Sqrt(Radius * Radius + Height * Height);
             double area = Math.PI * Radius * slant + (capBottom ? Math.PI * Radius * Radius : 0);
             return Brep.FromSolid(bb, capBottom ? Math.PI * Radius * Radius * Math.Abs(Height) / 3 : 0, area, Plane.Origin + Plane.Normal * (Height / 4), capBottom ? 2 : 1);
@@ -679,28 +619,6 @@ namespace Rhino.Geometry
         public RevSurface ToRevSurface() => RevSurface.FromTorus(this);
     }
 
-    public struct Rectangle3d
-    {
-        public Plane Plane { get; set; }
-        public Interval X { get; set; }
-        public Interval Y { get; set; }
-        public Rectangle3d(Plane plane, double width, double height) { Plane = plane; X = new Interval(0, width); Y = new Interval(0, height); }
-        public Rectangle3d(Plane plane, Point3d cornerA, Point3d cornerB)
-        {
-            Plane = plane;
-            plane.ClosestParameter(cornerA, out var u0, out var v0); plane.ClosestParameter(cornerB, out var u1, out var v1);
-            X = new Interval(u0, u1); Y = new Interval(v0, v1);
-        }
-        public double Width => Math.Abs(X.Length);
-        public double Height => Math.Abs(Y.Length);
-        public double Area => Width * Height;
-        public Point3d Corner(int index)
-        {
-            switch (index) { case 0: return Plane.PointAt(X.T0, Y.T0); case 1: return Plane.PointAt(X.T1, Y.T0); case 2: return Plane.PointAt(X.T1, Y.T1); default: return Plane.PointAt(X.T0, Y.T1); }
-        }
-        public Polyline ToPolyline() => new Polyline(new[] { Corner(0), Corner(1), Corner(2), Corner(3), Corner(0) });
-        public NurbsCurve ToNurbsCurve() => NurbsCurve.FromPoints(ToPolyline(), 1);
-    }
 
     public class Polyline : List<Point3d>
     {
@@ -714,11 +632,8 @@ namespace Rhino.Geometry
         public Point3d First => this[0];
         public Point3d Last => this[Count - 1];
         public Line SegmentAt(int i) => new Line(this[i], this[i + 1]);
-        public Line[] GetSegments() => Enumerable.Range(0, SegmentCount).Select(SegmentAt).ToArray();
-        public Point3d CenterPoint() => Count == 0 ? Point3d.Origin : new Point3d(this.Average(p => p.X), this.Average(p => p.Y), this.Average(p => p.Z));
         public BoundingBox BoundingBox => new BoundingBox(this);
         public void Transform(Transform xf) { for (int i = 0; i < Count; i++) this[i] = xf * this[i]; }
-        public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
         public NurbsCurve ToNurbsCurve() => NurbsCurve.FromPoints(this, 1);
     }
 }

@@ -19,14 +19,8 @@ namespace Rhino
     {
         internal DocumentEventArgs(RhinoDoc doc) { Document = doc; }
         public RhinoDoc Document { get; }
-        public uint DocumentSerialNumber => Document?.RuntimeSerialNumber ?? 0;
     }
 
-    public class RhinoDocProperties
-    {
-        internal RhinoDoc Doc;
-        public string ProjectFileName => Doc.Path ?? "";
-    }
 
     public sealed class RhinoDoc
     {
@@ -47,7 +41,7 @@ namespace Rhino
         internal static void RaiseDelete(RhinoObject o) => DeleteRhinoObject?.Invoke(o.Document, new RhinoObjectEventArgs(o));
         internal static void RaiseUndelete(RhinoObject o) => UndeleteRhinoObject?.Invoke(o.Document, new RhinoObjectEventArgs(o));
         internal static void RaiseReplace(RhinoObject oldObj, RhinoObject newObj) => ReplaceRhinoObject?.Invoke(newObj.Document, new RhinoReplaceObjectEventArgs(oldObj, newObj));
-        internal static void RaiseModifyAttributes(RhinoObject o, ObjectAttributes oldA, ObjectAttributes newA) => ModifyObjectAttributes?.Invoke(o.Document, new RhinoModifyObjectAttributesEventArgs(o, oldA, newA));
+        internal static void RaiseModifyAttributes(RhinoObject o) => ModifyObjectAttributes?.Invoke(o.Document, new RhinoModifyObjectAttributesEventArgs(o));
 
         private RhinoDoc(string name)
         {
@@ -63,7 +57,6 @@ namespace Rhino
             DimStyles = new DimStyleTable();
             HatchPatterns = new HatchPatternTable();
             Strings = new StringTable();
-            Properties = new RhinoDocProperties { Doc = this };
         }
 
         public static RhinoDoc ActiveDoc
@@ -111,12 +104,10 @@ namespace Rhino
         public uint RuntimeSerialNumber { get; }
         public string Name { get; private set; }
         public string Path { get; private set; }
-        public bool IsOpen => _open.Contains(this);
         public bool Modified { get; set; }
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
         public double ModelAngleToleranceRadians { get; set; } = Math.PI / 180.0;
-        public double ModelAngleToleranceDegrees => RhinoMath.ToDegrees(ModelAngleToleranceRadians);
         public ObjectTable Objects { get; }
         public LayerTable Layers { get; }
         public MaterialTable Materials { get; }
@@ -127,7 +118,6 @@ namespace Rhino
         public DimStyleTable DimStyles { get; }
         public HatchPatternTable HatchPatterns { get; }
         public StringTable Strings { get; }
-        public RhinoDocProperties Properties { get; }
 
         /// <summary>Writes a plain listing of the document's objects to the file.</summary>
         public bool WriteFile(string path, FileIO.FileWriteOptions options)
@@ -137,7 +127,7 @@ namespace Rhino
                 var lines = new List<string> { "Rhino Elnerio stand-in document: " + Name };
                 foreach (var o in Objects) lines.Add($"{o.Id}\t{o.ObjectType}\t{o.Attributes.Name}");
                 File.WriteAllLines(path, lines);
-                if (options == null || !options.WriteSelectedObjectsOnly) { Path = System.IO.Path.GetFullPath(path); Name = System.IO.Path.GetFileName(path); }
+                { Path = System.IO.Path.GetFullPath(path); Name = System.IO.Path.GetFileName(path); }
                 Modified = false;
                 return true;
             }
@@ -163,7 +153,6 @@ namespace Rhino
         private bool _replaying;
 
         public bool UndoRecordingEnabled { get; set; } = true;
-        public bool UndoRecordingIsActive => _current != null;
 
         public uint BeginUndoRecord(string description)
         {
@@ -216,7 +205,6 @@ namespace Rhino.DocObjects
     {
         internal RhinoObjectEventArgs(RhinoObject o) { TheObject = o; }
         public RhinoObject TheObject { get; }
-        public Guid ObjectId => TheObject.Id;
     }
 
     public class RhinoReplaceObjectEventArgs : EventArgs
@@ -224,16 +212,13 @@ namespace Rhino.DocObjects
         internal RhinoReplaceObjectEventArgs(RhinoObject oldObj, RhinoObject newObj) { OldRhinoObject = oldObj; NewRhinoObject = newObj; }
         public RhinoObject OldRhinoObject { get; }
         public RhinoObject NewRhinoObject { get; }
-        public Guid ObjectId => NewRhinoObject.Id;
         public RhinoDoc Document => NewRhinoObject.Document;
     }
 
     public class RhinoModifyObjectAttributesEventArgs : EventArgs
     {
-        internal RhinoModifyObjectAttributesEventArgs(RhinoObject o, ObjectAttributes oldA, ObjectAttributes newA) { RhinoObject = o; OldAttributes = oldA; NewAttributes = newA; }
+        internal RhinoModifyObjectAttributesEventArgs(RhinoObject o) { RhinoObject = o; }
         public RhinoObject RhinoObject { get; }
-        public ObjectAttributes OldAttributes { get; }
-        public ObjectAttributes NewAttributes { get; }
         public RhinoDoc Document => RhinoObject.Document;
     }
 }
@@ -294,8 +279,6 @@ namespace Rhino.DocObjects.Tables
         public Guid AddSurface(Surface surface, ObjectAttributes attributes) => Add(surface, attributes);
         public Guid AddBrep(Brep brep) => Add(brep);
         public Guid AddBrep(Brep brep, ObjectAttributes attributes) => Add(brep, attributes);
-        public Guid AddExtrusion(Extrusion extrusion) => Add(extrusion);
-        public Guid AddExtrusion(Extrusion extrusion, ObjectAttributes attributes) => Add(extrusion, attributes);
         public Guid AddMesh(Mesh mesh) => Add(mesh);
         public Guid AddMesh(Mesh mesh, ObjectAttributes attributes) => Add(mesh, attributes);
         public Guid AddSphere(Sphere sphere) => Add(sphere.ToBrep());
@@ -385,7 +368,7 @@ namespace Rhino.DocObjects.Tables
             var n = o.WithAttributes(newAttributes);
             _live[objectId] = n;
             _doc.Record(objectId, o, n);
-            RhinoDoc.RaiseModifyAttributes(n, before, n.CommittedAttributes);
+            RhinoDoc.RaiseModifyAttributes(n);
             return true;
         }
         public bool ModifyAttributes(RhinoObject obj, ObjectAttributes newAttributes, bool quiet) => obj != null && ModifyAttributes(obj.Id, newAttributes, quiet);
@@ -402,9 +385,6 @@ namespace Rhino.DocObjects.Tables
         public int UnselectAll() { int n = 0; foreach (var o in _live.Values) if (o.Selected) { o.Selected = false; n++; } return n; }
         public int UnselectAll(bool ignorePersistentSelections) => UnselectAll();
         public IEnumerable<RhinoObject> GetSelectedObjects(bool includeLights, bool includeGrips) => this.Where(o => o.Selected).ToList();
-        public RhinoObject[] FindByLayer(Layer layer) => this.Where(o => o.CommittedAttributes.LayerIndex == layer.Index).ToArray();
-        public RhinoObject[] FindByUserString(string key, string value, bool caseSensitive) =>
-            this.Where(o => string.Equals(o.CommittedAttributes.GetUserString(key), value, caseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase)).ToArray();
     }
 
     public sealed class LayerTable : IEnumerable<Layer>
@@ -414,7 +394,6 @@ namespace Rhino.DocObjects.Tables
         internal LayerTable(RhinoDoc doc) { _doc = doc; Add(new Layer { Name = "Default" }); }
         public int Count => _layers.Count;
         public int CurrentLayerIndex { get; private set; }
-        public Layer CurrentLayer => _layers[CurrentLayerIndex];
         public Layer this[int index] => index >= 0 && index < _layers.Count ? _layers[index] : null;
         public IEnumerator<Layer> GetEnumerator() => _layers.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
@@ -477,13 +456,6 @@ namespace Rhino.DocObjects.Tables
             _items.Add(m);
             return m.Index;
         }
-        public bool Modify(Material newSettings, int materialIndex, bool quiet)
-        {
-            var m = this[materialIndex];
-            if (m == null) return false;
-            m.Name = newSettings.Name; m.DiffuseColor = newSettings.DiffuseColor; m.Transparency = newSettings.Transparency; m.Shine = newSettings.Shine;
-            return true;
-        }
         public IEnumerator<Material> GetEnumerator() => _items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -521,7 +493,7 @@ namespace Rhino.DocObjects.Tables
             return _doc.Objects.ModifyAttributes(objectId, a, true);
         }
         public bool AddToGroup(int groupIndex, IEnumerable<Guid> objectIds) => objectIds.Select(id => AddToGroup(groupIndex, id)).ToList().All(x => x);
-        public RhinoObject[] GroupMembers(int groupIndex) => _doc.Objects.Where(o => (o.CommittedAttributes.GetGroupList() ?? new int[0]).Contains(groupIndex)).ToArray();
+        private RhinoObject[] GroupMembers(int groupIndex) => _doc.Objects.Where(o => (o.CommittedAttributes.GetGroupList() ?? new int[0]).Contains(groupIndex)).ToArray();
         public int GroupObjectCount(int groupIndex) => GroupMembers(groupIndex).Length;
         /// <summary>Deletes the group; its objects leave it.</summary>
         public bool Delete(int groupIndex)
@@ -567,7 +539,6 @@ namespace Rhino.DocObjects.Tables
         public InstanceDefinition Find(string instanceDefinitionName) => _defs.FirstOrDefault(d => !d.IsDeleted && string.Equals(d.Name, instanceDefinitionName, StringComparison.OrdinalIgnoreCase));
         public InstanceDefinition Find(string instanceDefinitionName, bool ignoreDeletedInstanceDefinitions) => Find(instanceDefinitionName);
         public InstanceDefinition FindId(Guid id) => _defs.FirstOrDefault(d => d.Id == id);
-        public bool Delete(int idefIndex, bool deleteReferences, bool quiet) { var d = this[idefIndex]; if (d == null) return false; d.IsDeleted = true; return true; }
     }
 
     public sealed class NamedViewTable : IEnumerable<ViewInfo>
@@ -599,12 +570,11 @@ namespace Rhino.DocObjects.Tables
             return true;
         }
         public bool Restore(int index, RhinoViewport viewport, bool backgroundBitmap) => Restore(index, viewport);
-        public bool Delete(int index) { if (this[index] == null) return false; _views.RemoveAt(index); return true; }
     }
 
     public sealed class DimStyleTable : IEnumerable<DimensionStyle>
     {
-        private readonly List<DimensionStyle> _styles = new List<DimensionStyle> { new DimensionStyle { Name = "Default", Index = 0 } };
+        private readonly List<DimensionStyle> _styles = new List<DimensionStyle> { new DimensionStyle() };
         public DimensionStyle Current => _styles[0];
         public int Count => _styles.Count;
         public DimensionStyle this[int index] => _styles[index];
@@ -642,7 +612,6 @@ namespace Rhino.DocObjects.Tables
         public string GetValue(string key) => _items.FirstOrDefault(kv => kv.Key == key).Value;
         public string GetValue(int i) => i >= 0 && i < _items.Count ? _items[i].Value : null;
         public string GetKey(int i) => i >= 0 && i < _items.Count ? _items[i].Key : null;
-        public void Delete(string key) => SetString(key, null);
     }
 
     public sealed class ViewTable : IEnumerable<RhinoView>
@@ -656,14 +625,11 @@ namespace Rhino.DocObjects.Tables
             ActiveView = _views[0];
         }
         public RhinoView ActiveView { get; set; }
-        public bool RedrawEnabled { get; set; } = true;
-        public int RedrawCount { get; private set; }
-        public void Redraw() { RedrawCount++; }
+        public void Redraw() { }
         public RhinoView Find(string mainViewportName, bool compareCase) =>
             _views.FirstOrDefault(v => string.Equals(v.MainViewport.Name, mainViewportName, compareCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase));
         public RhinoView Find(Guid mainViewportId) => _views.FirstOrDefault(v => v.MainViewport.Id == mainViewportId);
         internal RhinoViewport FindViewport(Guid id) => _views.Select(v => v.MainViewport).FirstOrDefault(vp => vp.Id == id);
-        public RhinoView[] GetViewList(bool includeStandardViews, bool includePageViews) => _views.ToArray();
         public IEnumerator<RhinoView> GetEnumerator() => _views.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -673,8 +639,5 @@ namespace Rhino.FileIO
 {
     public class FileWriteOptions
     {
-        public bool WriteSelectedObjectsOnly { get; set; }
-        public bool SuppressDialogBoxes { get; set; }
-        public int FileVersion { get; set; }
     }
 }
