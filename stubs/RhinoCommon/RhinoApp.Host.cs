@@ -20,8 +20,7 @@ namespace Rhino
         private static readonly Stack<(Queue<string> Tokens, bool Typed)> s_answers = new Stack<(Queue<string>, bool)>();
 
         /// <summary>Host side: the built-in commands RunScript knows, by English name (the document's part adds them).</summary>
-        internal static readonly Dictionary<string, Func<RhinoDoc, Queue<string>, bool>> BuiltInCommands =
-            new Dictionary<string, Func<RhinoDoc, Queue<string>, bool>>(StringComparer.OrdinalIgnoreCase);
+        internal static readonly Dictionary<string, Func<RhinoDoc, Queue<string>, bool>> BuiltInCommands = DocCommands();
 
         /// <summary>Host side: handles a line that acts on open windows (show, click N, ...); returns true when it did.</summary>
         public static Func<string, bool> HostWords { get; set; }
