@@ -1,0 +1,81 @@
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace RhinoElnerio.Tests
+{
+    /// <summary>The plug-in's four commands, typed into Rhino.exe.</summary>
+    public class RhinoCommandTests
+    {
+        [Fact]
+        public void ElnerioLearnAddsListsAndClearsLessons()
+        {
+            using var rhino = new RhinoSession();
+            rhino.WaitFor("[Rhino Elnerio] Panels registered. Type 'Elnerio' to open.");
+            rhino.Type("ElnerioLearn", "Add", "Always extend cutters 1mm past target", "Correction",
+                "ElnerioLearn", "List", "ElnerioLearn", "ClearAll", "ElnerioLearn", "List");
+            var output = rhino.Exit();
+
+            int saved = rhino.WaitFor("[Rhino Elnerio] Lesson saved!");
+            int listed = rhino.WaitFor("CORRECTION: Always extend cutters 1mm past target", saved);
+            int cleared = rhino.WaitFor("[Rhino Elnerio] All lessons cleared.", listed);
+            rhino.WaitFor("No lessons yet", cleared);
+            Assert.Contains("[Rhino Elnerio] Stopped.", output);
+        }
+
+        [Fact]
+        public void ElnerioMcpEnableStartsTheServerAndDisableStopsIt()
+        {
+            using var rhino = new RhinoSession();
+            rhino.WaitFor("Panels registered");
+            rhino.Type("ElnerioMcp", "Enable");
+            rhino.WaitFor("MCP server enabled on port ");
+
+            int port = int.Parse(File.ReadAllText(Path.Combine(rhino.AppDataDir, "active_port")).Trim());
+            var token = File.ReadAllText(Path.Combine(rhino.AppDataDir, "socket_token")).Trim();
+            var replies = Task.Run(async () =>
+            {
+                using var client = new TcpClient();
+                await client.ConnectAsync(IPAddress.Loopback, port);
+                var s = client.GetStream();
+                var auth = await McpSocketTests.Ask(s, new JObject { ["auth"] = token });
+                var box = await McpSocketTests.Ask(s, JObject.Parse(@"{""command"":""add_box"",""params"":{""corner"":[0,0,0],""x"":1,""y"":1,""z"":1}}"));
+                return new[] { auth, box };
+            }).GetAwaiter().GetResult();
+            Assert.True((bool)replies[0]["success"]);
+            Assert.True((bool)replies[1]["success"], replies[1].ToString());
+
+            rhino.Type("ElnerioMcp", "Disable");
+            rhino.WaitFor("MCP server disabled.");
+            rhino.Exit();
+            Assert.False(File.Exists(Path.Combine(rhino.AppDataDir, "active_port")));
+        }
+
+        [Fact]
+        public void ElnerioOpensTheChatPanelWithItsNativeUi()
+        {
+            using var rhino = new RhinoSession();
+            rhino.WaitFor("Panels registered");
+            rhino.Type("Elnerio");
+            Task.Delay(6000).Wait(); // the panel's startup watchdog switches to the native UI
+            rhino.Type("show");
+            int shown = rhino.WaitFor("Panel \"Rhino Elnerio Chat\"");
+            rhino.WaitFor("Send", shown);
+            rhino.Exit();
+        }
+
+        [Fact]
+        public void ElnerioAdminOpensTheAdminPanel()
+        {
+            using var rhino = new RhinoSession();
+            rhino.WaitFor("Panels registered");
+            rhino.Type("ElnerioAdmin", "show");
+            int shown = rhino.WaitFor("Panel \"Rhino Elnerio Admin\"");
+            rhino.WaitFor("Enable MCP", shown);
+            rhino.Exit();
+        }
+    }
+}

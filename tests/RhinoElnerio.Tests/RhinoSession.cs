@@ -1,0 +1,73 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using System.Threading;
+
+namespace RhinoElnerio.Tests
+{
+    /// <summary>Runs the built Rhino.exe with the plug-in, as a user does, typing lines into its command line.</summary>
+    internal sealed class RhinoSession : IDisposable
+    {
+        private readonly Process _process;
+        private readonly StringBuilder _output = new StringBuilder();
+
+        internal string ConfigDir { get; }
+        internal string AppDataDir => Path.Combine(ConfigDir, "RhinoElnerio");
+
+        internal RhinoSession()
+        {
+            var repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
+            ConfigDir = Path.Combine(TestEnvironment.Root, "rhino-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(repo, "stubs", "Rhino", "bin", "Debug", "net48", "Rhino.exe") + "\"")
+            {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+            };
+            start.EnvironmentVariables["XDG_CONFIG_HOME"] = ConfigDir;
+            _process = Process.Start(start);
+            _process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_output) _output.AppendLine(e.Data); };
+            _process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (_output) _output.AppendLine(e.Data); };
+            _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
+        }
+
+        internal string Output { get { lock (_output) return _output.ToString(); } }
+
+        internal RhinoSession Type(params string[] lines)
+        {
+            foreach (var line in lines) _process.StandardInput.WriteLine(line);
+            _process.StandardInput.Flush();
+            return this;
+        }
+
+        /// <summary>Waits until the output holds the text (after the given start), and returns where it ends.</summary>
+        internal int WaitFor(string text, int from = 0, int seconds = 60)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (DateTime.UtcNow < until)
+            {
+                int at = Output.IndexOf(text, from, StringComparison.Ordinal);
+                if (at >= 0) return at + text.Length;
+                if (_process.HasExited && Output.IndexOf(text, from, StringComparison.Ordinal) < 0) break;
+                Thread.Sleep(50);
+            }
+            throw new TimeoutException($"Rhino never printed '{text}'. Output:\n{Output}");
+        }
+
+        /// <summary>Types exit and returns the whole output.</summary>
+        internal string Exit()
+        {
+            Type("exit");
+            _process.StandardInput.Close();
+            if (!_process.WaitForExit(60000)) _process.Kill();
+            _process.WaitForExit();
+            return Output;
+        }
+
+        public void Dispose()
+        {
+            if (!_process.HasExited) { try { _process.Kill(); } catch { } }
+            _process.Dispose();
+        }
+    }
+}
