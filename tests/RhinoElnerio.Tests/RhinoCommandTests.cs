@@ -60,7 +60,7 @@ namespace RhinoElnerio.Tests
             using var rhino = new RhinoSession();
             rhino.WaitFor("Panels registered");
             rhino.Type("Elnerio");
-            Task.Delay(6000).Wait(); // the panel's startup watchdog switches to the native UI
+            rhino.WaitFor("Loading compatibility UI."); // the panel's startup watchdog switches to the native UI
             rhino.Type("show");
             int shown = rhino.WaitFor("Panel \"Rhino Elnerio Chat\"");
             rhino.WaitFor("Send", shown);
