@@ -13,7 +13,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Rhino;
 using Rhino.DocObjects;
-using RAObjects = Rhino.DocObjects.Objects;
 using Rhino.Geometry;
 using Rhino.Commands;
 using Rhino.PlugIns;
@@ -709,7 +708,7 @@ echo Next: save Settings with Access Mode: Local CLI, provider: Local Codex.
 					bool managed = DesktopRuntimeSetup.IsManaged(((JObject.Parse(string.IsNullOrWhiteSpace(existing) ? "{}" : existing))["mcpServers"]?["rhino"]?["args"] as JArray)?.Values<string>());
 					reasons.AddRange(ClaudeDesktopConfigWriter.GetStaleReasons(existing, managed ? null : GetPluginResourcesDir(), File.Exists, managed ? DesktopRuntimeSetup.Arguments : null));
 					if (managed)
-						reasons.AddRange(DesktopRuntimeSetup.GetRepairReasons());
+						reasons.AddRange(DesktopRuntimeSetup.GetRepairReasons(TryGetBundledWheel()));
 				}
 				return reasons;
 			}

@@ -173,6 +173,7 @@ namespace Rhino.DocObjects
         internal InstanceObject(RhinoDoc d, Guid id, GeometryBase g, ObjectAttributes a) : base(d, id, g, a) { }
         private InstanceReferenceGeometry Ref => (InstanceReferenceGeometry)Geometry;
         public InstanceDefinition InstanceDefinition => Document.InstanceDefinitions.FindId(Ref.ParentIdefId);
+        public Point3d InsertionPoint { get { var p = Point3d.Origin; p.Transform(Ref.Xform); return p; } }
         /// <summary>The definition's objects placed by this instance's transform (not in the document).</summary>
         public RhinoObject[] GetSubObjects()
         {
@@ -246,6 +247,12 @@ namespace Rhino.DocObjects
         public Guid Id { get; internal set; } = Guid.NewGuid();
         public bool IsDeleted { get; internal set; }
         public int ObjectCount => Members.Count;
+        internal RhinoDoc Document;
+        public RhinoObject[] GetObjects() => Members.ToArray();
+        /// <summary>The live instances of this definition in the document (wheretoLook is not used here).</summary>
+        public InstanceObject[] GetReferences(int wheretoLook) =>
+            Document == null ? new InstanceObject[0] :
+            Document.Objects.OfType<InstanceObject>().Where(o => !o.IsDeleted && o.InstanceDefinition?.Id == Id).ToArray();
     }
 
     public class ViewInfo

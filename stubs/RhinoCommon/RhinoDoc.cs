@@ -13,7 +13,7 @@ using Rhino.Geometry;
 
 namespace Rhino
 {
-    public enum UnitSystem { None = 0, Microns = 1, Millimeters = 2, Centimeters = 3, Meters = 4, Kilometers = 5, Inches = 8, Feet = 9 }
+    public enum UnitSystem { None = 0, Microns = 1, Millimeters = 2, Centimeters = 3, Meters = 4, Kilometers = 5, Inches = 8, Feet = 9, Miles = 10 }
 
     public class DocumentEventArgs : EventArgs
     {
@@ -381,6 +381,7 @@ namespace Rhino.DocObjects.Tables
 
         public bool Select(Guid objectId) => Select(objectId, true);
         public bool Select(Guid objectId, bool select) { var o = FindId(objectId); return o != null && o.Select(select) > 0; }
+        public bool Select(Guid objectId, bool select, bool syncHighlight) => Select(objectId, select);
         public int Select(IEnumerable<Guid> objectIds) => objectIds.Count(id => Select(id, true));
         public int UnselectAll() { int n = 0; foreach (var o in _live.Values) if (o.Selected) { o.Selected = false; n++; } return n; }
         public int UnselectAll(bool ignorePersistentSelections) => UnselectAll();
@@ -525,7 +526,7 @@ namespace Rhino.DocObjects.Tables
             if (string.IsNullOrWhiteSpace(name) || Find(name) != null) return -1;
             var g = geometry.ToList(); var a = attributes?.ToList() ?? new List<ObjectAttributes>();
             if (g.Count == 0) return -1;
-            var def = new InstanceDefinition { Name = name, Description = description ?? "", Index = _defs.Count };
+            var def = new InstanceDefinition { Name = name, Description = description ?? "", Index = _defs.Count, Document = _doc };
             var toOrigin = Geometry.Transform.Translation(Point3d.Origin - basePoint);
             for (int i = 0; i < g.Count; i++)
             {

@@ -1,5 +1,6 @@
 using Rhino;
 using Rhino.Commands;
+using Rhino.Input;
 using Rhino.Input.Custom;
 using RhinoElnerio.AI;
 using System.Collections.Generic;
@@ -36,7 +37,7 @@ namespace RhinoElnerio
                 foreach (var l in lessons)
                 {
                     var cat = l.Category.ToUpperInvariant();
-                    var tagStr = l.Tags.Length > 0 ? " [" + string.Join(", ", l.Tags) + "]" : "";
+                    var tagStr = l.Tags?.Length > 0 ? " [" + string.Join(", ", l.Tags) + "]" : "";
                     RhinoApp.WriteLine($"  [{l.Id}] {cat}: {l.Content}{tagStr} (used {l.UsedCount}x)");
                 }
                 return Result.Success;

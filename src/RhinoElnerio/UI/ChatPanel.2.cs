@@ -253,7 +253,7 @@ namespace RhinoElnerio.UI
                         {
                             RunOnUi(() => ExecuteJs("hideGHPreview()"));
                             if (approved && modified.HasValue)
-                                _ = Task.Run(async () => await SendMessageAsync("I've made adjustments: " + modified.Value.ToString()));
+                                RunOnUi(() => _ = HandleUserMessageAsync("I've made adjustments: " + modified.Value.ToString()));
                         });
                         _orchestrator?.SetLastGhDefinition(_lastGHDefinition);
                         _orchestrator?.SetLastCanvasGhDefinition(null);
@@ -439,7 +439,7 @@ namespace RhinoElnerio.UI
             if (previous == ShellModeDesktop && serverRunning && target != ShellModeCli)
                 ShowSystemMessageUi("MCP is still running for this Rhino window. Use Stop MCP when you're done.");
             if (target == ShellModeCli)
-                EnsureLocalModeMcpAutoStarted(quiet: false);
+                EnsureLocalModeMcpAutoStarted(announce: true);
 
             SyncModelSelectorUi();
             RefreshAccessModeIndicator();
@@ -465,7 +465,7 @@ namespace RhinoElnerio.UI
                 {
                     _config.AuthMode = target;
                     _config.Save();
-                    EnsureLocalModeMcpAutoStarted(quiet: false);
+                    EnsureLocalModeMcpAutoStarted(announce: true);
                 }
             }
             else _config.Save();

@@ -368,22 +368,22 @@ namespace RhinoElnerio.UI
                 Spacing = new Size(6, 6),
                 BackgroundColor = panel
             };
-            dlayout.Add(BuildNativeHeader(), expand: false);
-            dlayout.Add(BuildNativeSelectorRow(), expand: false);
+            dlayout.Add(BuildNativeHeader(), yscale: false);
+            dlayout.Add(BuildNativeSelectorRow(), yscale: false);
             _nativeTaskControls = BuildNativeTaskRow();
-            dlayout.Add(_nativeTaskControlsHost = new Panel { Content = NativeEmpty() }, expand: false);
-            dlayout.Add(_nativeStatusRow = new Panel { Content = NativeEmpty() }, expand: false);
+            dlayout.Add(_nativeTaskControlsHost = new Panel { Content = NativeEmpty() }, yscale: false);
+            dlayout.Add(_nativeStatusRow = new Panel { Content = NativeEmpty() }, yscale: false);
             var col = new DynamicLayout { Spacing = new Size(6, 6) };
-            col.Add(_nativeHistoryHost = new Panel { Content = NativeEmpty() }, expand: false);
-            col.Add(_nativeTranscript, expand: true);
-            col.Add(_nativeSuggestionsPanel, expand: false);
-            col.Add(_nativeRatingPanel, expand: false);
-            col.Add(_nativeMcpConfigPanel, expand: false);
-            col.Add(BuildNativeLoadingIcon(), expand: false);
-            col.Add(inputRow, expand: false);
+            col.Add(_nativeHistoryHost = new Panel { Content = NativeEmpty() }, yscale: false);
+            col.Add(_nativeTranscript, yscale: true);
+            col.Add(_nativeSuggestionsPanel, yscale: false);
+            col.Add(_nativeRatingPanel, yscale: false);
+            col.Add(_nativeMcpConfigPanel, yscale: false);
+            col.Add(BuildNativeLoadingIcon(), yscale: false);
+            col.Add(inputRow, yscale: false);
             _nativeChatBody = col;
             _nativeBody = new Panel { Content = col };
-            dlayout.Add(_nativeBody, expand: true);
+            dlayout.Add(_nativeBody, yscale: true);
             Content = dlayout;
             SyncModelSelectorUi();
             RefreshShellUi();

@@ -9,7 +9,6 @@ using Eto.Drawing;
 using Rhino.Geometry;
 using Rhino.UI;
 using RhinoElnerio.AI;
-using RhinoElnerio.AI.Knowledge;
 using Newtonsoft.Json.Linq;
 
 namespace RhinoElnerio.UI

@@ -999,9 +999,9 @@ namespace RhinoElnerio.UI
                                 ExecuteJs($"setSafeMode({(_config.ScriptExecutionEnabled ? "false" : "true")})");
                             // Start or stop MCP desktop to match the saved config.
                             if (_config.IsMcpDesktopMode)
-                                EnsureMcpDesktopStarted(force: true);
+                                EnsureMcpDesktopStarted(announce: true);
                             else
-                                EnsureLocalModeMcpAutoStarted(force: true);
+                                EnsureLocalModeMcpAutoStarted(announce: true);
                             RefreshAdminToolbarStateUi();
                         }
                     }

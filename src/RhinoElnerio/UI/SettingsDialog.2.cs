@@ -5,7 +5,6 @@ using System.Text.Json;
 using Eto.Drawing;
 using Eto.Forms;
 using RhinoElnerio.AI;
-using RhinoElnerio.MCP;
 using Rhino.UI;
 
 namespace RhinoElnerio.UI

@@ -261,7 +261,7 @@ namespace RhinoElnerio.UI
                         _hostedTestResultLabel.Text = "Token rejected (401). Check that your token is in the server's TRIAL_TOKENS list.";
                         _hostedTestResultLabel.TextColor = Colors.Red;
                     }
-                    else if (response.StatusCode == System.Net.HttpStatusCode.TooManyRequests)
+                    else if (response.StatusCode == (System.Net.HttpStatusCode)429)
                     {
                         _hostedTestResultLabel.Text = "Token valid but rate limited (429). Daily cost cap may have been reached.";
                         _hostedTestResultLabel.TextColor = Colors.Orange;

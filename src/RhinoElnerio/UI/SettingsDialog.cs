@@ -2,7 +2,6 @@ using Eto.Drawing;
 using Eto.Forms;
 using Rhino.UI;
 using RhinoElnerio.AI;
-using RhinoElnerio.Services;
 
 namespace RhinoElnerio.UI
 {

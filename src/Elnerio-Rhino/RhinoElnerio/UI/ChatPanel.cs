@@ -3,13 +3,9 @@ using System.Linq;
 using Eto.Drawing;
 using Eto.Forms;
 using System.Collections.Generic;
-using RhinoElnerio.Core.Auth;
 using Rhino.Commands;
-using RhinoElnerio.Commands;
 using Rhino;
 using RhinoElnerio.AI;
-using RhinoElnerio.Core;
-using RhinoElnerio.Services.Music;
 using Rhino.Input.Custom;
 
 namespace RhinoElnerio.UI

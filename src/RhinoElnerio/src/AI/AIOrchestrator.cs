@@ -197,6 +197,16 @@ namespace RhinoElnerio.AI
             return _context?.BuildGhContextHints(userMessage);
         }
 
+        /// <summary>The last definition generated and solved on the canvas (hosted GH endpoint).</summary>
+        public GHDefinitionJson LastGhDefinition { get; private set; }
+
+        /// <summary>The definition as last read back from the canvas, when one was read; null when unknown.</summary>
+        public GHDefinitionJson LastCanvasGhDefinition { get; private set; }
+
+        public void SetLastGhDefinition(GHDefinitionJson definition) => LastGhDefinition = definition;
+
+        public void SetLastCanvasGhDefinition(GHDefinitionJson definition) => LastCanvasGhDefinition = definition;
+
         public void ClearHistory()
         {
             lock (_messagesLock)
@@ -435,7 +445,7 @@ namespace RhinoElnerio.AI
                 {
                     bool sessionHadFailures = _telemetry.GetEventsSnapshotFrom(toolEventStartIndex)
                         .Any(e => !e.Success);
-                    TechniqueStore.UpdateStats(contextSnapshot.MatchedTechniques, success: !sessionHadFailures);
+                    TechniqueStore.UpdateStats(contextSnapshot.MatchedTechniques, conversationSuccess: !sessionHadFailures);
                 }
 
                 CaptureConversationTrace(
@@ -482,8 +492,8 @@ namespace RhinoElnerio.AI
             {
                 return LightweightChatPolicy.CanUse(
                     message,
-                    hasPriorUserMessage: _messages.Count > 0,
-                    hasPendingImage: _pendingUserImage != null,
+                    hasHistory: _messages.Count > 0,
+                    hasImage: _pendingUserImage != null,
                     mode: _conversationMode);
             }
         }
@@ -2027,7 +2037,7 @@ namespace RhinoElnerio.AI
 
             string normalized = string.Join("\n",
                 code.Replace("\r\n", "\n").Replace('\r', '\n')
-                    .Split('\n', StringSplitOptions.None)
+                    .Split('\n')
                     .Select(line => line.TrimEnd())).Trim();
 
             using (var sha = SHA256.Create())

@@ -8,13 +8,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using Rhino;
 using Rhino.Commands;
-using RhinoElnerio.SceneContext;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using System.IO;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using RhinoElnerio.Models;
 
 namespace RhinoElnerio.AI
 {
@@ -119,14 +117,14 @@ namespace RhinoElnerio.AI
             var snap = new SceneSnapshot
             {
                 SceneInfoJson = CommandHandler.Handle(
-                    Newtonsoft.Json.JsonConvert.SerializeObject(new { type = "get_scene_info", parameters = new { } }),
-                    source: "direct", logExecution: false),
+                    Newtonsoft.Json.JsonConvert.SerializeObject(new { command = "get_scene_info", @params = new { } }),
+                    source: "direct"),
                 SelectionContext = GetSelectionContext(),
                 DomainHints = InferDomainFromScene(),
                 DocPath = RhinoDoc.ActiveDoc?.Path,
                 ProjectMemoryJson = CommandHandler.Handle(
-                    Newtonsoft.Json.JsonConvert.SerializeObject(new { type = "get_document_user_text", parameters = new { } }),
-                    source: "direct", logExecution: false)
+                    Newtonsoft.Json.JsonConvert.SerializeObject(new { command = "get_document_user_text", @params = new { } }),
+                    source: "direct")
             };
             return snap;
         }
@@ -698,8 +696,8 @@ namespace RhinoElnerio.AI
         private string GetSceneContext()
         {
             var result = CommandHandler.Handle(
-                Newtonsoft.Json.JsonConvert.SerializeObject(new { type = "get_scene_info", parameters = new { } }),
-                source: "direct", logExecution: false);
+                Newtonsoft.Json.JsonConvert.SerializeObject(new { command = "get_scene_info", @params = new { } }),
+                source: "direct");
             return GetSceneContextFromJson(result);
         }
 
@@ -926,8 +924,8 @@ namespace RhinoElnerio.AI
         private string GetProjectMemory()
         {
             var result = CommandHandler.Handle(
-                Newtonsoft.Json.JsonConvert.SerializeObject(new { type = "get_document_user_text", parameters = new { } }),
-                source: "direct", logExecution: false);
+                Newtonsoft.Json.JsonConvert.SerializeObject(new { command = "get_document_user_text", @params = new { } }),
+                source: "direct");
             return GetProjectMemoryFromJson(result);
         }
 
