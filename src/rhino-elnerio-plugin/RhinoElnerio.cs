@@ -339,7 +339,7 @@ namespace RhinoElnerio.UI
 
 			try
 			{
-				var payload = JsonConvert.SerializeObject(new { command = "export_to_repo", @params = new { dry_run = true } });
+				var payload = JsonConvert.SerializeObject(new { command = "export_to_repo", @params = new { check_only = true } });
 				var raw = CommandHandler.Handle(payload, "direct");
 				var obj = JObject.Parse(raw);
 				var result = obj["result"];

@@ -82,7 +82,7 @@ namespace RhinoElnerio.UI
                 try
                 {
                     string sceneJson = CommandHandler.Handle(
-                        JsonConvert.SerializeObject(new { cmd = "get_scene_info", @params = new { } }),
+                        JsonConvert.SerializeObject(new { command = "get_scene_info", @params = new { } }),
                         "direct", false);
                     JObject sceneResp = JObject.Parse(sceneJson);
                     if ((sceneResp["success"]?.Value<bool>() ?? false) && sceneResp["result"] is JObject sceneResult)

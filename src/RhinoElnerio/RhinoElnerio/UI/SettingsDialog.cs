@@ -224,7 +224,7 @@ namespace RhinoElnerio.UI
                     "This will overwrite existing skill/technique files with the same names in the repo. Continue?",
                     "Confirm Export", MessageBoxButtons.YesNo, MessageBoxType.Warning, MessageBoxDefaultButton.Default);
                 if (confirm != DialogResult.Yes) return;
-                var req = new { action = "export_to_repo", @params = new { } };
+                var req = new { command = "export_to_repo", @params = new { } };
                 string json = Newtonsoft.Json.JsonConvert.SerializeObject(req);
                 string resp = CommandHandler.Handle(json, "direct", false);
                 var parsed = Newtonsoft.Json.Linq.JObject.Parse(resp);

@@ -193,7 +193,7 @@ namespace RhinoElnerio.UI
             {
                 CommandHandler.Handle(JsonConvert.SerializeObject(new
                 {
-                    action = "stop_watch_mode",
+                    command = "stop_watch_mode",
                     @params = new { }
                 }), "direct");
             }
@@ -201,7 +201,7 @@ namespace RhinoElnerio.UI
             {
                 CommandHandler.Handle(JsonConvert.SerializeObject(new
                 {
-                    action = "start_watch_mode",
+                    command = "start_watch_mode",
                     @params = new { }
                 }), "direct");
             }
@@ -231,7 +231,7 @@ namespace RhinoElnerio.UI
             {
                 var response = CommandHandler.Handle(JsonConvert.SerializeObject(new
                 {
-                    action = "export_skills",
+                    command = "export_skills",
                     @params = new { }
                 }), "direct");
                 var result = JObject.Parse(response)["result"];
@@ -262,7 +262,7 @@ namespace RhinoElnerio.UI
 
                 var response = CommandHandler.Handle(JsonConvert.SerializeObject(new
                 {
-                    action = "export_to_repo",
+                    command = "export_to_repo",
                     @params = new { }
                 }), "direct");
                 var result = JObject.Parse(response)["result"];
@@ -287,8 +287,8 @@ namespace RhinoElnerio.UI
             {
                 var response = CommandHandler.Handle(JsonConvert.SerializeObject(new
                 {
-                    action = "export_to_repo",
-                    @params = new { dry_run = true }
+                    command = "export_to_repo",
+                    @params = new { check_only = true }
                 }), "direct");
                 var result = JObject.Parse(response)["result"];
                 bool available = string.Equals(
