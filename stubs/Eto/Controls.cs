@@ -191,6 +191,8 @@ item is IListItem li ? li.Text : item?.ToString();
     {
         public Uri Url { get; set; }
         public string Html { get; private set; }
+        /// <summary>The page's title; a page that runs no script never sets one.</summary>
+        public string DocumentTitle { get; private set; }
 
         public event EventHandler<WebViewLoadedEventArgs> DocumentLoaded;
         public event EventHandler<WebViewLoadingEventArgs> DocumentLoading;
