@@ -1886,8 +1886,8 @@ namespace RhinoElnerio.AI
                         return (true, result ?? "{}", null, null);
                     }
 
-                    var error = response["error"]?.ToString() ?? "Unknown error";
-                    var code2 = response["error_code"]?.ToString();
+                    var error = response["error"]?.ToString() ?? response["message"]?.ToString() ?? "Unknown error";
+                    var code2 = response["error_code"]?.ToString() ?? response["errorCode"]?.ToString() ?? response["code"]?.ToString();
                     return (false, null, response["result"] == null ? error : JsonHelper.ToJson(response, Formatting.None), code2);
                 }
                 catch (Exception ex)
