@@ -13,7 +13,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Rhino;
 using Rhino.DocObjects;
-using RAObjects = Rhino.DocObjects.Objects;
 using Rhino.Geometry;
 using Rhino.Commands;
 using Rhino.PlugIns;
@@ -340,7 +339,7 @@ namespace RhinoElnerio.UI
 
 			try
 			{
-				var payload = JsonConvert.SerializeObject(new { command = "export_to_repo", @params = new { dry_run = true } });
+				var payload = JsonConvert.SerializeObject(new { command = "export_to_repo", @params = new { check_only = true } });
 				var raw = CommandHandler.Handle(payload, "direct");
 				var obj = JObject.Parse(raw);
 				var result = obj["result"];
@@ -709,7 +708,7 @@ echo Next: save Settings with Access Mode: Local CLI, provider: Local Codex.
 					bool managed = DesktopRuntimeSetup.IsManaged(((JObject.Parse(string.IsNullOrWhiteSpace(existing) ? "{}" : existing))["mcpServers"]?["rhino"]?["args"] as JArray)?.Values<string>());
 					reasons.AddRange(ClaudeDesktopConfigWriter.GetStaleReasons(existing, managed ? null : GetPluginResourcesDir(), File.Exists, managed ? DesktopRuntimeSetup.Arguments : null));
 					if (managed)
-						reasons.AddRange(DesktopRuntimeSetup.GetRepairReasons());
+						reasons.AddRange(DesktopRuntimeSetup.GetRepairReasons(TryGetBundledWheel()));
 				}
 				return reasons;
 			}
