@@ -63,7 +63,8 @@ namespace RhinoElnerio.Tests
             rhino.WaitFor("Loading compatibility UI."); // the panel's startup watchdog switches to the native UI
             rhino.Type("show");
             int shown = rhino.WaitFor("Panel \"Rhino Elnerio Chat\"");
-            rhino.WaitFor("Send", shown);
+            rhino.WaitFor("DropDown [*0:Desktop App | 1:BYOK | 2:Local CLI]", shown);
+            rhino.WaitFor("Button \"Start MCP\"", shown);
             rhino.Exit();
         }
 
