@@ -1092,7 +1092,7 @@ namespace RhinoElnerio.AI
                 {
                     var descLower = (p.Item3 ?? "").ToLowerInvariant();
                     var nameLower = p.Item1.ToLowerInvariant();
-                    if (nameLower.EndsWith("_ids") || nameLower == "ids" || descLower.Contains("guid") || descLower.Contains("tags") || nameLower == "tags" || nameLower == "component_names")
+                    if (nameLower.EndsWith("_ids") || nameLower == "ids" || descLower.Contains("guid") || descLower.Contains("tags") || nameLower == "tags" || nameLower == "component_names" || nameLower == "nicknames")
                     {
                         prop["items"] = new JObject { ["type"] = "string" };
                     }

@@ -90,9 +90,10 @@ namespace RhinoElnerio
         private static object ApplyTransform(JObject p)
         {
             var ids = GetGuids(p, "ids");
-            var matrixRows = Require(p, "matrix")
-                .Select(row => row.Select(v => v.Value<double>()).ToArray())
-                .ToArray();
+            var matrix = Require(p, "matrix");
+            var matrixRows = matrix.All(v => v.Type != JTokenType.Array) // the schema's form: 16 numbers, row by row
+                ? Enumerable.Range(0, matrix.Count() / 4).Select(r => matrix.Skip(r * 4).Take(4).Select(v => v.Value<double>()).ToArray()).ToArray()
+                : matrix.Select(row => row.Select(v => v.Value<double>()).ToArray()).ToArray();
 
             if (matrixRows.Length != 4 || matrixRows.Any(r => r.Length != 4))
                 throw new ArgumentException("Matrix must be 4x4.");

@@ -219,7 +219,7 @@ namespace RhinoElnerio.AI
             var success = result["success"] != null &&
                 (bool)result["success"];
             var resultData = (result["result"] as JObject) ?? new JObject();
-            var error = result["error"]?.ToString();
+            var error = result["error"]?.ToString() ?? result["message"]?.ToString();
 
             // Auto-recovery: if tool failed, analyze error and attempt recovery
             var recovered = false;
