@@ -6,6 +6,7 @@ using Xunit;
 
 namespace RhinoElnerio.Tests
 {
+    [Collection("Rhino")]
     public class StoresAndConfigTests
     {
         [Fact]
