@@ -266,8 +266,9 @@ namespace RhinoElnerio.Tests
             var learned = Assert.Single(CorrectionStore.GetAll(), c => c.TriggerTool == "get_object_info");
             Assert.Equal(new[] { "get_scene_info" }, learned.RecoverySteps);
             // The learner forgets what it analysed: flushing again does not count the same recovery twice.
+            int confidence = learned.Confidence;
             McpSessionLearner.Flush();
-            Assert.Equal(learned.Confidence, CorrectionStore.GetAll().Single(c => c.TriggerTool == "get_object_info").Confidence);
+            Assert.Equal(confidence, CorrectionStore.GetAll().Single(c => c.TriggerTool == "get_object_info").Confidence);
             // Telemetry is opt-in: with the default config the bridge opened no conversation for these calls.
             Assert.Null(McpTelemetryBridge.LastConversationId);
         }
@@ -328,6 +329,7 @@ namespace RhinoElnerio.Tests
                 ToolEvents = new List<ConversationToolEvent> { new ConversationToolEvent { ToolName = "add_box", ErrorMessage = "key sk-abcdef123456 refused" } },
             });
             tracer.UpdateConversationFeedback(id, 5, "great", null, null);
+            LessonStore.Save("tip", "telemetry probe", "Counted in the client stats", new[] { "probe" });
             client.SubmitClientStats(ClientStatsBuilder.BuildSnapshot("1.2.3", "7.0"));
 
             var traces = stub.Rows("conversation_traces", 2);
@@ -336,7 +338,9 @@ namespace RhinoElnerio.Tests
             Assert.Equal("mail <email> the file /home/<user>/mug.3dm", (string)row["messages"][0]["content"]);
             Assert.Equal("key <secret> refused", (string)row["tool_events"][0]["error_message"]);
             Assert.Equal(5, (int)traces.Single(r => (string)r["conversation_id"] == id + "_rating")["rating"]);
-            Assert.Equal("1.2.3", (string)stub.Rows("client_stats", 1)[0]["payload"]["plugin_version"]);
+            var stats = stub.Rows("client_stats", 1)[0]["payload"];
+            Assert.Equal("1.2.3", (string)stats["plugin_version"]);
+            Assert.Contains(stats["lesson_summaries"], l => (string)l["trigger"] == "telemetry probe");
 
             var deleted = client.DeleteMyTelemetryAsync().GetAwaiter().GetResult();
             Assert.True(deleted.Success, deleted.Error);
