@@ -1,0 +1,104 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Eto.Forms;
+using Rhino;
+using RhinoElnerio.AI;
+using RhinoElnerio.UI;
+using Xunit;
+
+namespace RhinoElnerio.Tests
+{
+    /// <summary>The chat panel's native UI (what runs on Rhino 7), created in this process on Rhino's UI loop.</summary>
+    [Collection("Rhino")]
+    public class ChatPanelTests
+    {
+        private static T Field<T>(ChatPanel panel, string name) =>
+            (T)typeof(ChatPanel).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(panel);
+
+        private static void Call(ChatPanel panel, string method) =>
+            typeof(ChatPanel).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic, null, Type.EmptyTypes, null).Invoke(panel, null);
+
+        private static void PumpUntil(Func<bool> done, string what, int seconds = 30)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (!done() && DateTime.UtcNow < until)
+            {
+                RhinoApp.PumpOnce();
+                System.Threading.Thread.Sleep(5);
+            }
+            Assert.True(done(), "Timed out waiting for " + what);
+        }
+
+        /// <summary>Saves the settings, then opens the panel as Rhino does. A crash guard left by a page that never
+        /// loaded makes the start-up watchdog switch to the native UI at once.</summary>
+        private static ChatPanel OpenPanel(AIConfig config)
+        {
+            RhinoApp.BecomeUiThread();
+            if (RhinoDoc.ActiveDoc == null) RhinoDoc.Create(null);
+            config.Save();
+            Directory.CreateDirectory(TestEnvironment.AppDataDir);
+            File.WriteAllText(Path.Combine(TestEnvironment.AppDataDir, "webview_guard"), "earlier start");
+            var panel = new ChatPanel();
+            PumpUntil(() => Field<TextArea>(panel, "_nativeInput") != null && Transcript(panel).Contains("[System] Elnerio ready."), "the native UI");
+            return panel;
+        }
+
+        private static void TypeAndSend(ChatPanel panel, string text)
+        {
+            Field<TextArea>(panel, "_nativeInput").Text = text;
+            Field<Button>(panel, "_nativeSendButton").PerformClick();
+        }
+
+        private static string Transcript(ChatPanel panel) => Field<TextArea>(panel, "_nativeTranscript").Text;
+
+        [Fact]
+        public void ByokTurnFromThePanelRunsTheNamedToolAndShowsTheReply()
+        {
+            using var provider = new StandInServer("AiProvider/ai_provider.py");
+            var panel = OpenPanel(ChatOrchestratorTests.Byok(provider));
+            try
+            {
+                int before = ChatOrchestratorTests.CountPoints();
+                TypeAndSend(panel, "add_point {\"location\":[8,8,8]}");
+
+                PumpUntil(() => Transcript(panel).Contains("Tool result: "), "the reply");
+                Assert.Equal(before + 1, ChatOrchestratorTests.CountPoints());
+                var point = RhinoDoc.ActiveDoc.Objects.Last(o => o.Geometry is Rhino.Geometry.Point);
+                Assert.Contains(point.Id.ToString(), Transcript(panel));
+                PumpUntil(() => Field<Button>(panel, "_nativeSendButton").Text == "Send", "the input to be given back");
+            }
+            finally { panel.Dispose(); }
+        }
+
+        [Fact]
+        public void SmallTalkGetsAQuickReplyWithoutABackendAndTheChatIsSavedAndLoadedBack()
+        {
+            // No provider runs at this address: the quick reply must not need one.
+            var config = new AIConfig { AuthMode = "byok", ByokApiKey = "sk-test", ByokBaseUrl = "http://127.0.0.1:9/v1" };
+            var panel = OpenPanel(config);
+            try
+            {
+                var chats = Path.Combine(TestEnvironment.AppDataDir, "chats");
+                int saved = Directory.Exists(chats) ? Directory.GetFiles(chats, "*.json").Length : 0;
+                TypeAndSend(panel, "Hello!");
+                PumpUntil(() => Transcript(panel).Contains("Elnerio: Hey! Ready to model."), "the quick reply");
+                PumpUntil(() => Directory.Exists(chats) && Directory.GetFiles(chats, "*.json").Length == saved + 1, "the saved chat");
+                PumpUntil(() => Field<string>(panel, "_activeChatId") != null, "the chat's id");
+
+                Call(panel, "StartNativeNewChat");
+                Assert.DoesNotContain("Hey! Ready to model.", Transcript(panel));
+                Call(panel, "ShowNativeHistory");
+                var history = Field<DropDown>(panel, "_nativeHistoryDropdown");
+                var shown = history.ShownItems.Select(o => o.ToString()).ToList();
+                history.SelectedIndex = shown.FindIndex(t => t.StartsWith("Hello! ["));
+                Field<Button>(panel, "_nativeLoadHistoryButton").PerformClick();
+
+                Assert.Contains("Hello!", Transcript(panel));
+                Assert.Contains("Hey! Ready to model.", Transcript(panel));
+            }
+            finally { panel.Dispose(); }
+        }
+    }
+}
