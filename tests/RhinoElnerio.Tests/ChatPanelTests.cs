@@ -41,7 +41,8 @@ namespace RhinoElnerio.Tests
             Directory.CreateDirectory(TestEnvironment.AppDataDir);
             File.WriteAllText(Path.Combine(TestEnvironment.AppDataDir, "webview_guard"), "earlier start");
             var panel = new ChatPanel();
-            PumpUntil(() => Field<TextArea>(panel, "_nativeInput") != null && Transcript(panel).Contains("[System] Elnerio ready."), "the native UI");
+            PumpUntil(() => Field<TextArea>(panel, "_nativeInput") != null && Field<AIOrchestrator>(panel, "_orchestrator") != null
+                && !Field<bool>(panel, "_isProcessing"), "the native UI, ready");
             return panel;
         }
 
