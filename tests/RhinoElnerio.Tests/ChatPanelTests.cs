@@ -31,18 +31,23 @@ namespace RhinoElnerio.Tests
             Assert.True(done(), "Timed out waiting for " + what);
         }
 
-        /// <summary>Saves the settings, then opens the panel as Rhino does. A crash guard left by a page that never
+        /// <summary>Opens the panel as Rhino does, then applies the settings as the Settings dialog's Ok does
+        /// (without writing config.json, which other tests read). A crash guard left by a page that never
         /// loaded makes the start-up watchdog switch to the native UI at once.</summary>
         private static ChatPanel OpenPanel(AIConfig config)
         {
             RhinoApp.BecomeUiThread();
             if (RhinoDoc.ActiveDoc == null) RhinoDoc.Create(null);
-            config.Save();
             Directory.CreateDirectory(TestEnvironment.AppDataDir);
             File.WriteAllText(Path.Combine(TestEnvironment.AppDataDir, "webview_guard"), "earlier start");
             var panel = new ChatPanel();
             PumpUntil(() => Field<TextArea>(panel, "_nativeInput") != null && Field<AIOrchestrator>(panel, "_orchestrator") != null
                 && !Field<bool>(panel, "_isProcessing"), "the native UI, ready");
+
+            var first = Field<AIOrchestrator>(panel, "_orchestrator");
+            typeof(ChatPanel).GetField("_config", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(panel, config);
+            Call(panel, "InitializeOrchestrator");
+            PumpUntil(() => Field<AIOrchestrator>(panel, "_orchestrator") != first, "the orchestrator for the new settings");
             return panel;
         }
 
