@@ -349,6 +349,7 @@ namespace RhinoElnerio
 
                 RhinoDoc.CloseDocument += OnCloseDocument;
                 RhinoDoc.ActiveDocumentChanged += OnActiveDocumentChanged;
+                RhinoApp.Idle += OnFirstIdle;
 
                 try
                 {
