@@ -342,7 +342,7 @@ namespace RhinoElnerio
             try
             {
                 var obj = JObject.Parse(json);
-                var cmd = obj["command"]?.ToString();
+                var cmd = obj["command"]?.ToString()?.Replace("mcp__rhino__", "").Replace("mcp_rhino_", "");
                 if (cmd != null && HeavyCommands.Contains(cmd))
                     return HeavyTimeoutMs;
             }
