@@ -62,22 +62,16 @@ namespace RhinoElnerio
         {
             "execute_python", "execute_csharp", "generate_script", "run_command",
         };
-        // Inspection tools: they run outside any undo record (undo/redo must not open one).
-        private static readonly HashSet<string> ReadOnlyCommands = new HashSet<string>
+        // Inspection tools: they run outside any undo record (undo/redo must not open one). The consult policy's
+        // tools are all inspection tools, so the set starts from them.
+        private static readonly HashSet<string> ReadOnlyCommands = new HashSet<string>(RhinoElnerio.AI.ToolDefinitions.ConsultToolNames)
         {
-            "get_scene_info", "get_object_info", "get_selected_objects", "get_selected_objects_BG_CHECK",
-            "get_objects", "get_bounding_box", "get_brep_topology", "measure", "capture_viewport_image",
-            "capture_viewport", "filter_objects", "get_layers", "distance_between", "get_document_path",
-            "list_documents", "get_mesh_vertices", "evaluate_curve_at", "evaluate_surface_at",
-            "get_curve_control_points", "closest_point", "curve_curve_intersection",
-            "curve_surface_intersection", "divide_curve", "get_object_centroid", "check_collisions",
-            "list_groups", "get_user_text", "get_document_user_text", "get_block_definitions",
-            "get_view_info", "get_cplane", "lookup_rhinocommon_docs", "lookup_rhinoscriptsyntax_docs",
-            "lookup_building_code", "list_building_codes", "validate_against_code", "analyze_building_code",
-            "get_element_type", "list_bim_schemas", "filter_by_element_type", "get_lessons",
-            "list_user_skills", "is_grasshopper_open", "get_gh_definition_state",
-            "list_grasshopper_components", "get_grasshopper_outputs", "list_available_gh_components",
-            "discover_tools", "undo", "redo",
+            "get_selected_objects_BG_CHECK", "get_objects", "capture_viewport", "get_curve_control_points",
+            "closest_point", "curve_curve_intersection", "curve_surface_intersection", "divide_curve",
+            "get_object_centroid", "check_collisions", "list_groups", "get_user_text", "get_document_user_text",
+            "get_block_definitions", "get_view_info", "get_cplane", "lookup_building_code", "list_building_codes",
+            "validate_against_code", "analyze_building_code", "get_element_type", "list_bim_schemas",
+            "filter_by_element_type", "get_lessons", "list_user_skills", "discover_tools", "undo", "redo",
         };
         private static readonly HashSet<string> StrictParamValidationTools = new HashSet<string> { "filter_objects" };
         private static readonly Lazy<Dictionary<string, HashSet<string>>> _allowedParamsCache =
