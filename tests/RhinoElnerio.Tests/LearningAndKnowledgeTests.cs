@@ -313,11 +313,11 @@ namespace RhinoElnerio.Tests
         [Fact]
         public void TelemetrySendsAnonymisedTracesRatingsAndStatsAndDeletesThemOnRequest()
         {
-            using var stub = PythonStub.Start("Telemetry/telemetry_rest.py");
+            using var stub = new StandInServer("Telemetry/telemetry_rest.py");
             var config = new AIConfig
             {
                 TelemetryOptIn = true, InstallationId = "telemetry-test", TelemetryLastSyncUtc = DateTime.UtcNow.ToString("o"),
-                ProxyUrl = stub.Url + "/v1/chat",
+                ProxyUrl = stub.BaseUrl + "/v1/chat",
             };
             var handler = new ToStandIn(stub.Port);
             using var client = new TelemetryClient(config, handler, startRetryTimer: false);

@@ -9,20 +9,11 @@ namespace RhinoElnerio.Tests
     [Collection("Rhino")]
     public class ReferenceDataTests
     {
-        private static JObject Call(string command, JObject parameters = null)
-        {
-            RhinoApp.BecomeUiThread();
-            if (RhinoDoc.ActiveDoc == null) RhinoDoc.Create(null);
-            var request = new JObject { ["command"] = command, ["params"] = parameters ?? new JObject() };
-            return JObject.Parse(CommandHandler.Handle(request.ToString(), "mcp_socket"));
-        }
+        private static JObject Call(string command, JObject parameters = null) =>
+            Tools.Call(command, (parameters ?? new JObject()).ToString());
 
-        private static string AddBox(double x, double y, double z)
-        {
-            var box = Call("add_box", new JObject { ["corner"] = new JArray(0, 0, 0), ["x"] = x, ["y"] = y, ["z"] = z });
-            Assert.True((bool)box["success"], box.ToString());
-            return (string)box["result"]["id"];
-        }
+        private static string AddBox(double x, double y, double z) =>
+            Tools.Id(Call("add_box", new JObject { ["corner"] = new JArray(0, 0, 0), ["x"] = x, ["y"] = y, ["z"] = z }));
 
         [Fact]
         public void BuildingCodesAreListedLookedUpAndCheckedAgainstModelledGeometry()

@@ -17,7 +17,7 @@ namespace RhinoElnerio.Tests
 
         internal RhinoSession()
         {
-            var repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
+            var repo = StandInServer.RepoRoot;
             ConfigDir = Path.Combine(TestEnvironment.Root, "rhino-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             var start = new ProcessStartInfo("mono", "\"" + Path.Combine(repo, "stubs", "Rhino", "bin", "Debug", "net48", "Rhino.exe") + "\"")
             {

@@ -16,51 +16,6 @@ using Xunit;
 
 namespace RhinoElnerio.Tests
 {
-    /// <summary>A Python stand-in under stubs/ started on a free 127.0.0.1 port for one test, and stopped after it.</summary>
-    internal sealed class PythonStub : IDisposable
-    {
-        private readonly Process _process;
-        internal int Port { get; }
-        internal string Url => "http://127.0.0.1:" + Port;
-
-        private PythonStub(Process process, int port) { _process = process; Port = port; }
-
-        internal static PythonStub Start(string script, string arguments = "")
-        {
-            var repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", ".."));
-            var process = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(repo, "stubs", script)}\" --port 0 {arguments}")
-            {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
-            });
-            process.ErrorDataReceived += (s, e) => { };
-            process.BeginErrorReadLine();
-            var line = process.StandardOutput.ReadLine() ?? "";
-            var port = Regex.Match(line, @"listening on http://127\.0\.0\.1:(\d+)");
-            if (!port.Success) { process.Kill(); throw new InvalidOperationException("stand-in did not start: " + line); }
-            return new PythonStub(process, int.Parse(port.Groups[1].Value));
-        }
-
-        /// <summary>The rows the telemetry stand-in keeps for a table, once there are at least that many.</summary>
-        internal List<JObject> Rows(string table, int atLeast)
-        {
-            using var http = new HttpClient(new HttpClientHandler { UseProxy = false });
-            http.DefaultRequestHeaders.Add("apikey", "test");
-            var until = DateTime.UtcNow.AddSeconds(15);
-            while (true)
-            {
-                var rows = JArray.Parse(http.GetStringAsync(Url + "/rest/v1/" + table).GetAwaiter().GetResult()).Cast<JObject>().ToList();
-                if (rows.Count >= atLeast || DateTime.UtcNow > until) return rows;
-                System.Threading.Thread.Sleep(50);
-            }
-        }
-
-        public void Dispose()
-        {
-            try { if (!_process.HasExited) _process.Kill(); } catch { }
-            _process.Dispose();
-        }
-    }
-
     /// <summary>
     /// Settings and setup: the Settings dialog driven through its controls, the BYOK key test against the
     /// AI provider stand-in, the outside clients' config checks, AIConfig's rules, the start-up check and the
@@ -170,8 +125,8 @@ namespace RhinoElnerio.Tests
         [Fact]
         public void ByokTestConnectionReportsAValidKeyAndARefusedOne()
         {
-            using var provider = PythonStub.Start("AiProvider/ai_provider.py", "--key good-key");
-            var dialog = OpenSettings(new AIConfig { AuthMode = "byok", ByokProvider = "anthropic", ByokBaseUrl = provider.Url + "/v1" });
+            using var provider = new StandInServer("AiProvider/ai_provider.py", "--key good-key");
+            var dialog = OpenSettings(new AIConfig { AuthMode = "byok", ByokProvider = "anthropic", ByokBaseUrl = provider.BaseUrl + "/v1" });
             var key = Find<PasswordBox>(dialog, _ => true);
             var test = ButtonNamed(dialog, "Test Connection");
             var result = (Label)NextTo(dialog, c => ReferenceEquals(c, test));
