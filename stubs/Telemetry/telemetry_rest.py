@@ -168,16 +168,25 @@ class Handler(BaseHTTPRequestHandler):
             return self.send_json(201, rows)
         return self.send_json(201)
 
-    def do_GET(self):
+    def table_and_filters(self):
+        """The table and row filters of a GET or DELETE; None once an error has been answered."""
         table, query = self.table()
         if table is None:
-            return self.error(404, "Unknown path %s" % self.path, "PGRST125")
+            self.error(404, "Unknown path %s" % self.path, "PGRST125")
+            return None
         if not self.key_ok():
-            return
+            return None
         try:
-            filters = parse_filters(query)
+            return table, parse_filters(query)
         except ValueError as e:
-            return self.error(400, str(e), "PGRST100")
+            self.error(400, str(e), "PGRST100")
+            return None
+
+    def do_GET(self):
+        found = self.table_and_filters()
+        if found is None:
+            return
+        table, filters = found
         self.send_json(200, self.store.select(table, filters))
 
     def do_DELETE(self):
@@ -190,15 +199,10 @@ class Handler(BaseHTTPRequestHandler):
                 return self.send_json(401, {"detail": "X-Installation-Hash does not match the installation."})
             removed = self.store.delete(lambda t, r: not (isinstance(r, dict) and r.get("installation_hash") == h))
             return self.send_json(200, {"records_deleted": removed})
-        table, query = self.table()
-        if table is None:
-            return self.error(404, "Unknown path %s" % self.path, "PGRST125")
-        if not self.key_ok():
+        found = self.table_and_filters()
+        if found is None:
             return
-        try:
-            filters = parse_filters(query)
-        except ValueError as e:
-            return self.error(400, str(e), "PGRST100")
+        table, filters = found
         if not filters:
             return self.error(400, "DELETE requires a filter (e.g. ?installation_hash=eq.<hash>)", "21000")
         removed = self.store.delete(lambda t, r: not (t == table and matches(r, filters)))
