@@ -24,7 +24,7 @@ namespace Rhino.DocObjects
 
     public class ObjectAttributes
     {
-        private Dictionary<string, string> _userStrings = new Dictionary<string, string>();
+        private UserStrings _userStrings = new UserStrings();
         private List<int> _groups = new List<int>();
         public string Name { get; set; }
         public int LayerIndex { get; set; }
@@ -40,18 +40,9 @@ namespace Rhino.DocObjects
         public void AddToGroup(int groupIndex) { if (!_groups.Contains(groupIndex)) _groups.Add(groupIndex); }
         public void RemoveFromGroup(int groupIndex) => _groups.Remove(groupIndex);
         public void RemoveFromAllGroups() => _groups.Clear();
-        public bool SetUserString(string key, string value)
-        {
-            if (value == null) _userStrings.Remove(key); else _userStrings[key] = value;
-            return true;
-        }
-        public string GetUserString(string key) => _userStrings.TryGetValue(key, out var v) ? v : null;
-        public System.Collections.Specialized.NameValueCollection GetUserStrings()
-        {
-            var c = new System.Collections.Specialized.NameValueCollection();
-            foreach (var kv in _userStrings) c.Add(kv.Key, kv.Value);
-            return c;
-        }
+        public bool SetUserString(string key, string value) => _userStrings.Set(key, value);
+        public string GetUserString(string key) => _userStrings.Get(key);
+        public System.Collections.Specialized.NameValueCollection GetUserStrings() => _userStrings.ToCollection();
         public Color DrawColor(RhinoDoc document)
         {
             if (ColorSource == ObjectColorSource.ColorFromObject) return ObjectColor;
@@ -62,7 +53,7 @@ namespace Rhino.DocObjects
         public ObjectAttributes Duplicate()
         {
             var c = (ObjectAttributes)MemberwiseClone();
-            c._userStrings = new Dictionary<string, string>(_userStrings);
+            c._userStrings = _userStrings.Clone();
             c._groups = new List<int>(_groups);
             return c;
         }

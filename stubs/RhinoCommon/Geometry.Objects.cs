@@ -10,7 +10,7 @@ namespace Rhino.Geometry
 {
     public abstract class GeometryBase : IDisposable
     {
-        private Dictionary<string, string> _userStrings = new Dictionary<string, string>();
+        private UserStrings _userStrings = new UserStrings();
         public abstract ObjectType ObjectType { get; }
         public virtual bool IsValid => true;
         protected abstract IEnumerable<Point3d> BoxPoints();
@@ -28,22 +28,37 @@ namespace Rhino.Geometry
         public bool Translate(double x, double y, double z) => Translate(new Vector3d(x, y, z));
         public bool Rotate(double angleRadians, Vector3d axis, Point3d center) => Transform(Geometry.Transform.Rotation(angleRadians, axis, center));
         public bool Scale(double factor) => Transform(Geometry.Transform.Scale(Point3d.Origin, factor));
-        public GeometryBase Duplicate() { var c = (GeometryBase)MemberwiseClone(); c._userStrings = new Dictionary<string, string>(_userStrings); c.CopyInternals(); return c; }
+        public GeometryBase Duplicate() { var c = (GeometryBase)MemberwiseClone(); c._userStrings = _userStrings.Clone(); c.CopyInternals(); return c; }
         protected virtual void CopyInternals() { }
-        public bool SetUserString(string key, string value)
-        {
-            if (value == null) _userStrings.Remove(key); else _userStrings[key] = value;
-            return true;
-        }
-        public string GetUserString(string key) => _userStrings.TryGetValue(key, out var v) ? v : null;
-        public System.Collections.Specialized.NameValueCollection GetUserStrings()
-        {
-            var c = new System.Collections.Specialized.NameValueCollection();
-            foreach (var kv in _userStrings) c.Add(kv.Key, kv.Value);
-            return c;
-        }
+        public bool SetUserString(string key, string value) => _userStrings.Set(key, value);
+        public string GetUserString(string key) => _userStrings.Get(key);
+        public System.Collections.Specialized.NameValueCollection GetUserStrings() => _userStrings.ToCollection();
         public void Dispose() { }
         internal static double Tol => 1e-9;
+    }
+
+    /// <summary>The key/value user text kept on geometry and on object attributes.</summary>
+    internal sealed class UserStrings
+    {
+        private readonly Dictionary<string, string> _values = new Dictionary<string, string>();
+        internal bool Set(string key, string value)
+        {
+            if (value == null) _values.Remove(key); else _values[key] = value;
+            return true;
+        }
+        internal string Get(string key) => _values.TryGetValue(key, out var v) ? v : null;
+        internal System.Collections.Specialized.NameValueCollection ToCollection()
+        {
+            var c = new System.Collections.Specialized.NameValueCollection();
+            foreach (var kv in _values) c.Add(kv.Key, kv.Value);
+            return c;
+        }
+        internal UserStrings Clone()
+        {
+            var copy = new UserStrings();
+            foreach (var kv in _values) copy._values[kv.Key] = kv.Value;
+            return copy;
+        }
     }
 
     // ---------------------------------------------------------------- points
