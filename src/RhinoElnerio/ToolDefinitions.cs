@@ -95,16 +95,14 @@ namespace RhinoElnerio.AI
                 list.Add(Tool("add_polyline", "Add a polyline through points.",
                     Req("points", "array", "Array of [x,y,z]")));
                 list.Add(Tool("add_circle", "Add a circle.",
-                    Req("center", "array", "[x,y,z]"), Req("radius", "number", "Radius"),
-                    Opt("normal", "array", "Normal direction [x,y,z]")));
+                    Req("center", "array", "[x,y,z]"), Req("radius", "number", "Radius")));
                 list.Add(Tool("add_arc", "Add an arc.",
                     Req("center", "array", "[x,y,z]"), Req("radius", "number", "Radius"),
                     Req("start_angle", "number", "Start angle in degrees"),
-                    Req("end_angle", "number", "End angle in degrees"),
-                    Opt("normal", "array", "Normal [x,y,z]")));
+                    Req("end_angle", "number", "End angle in degrees")));
                 list.Add(Tool("add_ellipse", "Add an ellipse.",
                     Req("center", "array", "[x,y,z]"), Req("radius_x", "number", "X radius"),
-                    Req("radius_y", "number", "Y radius"), Opt("normal", "array", "Normal [x,y,z]")));
+                    Req("radius_y", "number", "Y radius")));
                 list.Add(Tool("add_box", "Add a box (closed solid). For walls, rooms, enclosures, or as a boolean cutter for rectangular openings. When using as cutter, make it extend beyond the target.",
                     Req("corner", "array", "Corner [x,y,z]"), Req("x", "number", "Width (X)"),
                     Req("y", "number", "Depth (Y)"), Req("z", "number", "Height (Z)")));
@@ -112,23 +110,19 @@ namespace RhinoElnerio.AI
                     Req("center", "array", "[x,y,z]"), Req("radius", "number", "Radius")));
                 list.Add(Tool("add_cylinder", "Add a capped cylinder (closed solid). For columns, pins, mounting posts, or as cutter for round holes. When cutting holes, extend height beyond BOTH target faces.",
                     Req("center", "array", "Base center [x,y,z]"),
-                    Req("radius", "number", "Radius"), Req("height", "number", "Height"),
-                    Opt("direction", "array", "Direction [x,y,z], default [0,0,1]")));
+                    Req("radius", "number", "Radius"), Req("height", "number", "Height")));
                 list.Add(Tool("add_cone", "Add a cone.",
                     Req("center", "array", "Base center [x,y,z]"),
-                    Req("radius", "number", "Base radius"), Req("height", "number", "Height"),
-                    Opt("direction", "array", "Direction [x,y,z]")));
+                    Req("radius", "number", "Base radius"), Req("height", "number", "Height")));
                 list.Add(Tool("add_torus", "Add a torus.",
                     Req("center", "array", "[x,y,z]"),
-                    Req("major_radius", "number", "Major radius"), Req("minor_radius", "number", "Minor radius"),
-                    Opt("normal", "array", "Normal [x,y,z]")));
+                    Req("major_radius", "number", "Major radius"), Req("minor_radius", "number", "Minor radius")));
                 list.Add(Tool("add_nurbs_curve", "Create curve from control points (curve pulled TOWARD points, not through them). For smooth approximations. For exact point interpolation, use add_interp_curve instead.",
                     Req("points", "array", "Control points"), Opt("degree", "integer", "Curve degree (default 3)")));
                 list.Add(Tool("add_interp_curve", "Create smooth curve passing EXACTLY through every point. For profiles, organic outlines, custom shapes. For closed shapes: first and last points identical. Use for revolve profiles, loft cross-sections.",
-                    Req("points", "array", "Through-points"), Opt("degree", "integer", "Degree"), Opt("periodic", "boolean", "Closed periodic curve")));
+                    Req("points", "array", "Through-points")));
                 list.Add(Tool("offset_curve", "Offset a curve.",
-                    Req("id", "string", "Curve GUID"), Req("distance", "number", "Offset distance"),
-                    Opt("direction", "array", "[x,y,z] offset side")));
+                    Req("id", "string", "Curve GUID"), Req("distance", "number", "Offset distance")));
                 list.Add(Tool("trim_curve", "Trim a curve to a parameter range.",
                     Req("id", "string", "Curve GUID"), Req("t0", "number", "Start param [0-1]"),
                     Req("t1", "number", "End param [0-1]")));
@@ -143,8 +137,7 @@ namespace RhinoElnerio.AI
                     Req("id_a", "string", "First curve"), Req("id_b", "string", "Second curve"),
                     Req("radius", "number", "Fillet radius")));
                 list.Add(Tool("project_curve_to_brep", "Project curve onto a brep.",
-                    Req("curve_id", "string", "Curve"), Req("brep_id", "string", "Target brep"),
-                    Opt("direction", "array", "Projection direction")));
+                    Req("curve_id", "string", "Curve"), Req("brep_id", "string", "Target brep")));
                 list.Add(Tool("project_curve_to_plane", "Project curve onto a plane.",
                     Req("curve_id", "string", "Curve"),
                     Req("plane_origin", "array", "Plane origin"), Req("plane_normal", "array", "Plane normal")));
@@ -156,16 +149,14 @@ namespace RhinoElnerio.AI
                     Req("distance", "number", "Offset distance")));
                 list.Add(Tool("extrude_curve", "Push a curve along a direction. Closed curve -> solid. Open curve -> open surface (cap_planar_holes if solid needed). Next: cap_planar_holes if needed.",
                     Req("id", "string", "Curve GUID"),
-                    Req("direction", "array", "Extrusion vector [x,y,z]"), Opt("cap", "boolean", "Cap ends")));
+                    Req("direction", "array", "Extrusion vector [x,y,z]")));
                 list.Add(Tool("add_loft", "Smooth surface skin between cross-section curves. For organic shapes/vases/bottles. Curves in order bottom->top. Result is OPEN — cap_planar_holes to close.",
-                    Req("ids", "array", "Curve GUIDs in order"), Opt("cap", "boolean", "Cap ends")));
+                    Req("ids", "array", "Curve GUIDs in order")));
                 list.Add(Tool("sweep1", "Push cross-section along a path curve. For handles/pipe bends/moldings/rails. Position profile at START of rail. For round pipes, use simpler 'pipe' tool. Result usually open — cap if needed.",
-                    Req("rail_id", "string", "Rail/path curve"), Req("shape_ids", "array", "Profile curves at rail start"),
-                    Opt("cap", "boolean", "Cap ends")));
+                    Req("rail_id", "string", "Rail/path curve"), Req("shape_ids", "array", "Profile curves at rail start")));
                 list.Add(Tool("sweep2", "Sweep profile along TWO rail curves. Use for variable-width surfaces (boat hulls, wing profiles, transitions between different shapes). Profile must touch or be near both rails. For constant-section sweeps, prefer sweep1. For discrete cross-sections without rails, prefer add_loft.",
                     Req("rail1_id", "string", "First rail curve"), Req("rail2_id", "string", "Second rail curve"),
-                    Req("shape_ids", "array", "Cross-section profile curves (endpoints should touch both rails)"),
-                    Opt("cap", "boolean", "Cap ends")));
+                    Req("shape_ids", "array", "Cross-section profile curves (endpoints should touch both rails)")));
                 list.Add(Tool("revolve", "Spin profile around axis for symmetric objects: cups/bottles/vases/rings/columns. Draw ONLY right-half profile. Closed profile -> solid. Open profile -> open surface (cap needed). Axis typically [0,0,0]->[0,0,1]. Profile must not cross axis and must lie in a plane containing the axis (for Z-axis, draw in XZ or YZ, not XY).",
                     Req("profile_id", "string", "Profile curve (right-half)"),
                     Req("axis_start", "array", "Axis start [x,y,z]"), Req("axis_end", "array", "Axis end [x,y,z]"),
@@ -193,7 +184,7 @@ namespace RhinoElnerio.AI
                     Req("ids", "array", "Brep GUIDs to union (minimum 2)")));
                 list.Add(Tool("boolean_difference", "Subtract solids to create openings/cutouts/holes. Inputs DELETED. Both MUST be closed solids. Cutters must fully penetrate — make larger than needed. Next: fillet_edges on opening edges.",
                     Req("first_set", "array", "Brep GUIDs to keep"),
-                    Req("second_set", "array", "Subtract solids (cutters)")));
+                    Req("second_set", "array", "Brep GUIDs to subtract (cutters)")));
                 list.Add(Tool("boolean_intersection", "Keep only shared volume. Inputs DELETED. Objects must overlap — verify with get_bounding_box.",
                     Req("first_set", "array", "First set of GUIDs"), Req("second_set", "array", "Second set of GUIDs")));
                 list.Add(Tool("fillet_edges", "Round sharp edges. PREREQUISITE: call get_brep_topology first for edge indices. Pick edges by examining positions. If radius too large, fails — try smaller (start 1-2mm).",
@@ -233,10 +224,10 @@ namespace RhinoElnerio.AI
                 list.Add(Tool("array_linear", "Create linear array.",
                     Req("id", "string", "Object"), Req("direction", "array", "Direction+spacing [dx,dy,dz]"),
                     Req("count", "integer", "Number of copies")));
-                list.Add(Tool("array_polar", "Copy object in a circular pattern around a center. For gears/radial patterns/clock faces/bolt holes. Specify count and angle (360 for full circle). Creates count-1 copies.",
+                list.Add(Tool("array_polar", "Copy object in a circular pattern around a center. For gears/radial patterns/clock faces/bolt holes. Specify count; copies span the full circle. Creates count-1 copies.",
                     Req("id", "string", "Object"),
                     Req("center", "array", "Center point"), Req("count", "integer", "Total count including original"),
-                    Opt("angle", "number", "Total angle (default 360)"), Opt("axis", "array", "Rotation axis")));
+                    Opt("axis", "array", "Rotation axis")));
                 list.Add(Tool("array_rectangular", "Create rectangular array.",
                     Req("id", "string", "Object"), Req("count_x", "integer", "X count"),
                     Req("count_y", "integer", "Y count"), Req("spacing_x", "number", "X spacing"),
@@ -266,8 +257,7 @@ namespace RhinoElnerio.AI
                 // === Layers ===
                 list.Add(Tool("get_layers", "List every layer in the document (name, color, visibility, parent). Use when the user asks 'list my layers', 'what layers exist', 'show layers'. Takes NO parameters. For objects ON a specific layer, use filter_objects with {layer:\"...\"} instead."));
                 list.Add(Tool("add_layer", "Add a new layer.",
-                    Req("name", "string", "Layer name"), Opt("color", "array", "RGB color [r,g,b]"),
-                    Opt("parent", "string", "Parent layer name")));
+                    Req("name", "string", "Layer name"), Opt("color", "array", "RGB color [r,g,b]")));
                 list.Add(Tool("set_current_layer", "Set the current/active layer.",
                     Req("name", "string", "Layer name")));
                 list.Add(Tool("delete_layer", "Delete a layer.",
@@ -348,7 +338,7 @@ namespace RhinoElnerio.AI
                 list.Add(Tool("get_object_centroid", "Get centroid of an object.",
                     Req("id", "string", "Object GUID")));
                 list.Add(Tool("distance_between", "Measure distance between two objects.",
-                    Req("id1", "string", "Object 1"), Req("id2", "string", "Object 2")));
+                    Req("id_a", "string", "Object 1"), Req("id_b", "string", "Object 2")));
                 list.Add(Tool("check_collisions", "Check bounding box overlaps between objects. Returns collision pairs with gap distances. Useful for furniture layout, placement verification, and assembly clearance checks.",
                     Req("object_ids", "array", "List of object GUIDs to check (minimum 2)"),
                     Opt("tolerance", "number", "Gap threshold — pairs closer than this are flagged (default 0.0)")));
@@ -497,7 +487,7 @@ namespace RhinoElnerio.AI
                     Opt("limit", "integer", "Max results (default 50)"),
                     Opt("include_details", "boolean", "Default true includes typed ports; false searches proxy metadata without instantiating components")));
                 list.Add(GrasshopperDefinitionTool());
-                list.Add(Tool("get_gh_definition_state", "Inspect a GH definition: components, connections, solver errors, current values. Use to debug wiring issues. Works on the USER'S open definition too: pass \"canvas\" (or omit when nothing else is loaded) to read the hand-built document on the Grasshopper canvas.",
+                list.Add(Tool("get_gh_definition_state", "Inspect a GH definition: components, connections, solver errors, current values. Use to debug wiring issues. Works on the USER'S open definition too: pass \"canvas\" to read the hand-built document on the Grasshopper canvas.",
                     Req("definition_id", "string", "Definition ID, or \"canvas\" for the user's open on-canvas document")));
                 list.Add(AddGHComponentsTool());
                 list.Add(ConnectGHComponentsTool());
@@ -1041,7 +1031,7 @@ namespace RhinoElnerio.AI
                     + "Use $loop.i for loop counter in args. Math: $loop.i * 30 for computed values. "
                     + "Max 50 steps, max 100 loop iterations. No execute_python/execute_csharp allowed. "
                     + "PREFER THIS over individual tool calls for tasks needing 3+ operations. "
-                    + "Example: {\"steps\": [{\"id\": \"box\", \"tool\": \"add_box\", \"args\": {\"corner\": [0,0,0], \"x\": 10, \"y\": 10, \"z\": 5}}, {\"id\": \"cyl\", \"tool\": \"add_cylinder\", \"args\": {\"center\": [5,5,5], \"radius\": 3, \"height\": 8}}, {\"tool\": \"boolean_difference\", \"args\": {\"id\": \"$box.id\", \"cutter_ids\": [\"$cyl.id\"]}}]}",
+                    + "Example: {\"steps\": [{\"id\": \"box\", \"tool\": \"add_box\", \"args\": {\"corner\": [0,0,0], \"x\": 10, \"y\": 10, \"z\": 5}}, {\"id\": \"cyl\", \"tool\": \"add_cylinder\", \"args\": {\"center\": [5,5,-1], \"radius\": 3, \"height\": 8}}, {\"tool\": \"boolean_difference\", \"args\": {\"first_set\": [\"$box.id\"], \"second_set\": [\"$cyl.id\"]}}]}",
                 ["input_schema"] = new JObject
                 {
                     ["type"] = "object",

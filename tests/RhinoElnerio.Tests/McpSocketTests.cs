@@ -167,5 +167,24 @@ namespace RhinoElnerio.Tests
             }).ToList();
             Assert.Empty(unreached);
         }
+
+        [Fact]
+        public void ToolsTakeTheArgumentNamesTheyAdvertise()
+        {
+            var tools = AI.ToolDefinitions.GetAll().ToDictionary(t => (string)t["name"]);
+            var a = Tools.Id(Tools.Call("add_point", @"{""location"":[0,0,0]}"));
+            var b = Tools.Id(Tools.Call("add_point", @"{""location"":[3,4,0]}"));
+            var names = tools["distance_between"]["input_schema"]["required"].Select(n => (string)n).ToArray();
+            var distance = Tools.Call("distance_between", $@"{{""{names[0]}"":""{a}"",""{names[1]}"":""{b}""}}");
+            Assert.True((bool)distance["success"], distance.ToString());
+            Assert.Equal(5, (double)distance["result"]["distance"], 6);
+
+            // execute_plan's own example: a box with a cylinder cut out of it.
+            var description = (string)tools["execute_plan"]["description"];
+            var example = JObject.Parse(description.Substring(description.IndexOf("Example: ") + "Example: ".Length));
+            var plan = Tools.Call("execute_plan", new JObject { ["plan"] = example }.ToString());
+            Assert.True((bool)plan["success"], plan.ToString());
+            Assert.Equal(3, plan["result"]["steps"].Count(s => (bool)s["success"]));
+        }
     }
 }
