@@ -10,9 +10,9 @@ namespace RhinoElnerio.AI
 {
     public class AIConfig
     {
-        // Supabase auth/entitlement/telemetry endpoints
-        public const string SupabaseUrl = "https://project.supabase.example";
-        public const string SupabaseAnonKey = "YOUR_SUPABASE_ANON_KEY";
+        // Supabase auth/entitlement/telemetry endpoints (RHINO_ELNERIO_TELEMETRY_URL / _KEY point them elsewhere)
+        public static string SupabaseUrl => Environment.GetEnvironmentVariable("RHINO_ELNERIO_TELEMETRY_URL") ?? "https://project.supabase.example";
+        public static string SupabaseAnonKey => Environment.GetEnvironmentVariable("RHINO_ELNERIO_TELEMETRY_KEY") ?? "YOUR_SUPABASE_ANON_KEY";
 
         // Auth mode constants
         public const string AuthModeHosted = "hosted";

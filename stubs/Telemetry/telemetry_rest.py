@@ -18,8 +18,8 @@ The /rest/v1 routes require an `apikey` header (any non-empty value, or the one 
 Rows live in memory and, with `--store FILE`, in a JSON-lines file (one
 `{"table": ..., "row": ...}` per line) that is read back at start and rewritten after a delete.
 
-The plug-in's telemetry base URL is the constant AIConfig.SupabaseUrl, not a setting, so
-pointing the plug-in here needs that constant changed.
+The plug-in sends here when started with RHINO_ELNERIO_TELEMETRY_URL=http://127.0.0.1:<port> and
+RHINO_ELNERIO_TELEMETRY_KEY set (AIConfig.SupabaseUrl / SupabaseAnonKey) and the user opted in.
 
 Run:  python3 telemetry_rest.py [--port N] [--store FILE] [--apikey K]
       (prints `listening on http://127.0.0.1:<port>`)

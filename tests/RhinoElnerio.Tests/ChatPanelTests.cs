@@ -79,6 +79,35 @@ namespace RhinoElnerio.Tests
         }
 
         [Fact]
+        public void OptedInTurnSendsItsTraceAndTheGoodButtonItsRatingWhereTheSettingPoints()
+        {
+            using var provider = new StandInServer("AiProvider/ai_provider.py");
+            using var telemetry = new StandInServer("Telemetry/telemetry_rest.py");
+            var config = ChatOrchestratorTests.Byok(provider);
+            config.TelemetryOptIn = true;
+            config.InstallationId = "panel-telemetry";
+            config.TelemetryLastSyncUtc = DateTime.UtcNow.ToString("o"); // no config.json write after a send
+            TestEnvironment.PointTelemetryAt(telemetry.BaseUrl);
+            var panel = OpenPanel(config);
+            try
+            {
+                TypeAndSend(panel, "add_point {\"location\":[9,9,9]}");
+                PumpUntil(() => Field<Button>(panel, "_nativeGoodButton")?.Visible == true, "the rating buttons");
+                var trace = Assert.Single(telemetry.Rows("conversation_traces", 1));
+                Assert.Equal("add_point", (string)trace["tool_events"][0]["tool_name"]);
+
+                Field<Button>(panel, "_nativeGoodButton").PerformClick();
+                var rating = telemetry.Rows("conversation_traces", 2).Single(r => (string)r["conversation_id"] == (string)trace["conversation_id"] + "_rating");
+                Assert.Equal(2, (int)rating["rating"]);
+            }
+            finally
+            {
+                TestEnvironment.PointTelemetryAt(null);
+                panel.Dispose();
+            }
+        }
+
+        [Fact]
         public void SmallTalkGetsAQuickReplyWithoutABackendAndTheChatIsSavedAndLoadedBack()
         {
             // No provider runs at this address: the quick reply must not need one.

@@ -296,22 +296,8 @@ namespace RhinoElnerio.Tests
             Assert.Equal(4, (int)Line()["user_rating"]);
         }
 
-        /// <summary>Sends what TelemetryClient posts to its fixed host to the telemetry stand-in instead, and counts the requests.</summary>
-        private sealed class ToStandIn : DelegatingHandler
-        {
-            private readonly int _port;
-            internal int Requests;
-            internal ToStandIn(int port) : base(new HttpClientHandler { UseProxy = false }) { _port = port; }
-            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-            {
-                Interlocked.Increment(ref Requests);
-                request.RequestUri = new UriBuilder(request.RequestUri) { Scheme = "http", Host = "127.0.0.1", Port = _port }.Uri;
-                return base.SendAsync(request, ct);
-            }
-        }
-
         [Fact]
-        public void TelemetrySendsAnonymisedTracesRatingsAndStatsAndDeletesThemOnRequest()
+        public void TelemetrySendsAnonymisedTracesRatingsAndStatsWhereTheSettingPointsAndDeletesThemOnRequest()
         {
             using var stub = new StandInServer("Telemetry/telemetry_rest.py");
             var config = new AIConfig
@@ -319,38 +305,72 @@ namespace RhinoElnerio.Tests
                 TelemetryOptIn = true, InstallationId = "telemetry-test", TelemetryLastSyncUtc = DateTime.UtcNow.ToString("o"),
                 ProxyUrl = stub.BaseUrl + "/v1/chat",
             };
-            var handler = new ToStandIn(stub.Port);
-            using var client = new TelemetryClient(config, handler, startRetryTimer: false);
+            using var client = new TelemetryClient(config);
             var tracer = new ConversationTracer(config, client);
+            // Not pointed anywhere, the build's placeholder address gets nothing.
+            tracer.CaptureConversation(new ConversationTrace { ConversationId = "placeholder" });
+            client.SubmitClientStats(ClientStatsBuilder.BuildSnapshot("1.2.3", "7.0"));
+            Assert.Equal(0, client.GetQueueStats().Attempted);
 
-            var id = tracer.CaptureConversation(new ConversationTrace
+            TestEnvironment.PointTelemetryAt(stub.BaseUrl);
+            try
             {
-                Messages = new JArray(new JObject { ["role"] = "user", ["content"] = "mail jo@example.com the file /home/jo/mug.3dm" }),
-                ToolEvents = new List<ConversationToolEvent> { new ConversationToolEvent { ToolName = "add_box", ErrorMessage = "key sk-abcdef123456 refused" } },
-            });
-            tracer.UpdateConversationFeedback(id, 5, "great", null, null);
-            LessonStore.Save("tip", "telemetry probe", "Counted in the client stats", new[] { "probe" });
-            client.SubmitClientStats(ClientStatsBuilder.BuildSnapshot("1.2.3", "7.0"));
+                var id = tracer.CaptureConversation(new ConversationTrace
+                {
+                    Messages = new JArray(new JObject { ["role"] = "user", ["content"] = "mail jo@example.com the file /home/jo/mug.3dm" }),
+                    ToolEvents = new List<ConversationToolEvent> { new ConversationToolEvent { ToolName = "add_box", ErrorMessage = "key sk-abcdef123456 refused" } },
+                });
+                tracer.UpdateConversationFeedback(id, 5, "great", null, null);
+                LessonStore.Save("tip", "telemetry probe", "Counted in the client stats", new[] { "probe" });
+                client.SubmitClientStats(ClientStatsBuilder.BuildSnapshot("1.2.3", "7.0"));
 
-            var traces = stub.Rows("conversation_traces", 2);
-            var row = traces.Single(r => (string)r["conversation_id"] == id);
-            Assert.Equal(config.GetInstallationHash(), (string)row["installation_hash"]);
-            Assert.Equal("mail <email> the file /home/<user>/mug.3dm", (string)row["messages"][0]["content"]);
-            Assert.Equal("key <secret> refused", (string)row["tool_events"][0]["error_message"]);
-            Assert.Equal(5, (int)traces.Single(r => (string)r["conversation_id"] == id + "_rating")["rating"]);
-            var stats = stub.Rows("client_stats", 1)[0]["payload"];
-            Assert.Equal("1.2.3", (string)stats["plugin_version"]);
-            Assert.Contains(stats["lesson_summaries"], l => (string)l["trigger"] == "telemetry probe");
+                var traces = stub.Rows("conversation_traces", 2);
+                var row = traces.Single(r => (string)r["conversation_id"] == id);
+                Assert.Equal(config.GetInstallationHash(), (string)row["installation_hash"]);
+                Assert.Equal("mail <email> the file /home/<user>/mug.3dm", (string)row["messages"][0]["content"]);
+                Assert.Equal("key <secret> refused", (string)row["tool_events"][0]["error_message"]);
+                Assert.Equal(5, (int)traces.Single(r => (string)r["conversation_id"] == id + "_rating")["rating"]);
+                var stats = stub.Rows("client_stats", 1)[0]["payload"];
+                Assert.Equal("1.2.3", (string)stats["plugin_version"]);
+                Assert.Contains(stats["lesson_summaries"], l => (string)l["trigger"] == "telemetry probe");
 
-            var deleted = client.DeleteMyTelemetryAsync().GetAwaiter().GetResult();
-            Assert.True(deleted.Success, deleted.Error);
-            Assert.Equal(3, deleted.RecordsDeleted);
+                var deleted = client.DeleteMyTelemetryAsync().GetAwaiter().GetResult();
+                Assert.True(deleted.Success, deleted.Error);
+                Assert.Equal(3, deleted.RecordsDeleted);
 
-            int sent = handler.Requests;
-            config.TelemetryOptIn = false;
-            client.SubmitConversationTrace(new ConversationTrace { ConversationId = "after-opt-out" });
-            client.SubmitClientStats(ClientStatsBuilder.BuildSnapshot("1.2.3", "7.0"));
-            Assert.Equal(sent, handler.Requests);
+                // Opted out, nothing more is sent.
+                config.TelemetryOptIn = false;
+                client.SubmitConversationTrace(new ConversationTrace { ConversationId = "after-opt-out" });
+                client.SubmitClientStats(ClientStatsBuilder.BuildSnapshot("1.2.3", "7.0"));
+                Assert.Equal(3, client.GetQueueStats().Attempted);
+            }
+            finally { TestEnvironment.PointTelemetryAt(null); }
+        }
+
+        [Fact]
+        public void OptedInMcpSessionInRhinoSendsItsTraceAndClientStatsWhereTheSettingPoints()
+        {
+            using var stub = new StandInServer("Telemetry/telemetry_rest.py");
+            TestEnvironment.PointTelemetryAt(stub.BaseUrl);
+            RhinoSession rhino;
+            try { rhino = new RhinoSession(@"{""telemetry_opt_in"":true}"); }
+            finally { TestEnvironment.PointTelemetryAt(null); }
+            using (rhino)
+            {
+                rhino.WaitFor("Panels registered");
+                rhino.Type("ElnerioMcp", "Enable");
+                rhino.WaitFor("MCP server enabled on port ");
+                // The next task's context marker ends the session before it: its trace is sent.
+                rhino.AskMcp(@"{""command"":""add_box"",""params"":{""corner"":[0,0,0],""x"":1,""y"":1,""z"":1}}",
+                    @"{""command"":""mcp_context_primed"",""params"":{}}");
+                var trace = Assert.Single(stub.Rows("conversation_traces", 1));
+                Assert.Equal("mcp_session", (string)trace["mode_variant"]);
+                Assert.Equal("add_box", (string)trace["tool_events"][0]["tool_name"]);
+
+                rhino.Type("ElnerioMcp", "Disable"); // the session learner sends the client stats
+                Assert.Single(stub.Rows("client_stats", 1));
+                rhino.Exit();
+            }
         }
     }
 }

@@ -1,8 +1,4 @@
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace RhinoElnerio.Tests
@@ -34,17 +30,7 @@ namespace RhinoElnerio.Tests
             rhino.Type("ElnerioMcp", "Enable");
             rhino.WaitFor("MCP server enabled on port ");
 
-            int port = int.Parse(File.ReadAllText(Path.Combine(rhino.AppDataDir, "active_port")).Trim());
-            var token = File.ReadAllText(Path.Combine(rhino.AppDataDir, "socket_token")).Trim();
-            var replies = Task.Run(async () =>
-            {
-                using var client = new TcpClient();
-                await client.ConnectAsync(IPAddress.Loopback, port);
-                var s = client.GetStream();
-                var auth = await McpSocketTests.Ask(s, new JObject { ["auth"] = token });
-                var box = await McpSocketTests.Ask(s, JObject.Parse(@"{""command"":""add_box"",""params"":{""corner"":[0,0,0],""x"":1,""y"":1,""z"":1}}"));
-                return new[] { auth, box };
-            }).GetAwaiter().GetResult();
+            var replies = rhino.AskMcp(@"{""command"":""add_box"",""params"":{""corner"":[0,0,0],""x"":1,""y"":1,""z"":1}}");
             Assert.True((bool)replies[0]["success"]);
             Assert.True((bool)replies[1]["success"], replies[1].ToString());
 

@@ -1,8 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 
 namespace RhinoElnerio.Tests
 {
@@ -15,10 +20,16 @@ namespace RhinoElnerio.Tests
         internal string ConfigDir { get; }
         internal string AppDataDir => Path.Combine(ConfigDir, "RhinoElnerio");
 
-        internal RhinoSession()
+        /// <param name="configJson">The user's config.json, written before Rhino starts.</param>
+        internal RhinoSession(string configJson = null)
         {
             var repo = StandInServer.RepoRoot;
             ConfigDir = Path.Combine(TestEnvironment.Root, "rhino-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            if (configJson != null)
+            {
+                Directory.CreateDirectory(AppDataDir);
+                File.WriteAllText(Path.Combine(AppDataDir, "config.json"), configJson);
+            }
             var start = new ProcessStartInfo("mono", "\"" + Path.Combine(repo, "stubs", "Rhino", "bin", "Debug", "net48", "Rhino.exe") + "\"")
             {
                 UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
@@ -52,6 +63,22 @@ namespace RhinoElnerio.Tests
                 Thread.Sleep(50);
             }
             throw new TimeoutException($"Rhino never printed '{text}'. Output:\n{Output}");
+        }
+
+        /// <summary>Connects to the MCP server Rhino started, authenticates with its token and sends each command in turn.</summary>
+        internal JObject[] AskMcp(params string[] commands)
+        {
+            int port = int.Parse(File.ReadAllText(Path.Combine(AppDataDir, "active_port")).Trim());
+            var token = File.ReadAllText(Path.Combine(AppDataDir, "socket_token")).Trim();
+            return Task.Run(async () =>
+            {
+                using var client = new TcpClient();
+                await client.ConnectAsync(IPAddress.Loopback, port);
+                var s = client.GetStream();
+                var replies = new List<JObject> { await McpSocketTests.Ask(s, new JObject { ["auth"] = token }) };
+                foreach (var command in commands) replies.Add(await McpSocketTests.Ask(s, JObject.Parse(command)));
+                return replies.ToArray();
+            }).GetAwaiter().GetResult();
         }
 
         /// <summary>Types exit and returns the whole output.</summary>

@@ -25,6 +25,14 @@ namespace RhinoElnerio.Tests
             Environment.SetEnvironmentVariable("CODEX_HOME", Path.Combine(Root, "codex"));
         }
 
+        /// <summary>Points the plug-in's telemetry at this address as a user does (RHINO_ELNERIO_TELEMETRY_URL and _KEY,
+        /// also for Rhino.exe started meanwhile); null leaves it at the build's placeholder again.</summary>
+        internal static void PointTelemetryAt(string url)
+        {
+            Environment.SetEnvironmentVariable("RHINO_ELNERIO_TELEMETRY_URL", url);
+            Environment.SetEnvironmentVariable("RHINO_ELNERIO_TELEMETRY_KEY", url == null ? null : "test-key");
+        }
+
         internal static string AppDataDir =>
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RhinoElnerio");
     }

@@ -68,9 +68,9 @@ namespace RhinoElnerio.AI
         /// never send data to a placeholder host.</summary>
         private static bool SupabaseConfigured =>
             !string.IsNullOrWhiteSpace(AIConfig.SupabaseUrl) &&
-            !AIConfig.SupabaseUrl.Contains("YOUR_PROJECT") &&
+            !AIConfig.SupabaseUrl.Contains("supabase.example") &&
             !string.IsNullOrWhiteSpace(AIConfig.SupabaseAnonKey) &&
-            !AIConfig.SupabaseAnonKey.Contains("YOUR_ANON_KEY");
+            !AIConfig.SupabaseAnonKey.Contains("YOUR_SUPABASE_ANON_KEY");
 
         public TelemetryQueueStats GetQueueStats()
         {
@@ -564,7 +564,8 @@ namespace RhinoElnerio.AI
                 _retryQueue.Clear();
             }
             _retryTimer?.Dispose();
-            _http?.Dispose();
+            // _http stays open: a send already under way (callers dispose right after a fire-and-forget
+            // Submit) still finishes, and CanSend keeps any new one from starting.
         }
     }
 
