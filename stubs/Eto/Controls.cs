@@ -205,7 +205,20 @@ item is IListItem li ? li.Text : item?.ToString();
             DocumentLoaded?.Invoke(this, new WebViewLoadedEventArgs(baseUri));
         }
 
-        public string ExecuteScript(string script) => null;
+        /// <summary>Follows a link on the page: DocumentLoading first, then the new address unless a handler cancels.</summary>
+        public void FollowLink(Uri uri)
+        {
+            var e = new WebViewLoadingEventArgs(uri, true);
+            DocumentLoading?.Invoke(this, e);
+            if (!e.Cancel) Url = uri;
+        }
+
+        /// <summary>No script runs here; each one is printed (its first 120 characters) so the page's traffic shows.</summary>
+        public string ExecuteScript(string script)
+        {
+            Console.WriteLine("[WebView] " + (script.Length > 120 ? script.Substring(0, 120) : script));
+            return null;
+        }
     }
 
     public class WebViewLoadedEventArgs : EventArgs

@@ -7,6 +7,7 @@
 //   check N         toggles check box N
 //   key N Keys      raises KeyDown on control N, e.g. "key 5 Enter", "key 5 Shift+Enter"
 //   close N         closes open window N (the [N] of show)
+//   nav N url       web view N follows a link to url, as a click on its page would (rhinoaurox://action/data)
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -43,6 +44,7 @@ namespace RhinoHost
                 case "type": Act(n, c => Type(c, rest)); return true;
                 case "pick" when rest.Length > 0: Act(n, c => Pick(c, rest)); return true;
                 case "key" when rest.Length > 0: Act(n, c => Key(c, rest)); return true;
+                case "nav" when rest.Length > 0: Act(n, c => Nav(c, rest)); return true;
                 default: return false;
             }
         }
@@ -238,6 +240,13 @@ namespace RhinoHost
             }
             if (!Usable(c)) return;
             c.OnKeyDown(new KeyEventArgs(keys, KeyEventType.KeyDown));
+        }
+
+        private static void Nav(object target, string url)
+        {
+            if (!(target is WebView wv)) { Console.WriteLine("[Rhino] That control is not a web view."); return; }
+            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri)) { Console.WriteLine($"[Rhino] \"{url}\" is not an address."); return; }
+            wv.FollowLink(uri);
         }
 
         private static void Close(int n)

@@ -277,15 +277,16 @@ namespace RhinoElnerio.UI
             };
             Content = _webView;
 
-            // Only the compatibility page ships so far; it speaks the same bridge.
+            // The chat page ships in Resources/ and speaks the same bridge as the compatibility page.
             try
             {
-                File.WriteAllText(ChatHtmlTempFile, ChatHtmlFallback.GetHtml(useTitleBridge), Encoding.UTF8);
+                string page = File.ReadAllText(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Resources", "chat.html"));
+                File.WriteAllText(ChatHtmlTempFile, useTitleBridge ? page.Replace("var webView2=false", "var webView2=true") : page, Encoding.UTF8);
                 _webView.Url = new Uri(ChatHtmlTempFile);
             }
             catch (Exception ex)
             {
-                RhinoApp.WriteLine("[Rhino Elnerio] Chat page could not be written: " + ex.Message);
+                RhinoApp.WriteLine("[Rhino Elnerio] Chat page could not be loaded: " + ex.Message);
             }
 
             // The page has 8 seconds to signal ready.
