@@ -15,7 +15,10 @@ public static partial class CommandHandler
         if (components is null || components.Count == 0)
             return new { success = false, message = "No components provided." };
 
-        var ghJson = new JObject { ["components"] = components, ["connections"] = connections ?? new JArray() };
+        JObject End(JToken c, string side) => new JObject { ["nickname"] = c[side + "_component"], ["param"] = c[side + "_param"] };
+        var wires = new JArray();
+        foreach (var c in connections ?? new JArray()) wires.Add(new JObject { ["from"] = End(c, "from"), ["to"] = End(c, "to") });
+        var ghJson = new JObject { ["additions"] = components, ["connections"] = wires };
 
         try
         {

@@ -43,6 +43,17 @@ namespace RhinoElnerio.Tests
         }
 
         [Fact]
+        public void GeneratedDefinitionIsBuiltWithItsWires()
+        {
+            var generated = Tools.Call("generate_gh_definition", @"{""components"":[
+                {""name"":""Number Slider"",""nickname"":""a""},{""name"":""Number Slider"",""nickname"":""b""},{""name"":""Addition"",""nickname"":""sum""}],
+              ""connections"":[{""from_component"":""a"",""from_param"":""output"",""to_component"":""sum"",""to_param"":""A""},
+                               {""from_component"":""b"",""from_param"":""output"",""to_component"":""sum"",""to_param"":""B""}]}");
+            Assert.True((bool)generated["success"], generated.ToString());
+            Assert.Equal(new[] { "a>sum.A", "b>sum.B" }, Wires((string)generated["result"]["result"]["definition_id"]));
+        }
+
+        [Fact]
         public void WiresAreDisconnectedReconnectedAndComponentsRemoved()
         {
             var def = (string)Tools.Call("create_grasshopper_definition_from_json", @"{""additions"":[
