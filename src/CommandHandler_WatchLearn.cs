@@ -301,6 +301,7 @@ namespace RhinoElnerio
                 return new
                 {
                     success = false,
+                    available = false,
                     writable = false,
                     message = resolveError,
                     error = resolveError
@@ -312,6 +313,7 @@ namespace RhinoElnerio
                 return new
                 {
                     success = true,
+                    available = true,
                     writable = CanWriteRepoTargets(repoSkillsDir, repoTechniquesDir, out var writeError),
                     message = writeError == null
                         ? "Repo export is available."

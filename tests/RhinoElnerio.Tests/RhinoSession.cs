@@ -35,6 +35,7 @@ namespace RhinoElnerio.Tests
                 UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
             };
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = ConfigDir;
+            start.EnvironmentVariables["HOME"] = ConfigDir;
             _process = Process.Start(start);
             _process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_output) _output.AppendLine(e.Data); };
             _process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (_output) _output.AppendLine(e.Data); };

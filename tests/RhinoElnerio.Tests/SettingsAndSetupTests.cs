@@ -353,11 +353,15 @@ namespace RhinoElnerio.Tests
             var skills = Path.Combine(rhino.AppDataDir, "skills");
             Directory.CreateDirectory(skills);
             File.WriteAllText(Path.Combine(skills, "mug_body.json"), "{\"id\":\"mug_body\",\"name\":\"Mug body\"}");
+            var repo = Path.Combine(rhino.ConfigDir, "Documents", "Projects", "rhino-elnerio"); // a checkout in the user's home
+            Directory.CreateDirectory(Path.Combine(repo, ".git"));
+            Directory.CreateDirectory(Path.Combine(repo, "plugin", "RhinoMCP"));
 
             rhino.Type("ElnerioAdmin", "show");
-            int shown = rhino.WaitFor("Export Skills to Folder\"");
+            int shown = rhino.WaitFor("Export Skills & Techniques to Repo\"");
             string Number(string button) => Regex.Match(rhino.Output.Substring(0, shown), @"(\d+) Button """ + Regex.Escape(button) + @"""").Groups[1].Value;
-            string mcp = Number("Enable MCP"), watch = Number("Start Watching"), export = Number("Export Skills to Folder");
+            string mcp = Number("Enable MCP"), watch = Number("Start Watching"), export = Number("Export Skills to Folder"),
+                toRepo = Number("Export Skills & Techniques to Repo");
 
             rhino.Type("click " + mcp);
             int at = rhino.WaitFor("MCP server started on port ");
@@ -374,9 +378,12 @@ namespace RhinoElnerio.Tests
             at = rhino.WaitFor("Session exported to: ", at);
 
             rhino.Type("click " + export);
-            rhino.WaitFor("[MessageBox Information] Export Skills: Exported 1 skills to: ", at);
+            at = rhino.WaitFor("[MessageBox Information] Export Skills: Exported 1 skills to: ", at);
+            rhino.Type("click " + toRepo);
+            rhino.WaitFor("[MessageBox Information] Export to Repo: Exported 1 skills + 0 techniques to repo.", at);
             rhino.Exit();
             Assert.True(File.Exists(Path.Combine(rhino.AppDataDir, "exports", "skills", "mug_body.json")));
+            Assert.True(File.Exists(Path.Combine(repo, "plugin", "RhinoMCP", "Resources", "skills", "mug_body.json")));
             Assert.Single(Directory.GetFiles(Path.Combine(rhino.AppDataDir, "exports", "sessions"), "*.json"));
         }
     }
