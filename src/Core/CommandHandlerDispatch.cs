@@ -49,6 +49,7 @@ namespace RhinoElnerio
 	            string commandName = null;
 	            JObject paramsObj = null;
             bool background = false;
+            var watchSession = WatchCommands.CurrentSession; // a call that starts watch mode is not part of its session
 
             try
             {
@@ -157,6 +158,7 @@ namespace RhinoElnerio
                 if (!background)
                 {
                     SessionLogger.Instance?.LogToolCall(commandName, paramsObj, success, failure, sw.ElapsedMilliseconds);
+                    watchSession?.LogToolCall(commandName, paramsObj, failure, success);
                     var mcpGhStats = string.Equals(source, "mcp_socket", StringComparison.OrdinalIgnoreCase) &&
                         (RhinoElnerio.AI.McpTelemetryBridge.IsGhQualityCommand(commandName) ||
                          (commandName == "execute_plan" &&
@@ -204,6 +206,7 @@ namespace RhinoElnerio
                 if (!background)
                 {
                     SessionLogger.Instance?.LogToolCall(commandName ?? "unknown", paramsObj, false, ex.Message, sw.ElapsedMilliseconds);
+                    watchSession?.LogToolCall(commandName ?? "unknown", paramsObj, ex.Message, false);
                     RhinoElnerio.AI.McpTelemetryBridge.RecordToolCall(
                         source,
                         commandName ?? "unknown",

@@ -18,9 +18,21 @@ namespace RhinoElnerio.Tests
             var session = (string)started["session_id"];
             Assert.Equal("already_active", (string)Tools.Call("start_watch_mode")["result"]["status"]);
             Assert.Equal("active", (string)Tools.Call("get_watch_observations")["result"]["status"]);
+            Tools.Call("add_box", @"{""corner"":[0,0,0],""x"":1,""y"":1,""z"":1}");
+            Tools.Call("delete_object", @"{""id"":""00000000-0000-0000-0000-000000000001""}");
+            Tools.Call("add_sphere", @"{""center"":[0,0,0],""radius"":1}");
 
             var stopped = Tools.Call("stop_watch_mode")["result"];
             Assert.Equal("stopped", (string)stopped["status"]);
+            // Every call made during the session is recorded, with its outcome, for the skills built from it.
+            var analysis = stopped["session_analysis"];
+            Assert.Equal(5, (int)analysis["tool_calls"]);
+            Assert.Equal(new[] { "start_watch_mode:True", "get_watch_observations:True", "add_box:True", "delete_object:False", "add_sphere:True" },
+                analysis["tool_sequence"].Select(t => (string)t["tool"] + ":" + (bool)t["success"]));
+            Assert.Equal(1.0, (double)analysis["tool_sequence"][2]["input"]["x"]);
+            var recovery = analysis["error_recoveries"].Single();
+            Assert.Equal("add_sphere", (string)recovery["recovery_call"]);
+            Assert.StartsWith("Object not found", (string)recovery["failure_reason"]);
             Assert.True(File.Exists((string)stopped["transcript"]));
             Assert.True(File.Exists((string)stopped["exported_to"]));
             Assert.Equal("already_stopped", (string)Tools.Call("stop_watch_mode")["result"]["status"]);
