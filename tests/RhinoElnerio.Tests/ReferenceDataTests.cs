@@ -45,6 +45,14 @@ namespace RhinoElnerio.Tests
             Assert.Equal(1118.0, (double)violation["required"]);
             Assert.Equal(1000.0, (double)violation["actual"]);
             Assert.True((bool)results[1]["compliant"], results[1].ToString());
+
+            // A door's clear width runs along its longer plan side, not through its thickness.
+            var doorCheck = Call("validate_against_code", new JObject
+            {
+                ["object_ids"] = new JArray(AddBox(900, 100, 2100), AddBox(100, 700, 2100)), ["code_type"] = "doors", ["standard"] = "ada",
+            })["result"]["results"];
+            Assert.True((bool)doorCheck[0]["compliant"], doorCheck[0].ToString());
+            Assert.Equal(700.0, (double)doorCheck[1]["violations"].Single()["actual"]);
         }
 
         [Fact]

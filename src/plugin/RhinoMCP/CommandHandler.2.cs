@@ -330,7 +330,8 @@ namespace RhinoElnerio
 
                     double? geomMeasure = null;
                     if (ruleName.Contains("width") || ruleName.Contains("clear_width") || ruleName.Contains("opening"))
-                        geomMeasure = Math.Min(sizeX, sizeY);
+                        // Doors and windows span their longer plan side; corridors, stairs and ramps are as wide as their shorter one.
+                        geomMeasure = codeType.Contains("door") || codeType.Contains("window") ? Math.Max(sizeX, sizeY) : Math.Min(sizeX, sizeY);
                     else if (ruleName.Contains("height") || ruleName.Contains("clear_height") || ruleName.Contains("headroom"))
                         geomMeasure = sizeZ;
                     else if (ruleName.Contains("depth") || ruleName.Contains("landing"))
