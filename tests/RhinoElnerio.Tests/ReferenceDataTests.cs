@@ -28,6 +28,11 @@ namespace RhinoElnerio.Tests
             Assert.Equal("ada_accessible", (string)doors["result"]["standard"]);
             Assert.Equal(815, (int)doors["result"]["data"]["clear_width"]["min"]);
 
+            // Every category the lookup advertises answers with its own standards.
+            var advertised = (string)AI.ToolDefinitions.GetAll().Single(t => (string)t["name"] == "lookup_building_code")["input_schema"]["properties"]["category"]["description"];
+            foreach (var category in advertised.Split(':')[1].Split(',').Select(c => c.Trim()))
+                Assert.Equal(category, (string)Call("lookup_building_code", new JObject { ["category"] = category })["result"]?["category"]);
+
             var stairs = Call("analyze_building_code", new JObject { ["section"] = "stairs" });
             Assert.Contains("headroom", stairs["result"]["keywords"].Values<string>());
 
