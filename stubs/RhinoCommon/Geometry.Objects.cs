@@ -298,15 +298,25 @@ namespace Rhino.Geometry
             for (int i = 0; i < pointCount; i++) r.Add(PointAtNormalizedLength(i / (double)(pointCount - 1)));
             return NurbsCurve.FromPoints(r, degree);
         }
-        /// <summary>Drops vertices that lie on the line through their neighbours (within the tolerance).</summary>
+        /// <summary>Drops vertices within the tolerance of the simplified polyline (Douglas-Peucker).</summary>
         public Curve Simplify(CurveSimplifyOptions options, double distanceTolerance, double angleToleranceRadians)
         {
-            var r = new List<Point3d>();
-            foreach (var p in Pts)
+            if (Pts.Count < 3) return null;
+            var keep = new bool[Pts.Count];
+            keep[0] = keep[Pts.Count - 1] = true;
+            void Keep(int a, int b)
             {
-                while (r.Count >= 2 && new Line(r[r.Count - 2], p).DistanceTo(r[r.Count - 1], true) <= distanceTolerance) r.RemoveAt(r.Count - 1);
-                r.Add(p);
+                int far = -1; double farthest = distanceTolerance;
+                for (int i = a + 1; i < b; i++)
+                {
+                    double d = new Line(Pts[a], Pts[b]).DistanceTo(Pts[i], true);
+                    if (d > farthest) { farthest = d; far = i; }
+                }
+                if (far < 0) return;
+                keep[far] = true; Keep(a, far); Keep(far, b);
             }
+            Keep(0, Pts.Count - 1);
+            var r = Pts.Where((p, i) => keep[i]).ToList();
             return r.Count < Pts.Count ? new PolylineCurve(r) : null;
         }
 

@@ -128,6 +128,21 @@ namespace RhinoElnerio.Tests
         }
 
         [Fact]
+        public void ADarkSquareIsTracedToASquareCurve()
+        {
+            var path = Path.Combine(TestEnvironment.Root, "square.png");
+            using (var bitmap = new Bitmap(100, 100))
+            {
+                using (var g = Graphics.FromImage(bitmap)) { g.Clear(Color.White); g.FillRectangle(Brushes.Black, 30, 30, 40, 40); }
+                bitmap.Save(path);
+            }
+            var traced = Tools.Call("trace_image_to_curves", new JObject { ["image_path"] = path }.ToString());
+            Assert.Equal(1, (int)traced["result"]["curves_created"]);
+            var box = traced["result"]["bounding_box"];
+            Assert.Equal(new[] { 40.0, 40, 0 }, Coords(box["max"]).Zip(Coords(box["min"]), (max, min) => max - min));
+        }
+
+        [Fact]
         public void CPlaneIsSetFromAxesAndFromANamedWorldPlane()
         {
             Tools.Call("set_cplane", @"{""origin"":[1,2,3],""x_axis"":[0,1,0],""y_axis"":[-1,0,0]}");
