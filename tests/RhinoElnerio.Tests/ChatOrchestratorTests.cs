@@ -161,11 +161,11 @@ namespace RhinoElnerio.Tests
         }
 
         [Fact]
-        public void CodexTurnRunsTheToolThroughTheMcpSocketAndRelaysTheReply()
+        public void LocalCliTurnsInClaudeCodeAndCodexModeAddABoxThroughTheRhinoServer()
         {
             var codexConfig = CodexConfigWriter.GetConfigPath();
             Assert.StartsWith(TestEnvironment.Root, codexConfig);
-            Assert.True(CodexConfigWriter.TryApply("", "python3", "/opt/res", out var toml, out var refusal), refusal);
+            Assert.True(CodexConfigWriter.TryApply("", TestEnvironment.DesktopRuntimePython, null, out var toml, out var refusal, DesktopRuntimeSetup.Arguments), refusal);
             Directory.CreateDirectory(Path.GetDirectoryName(codexConfig));
             File.WriteAllText(codexConfig, toml);
 
@@ -176,18 +176,23 @@ namespace RhinoElnerio.Tests
             try
             {
                 Assert.NotNull(plugin.ActiveMcpPort);
-                var config = new AIConfig { AuthMode = "codex", CodexCliPath = Path.Combine(StandInServer.RepoRoot, "stubs", "CodexCli", "codex"), EnableAutoContext = false };
-                using var orchestrator = new AIOrchestrator(config);
-                int before = CountPoints();
+                var stubs = Path.Combine(StandInServer.RepoRoot, "stubs");
+                foreach (var config in new[]
+                {
+                    new AIConfig { AuthMode = "agent_cli", AgentCliPath = Path.Combine(stubs, "ClaudeCli", "claude"), EnableAutoContext = false },
+                    new AIConfig { AuthMode = "codex", CodexCliPath = Path.Combine(stubs, "CodexCli", "codex"), EnableAutoContext = false },
+                })
+                {
+                    using var orchestrator = new AIOrchestrator(config);
+                    int before = RhinoDoc.ActiveDoc.Objects.Count();
 
-                var log = Send(orchestrator, "add_point {\"location\":[3,3,3]}");
+                    var log = Send(orchestrator, "add_box {\"corner\":[0,0,0],\"x\":1,\"y\":1,\"z\":1}");
 
-                Assert.Empty(log.Errors);
-                Assert.Equal(before + 1, CountPoints());
-                var point = RhinoDoc.ActiveDoc.Objects.Last(o => o.Geometry is Rhino.Geometry.Point);
-                Assert.Contains("Tool result: ", log.AllText);
-                Assert.Contains(point.Id.ToString(), log.AllText);
-                Assert.Contains(log.ToolsCompleted, c => c.StartsWith("codex: ok"));
+                    Assert.Empty(log.Errors);
+                    Assert.Equal(before + 1, RhinoDoc.ActiveDoc.Objects.Count());
+                    Assert.Contains("Tool result: ", log.AllText);
+                    Assert.Contains(RhinoDoc.ActiveDoc.Objects.Last().Id.ToString(), log.AllText);
+                }
             }
             finally
             {

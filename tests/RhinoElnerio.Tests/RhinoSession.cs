@@ -35,7 +35,9 @@ namespace RhinoElnerio.Tests
                 UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
             };
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = ConfigDir;
-            start.EnvironmentVariables["HOME"] = ConfigDir;
+            start.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(ConfigDir, "data");
+            start.EnvironmentVariables["HOME"] = Path.Combine(ConfigDir, "home");
+            start.EnvironmentVariables["CODEX_HOME"] = Path.Combine(ConfigDir, "codex");
             _process = Process.Start(start);
             _process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_output) _output.AppendLine(e.Data); };
             _process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (_output) _output.AppendLine(e.Data); };

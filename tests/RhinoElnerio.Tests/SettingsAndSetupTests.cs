@@ -112,14 +112,13 @@ namespace RhinoElnerio.Tests
             Assert.True(config.EnableMcpServer);
             Assert.Equal("desktop", config.McpMode);
 
-            // Claude Code needs the Desktop runtime, which this package lacks: nothing is saved.
+            // Claude Code serves the tools through the Desktop runtime, prepared here.
+            Assert.NotNull(TestEnvironment.DesktopRuntimePython);
             dialog = OpenSettings(config);
             DropDownWith(dialog, "Desktop App").SelectedIndex = 2;
             DropDownWith(dialog, "Claude Code").SelectedIndex = 0;
-            var output = CaptureConsole(() => SaveButton(dialog).PerformClick());
-            Assert.Contains("missing its Desktop installer", output);
-            Assert.Equal(DialogResult.Cancel, dialog.Result);
-            Assert.Equal("mcp_desktop", config.AuthMode);
+            SaveButton(dialog).PerformClick();
+            Assert.Equal("agent_cli", config.AuthMode);
         }
 
         [Fact]
@@ -144,20 +143,82 @@ namespace RhinoElnerio.Tests
             Assert.Equal("Please enter an API key first.", Try(""));
         }
 
-        [Fact]
-        public void ConfigureButtonsWithoutTheDesktopRuntimeSayWhatIsMissingAndWriteNothing()
+        /// <summary>Starts an MCP server as its client would (command, args, ApplicationData) and sends it these lines; returns its answers.</summary>
+        internal static List<JObject> Converse(string command, IEnumerable<string> args, string configDir, params string[] requests)
         {
-            var dialog = OpenSettings(new AIConfig());
-            var output = CaptureConsole(() =>
+            var start = new ProcessStartInfo(command, string.Join(" ", args.Select(DesktopRuntimeSetup.Quote)))
             {
-                ButtonNamed(dialog, "Configure Claude Desktop").PerformClick();
-                ButtonNamed(dialog, "Configure ChatGPT / Codex").PerformClick();
-            });
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
+            };
+            start.EnvironmentVariables["XDG_CONFIG_HOME"] = configDir;
+            using var server = Process.Start(start);
+            foreach (var request in requests) server.StandardInput.WriteLine(request);
+            server.StandardInput.Close();
+            var answers = server.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(JObject.Parse).ToList();
+            server.WaitForExit();
+            return answers;
+        }
 
-            Assert.Equal(2, Regex.Matches(output, @"\[MessageBox Error\] Set up Rhino connection: This Elnerio package is missing its Desktop installer").Count);
-            Assert.False(File.Exists(ClaudeDesktopConfigWriter.GetConfigPath()));
-            Assert.False(File.Exists(CodexConfigWriter.GetConfigPath()));
-            Assert.StartsWith(TestEnvironment.Root, CodexConfigWriter.GetConfigPath());
+        [Fact]
+        public void EachConfigureButtonPreparesTheRuntimeOnceAndTheServerItWritesAddsABox()
+        {
+            using var rhino = new RhinoSession();
+            rhino.WaitFor("Panels registered");
+            Directory.CreateDirectory(rhino.AppDataDir);
+            File.WriteAllText(Path.Combine(rhino.AppDataDir, "webview_guard"), "earlier start");
+            rhino.Type("ElnerioMcp", "Enable", "Elnerio");
+            rhino.WaitFor("MCP server enabled on port ");
+            // The panel rebuilds its controls when a setup check ends, so each step looks again before it acts.
+            foreach (var app in new[] { "ChatGPT / Codex", "Claude Desktop", "Claude Code" })
+            {
+                for (int tries = 0; !rhino.Output.Contains(": Rhino was added to " + app.Replace("ChatGPT / ", "")); tries++)
+                {
+                    Assert.True(tries < 60, "Setup never finished for " + app + ":\n" + rhino.Output);
+                    int from = rhino.Output.Length;
+                    rhino.Type("show");
+                    System.Threading.Thread.Sleep(500);
+                    var shown = rhino.Output.Substring(from);
+                    var setUp = Regex.Match(shown, @"(\d+) Button ""Set up""");
+                    var button = Regex.Match(shown, @"(\d+) Button ""Set up " + Regex.Escape(app) + "\"");
+                    if (!shown.Contains("Check setup again\"") || shown.Contains("Preparing")) continue;
+                    if (setUp.Success) rhino.Type("click " + setUp.Groups[1].Value);
+                    else if (button.Success) rhino.Type("click " + button.Groups[1].Value);
+                    else rhino.Type($"pick {Regex.Match(shown, @"(\d+) DropDown \[[^\]]*ChatGPT").Groups[1].Value} {app}");
+                }
+            }
+
+            var home = Path.Combine(rhino.ConfigDir, "home");
+            var written = new[] { Path.Combine(home, ".claude.json"), Path.Combine(rhino.ConfigDir, "Claude", "claude_desktop_config.json") }
+                .Select(f => (JObject)JObject.Parse(File.ReadAllText(f))["mcpServers"]["rhino"]).ToList();
+            var codex = CodexConfigWriter.ReadEntry(File.ReadAllText(Path.Combine(rhino.ConfigDir, "codex", "config.toml")));
+            var runtime = Path.Combine(rhino.ConfigDir, "data", "RhinoElnerio", "Desktop");
+            var launch = new[] { "-I", Path.Combine(runtime, "desktop_runtime.py"), "launch" };
+            var python = Path.Combine(Directory.GetDirectories(Path.Combine(runtime, "generations")).Single(), "env", "Scripts", "python.exe");
+            Assert.All(written, e => Assert.Equal(python, (string)e["command"]));
+            Assert.All(written, e => Assert.Equal(launch, e["args"].Values<string>()));
+            Assert.Equal(python, codex.Command);
+            Assert.Equal(launch, codex.Arguments);
+
+            var answers = Converse(python, launch, rhino.ConfigDir,
+                @"{""jsonrpc"":""2.0"",""id"":1,""method"":""initialize"",""params"":{}}",
+                @"{""jsonrpc"":""2.0"",""id"":2,""method"":""tools/list""}",
+                @"{""jsonrpc"":""2.0"",""id"":3,""method"":""tools/call"",""params"":{""name"":""add_box"",""arguments"":{""corner"":[0,0,0],""x"":2,""y"":3,""z"":4}}}",
+                @"{""jsonrpc"":""2.0"",""id"":4,""method"":""tools/call"",""params"":{""name"":""get_scene_info"",""arguments"":{}}}");
+            Assert.Equal("rhino", (string)answers[0]["result"]["serverInfo"]["name"]);
+            Assert.Contains("add_box", answers[1]["result"]["tools"].Select(t => (string)t["name"]));
+            Assert.False((bool)answers[2]["result"]["isError"]);
+            var box = JObject.Parse((string)answers[2]["result"]["content"][0]["text"]);
+            Assert.Contains((string)box["result"]["id"], (string)answers[3]["result"]["content"][0]["text"]);
+            rhino.Exit();
+        }
+
+        [Fact]
+        public void TheRhinoServerAnswersAToolCallWithAnErrorWhileMcpIsNotStarted()
+        {
+            var answer = Converse(TestEnvironment.DesktopRuntimePython, DesktopRuntimeSetup.Arguments, Path.Combine(TestEnvironment.Root, "no-rhino"),
+                @"{""jsonrpc"":""2.0"",""id"":1,""method"":""tools/call"",""params"":{""name"":""add_box"",""arguments"":{}}}").Single();
+            Assert.True((bool)answer["result"]["isError"]);
+            Assert.StartsWith("Rhino MCP is not running. Start MCP in Rhino", (string)answer["result"]["content"][0]["text"]);
         }
 
         [Fact]
@@ -229,10 +290,15 @@ namespace RhinoElnerio.Tests
                 File.WriteAllText(path, plain);
                 Assert.Empty(SettingsDialog.GetCodexStaleReasons());
 
-                // The managed launcher form also needs the prepared Desktop runtime, which is missing here.
-                Assert.True(CodexConfigWriter.TryApply("", python, null, out var managed, out _, DesktopRuntimeSetup.Arguments));
+                // The managed launcher form also needs the prepared Desktop runtime; a damaged one is reported for repair.
+                Assert.True(CodexConfigWriter.TryApply("", TestEnvironment.DesktopRuntimePython, null, out var managed, out _, DesktopRuntimeSetup.Arguments));
                 File.WriteAllText(path, managed);
-                Assert.Equal(new[] { "Desktop launcher is missing" }, SettingsDialog.GetCodexStaleReasons());
+                Assert.Empty(SettingsDialog.GetCodexStaleReasons());
+                var copied = Directory.GetFiles(Path.Combine(DesktopRuntimeSetup.Root, "generations"), "ToolContracts.json", SearchOption.AllDirectories).Single();
+                var intact = File.ReadAllBytes(copied);
+                File.AppendAllText(copied, " ");
+                try { Assert.Equal(new[] { "Desktop runtime is missing or incomplete; run setup to repair it" }, SettingsDialog.GetCodexStaleReasons()); }
+                finally { File.WriteAllBytes(copied, intact); }
             }
             finally
             {
@@ -353,7 +419,7 @@ namespace RhinoElnerio.Tests
             var skills = Path.Combine(rhino.AppDataDir, "skills");
             Directory.CreateDirectory(skills);
             File.WriteAllText(Path.Combine(skills, "mug_body.json"), "{\"id\":\"mug_body\",\"name\":\"Mug body\"}");
-            var repo = Path.Combine(rhino.ConfigDir, "Documents", "Projects", "rhino-elnerio"); // a checkout in the user's home
+            var repo = Path.Combine(rhino.ConfigDir, "home", "Documents", "Projects", "rhino-elnerio"); // a checkout in the user's home
             Directory.CreateDirectory(Path.Combine(repo, ".git"));
             Directory.CreateDirectory(Path.Combine(repo, "plugin", "RhinoMCP"));
 

@@ -35,5 +35,16 @@ namespace RhinoElnerio.Tests
 
         internal static string AppDataDir =>
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RhinoElnerio");
+
+        private static readonly Lazy<string> s_runtime = new Lazy<string>(() =>
+        {
+            string wheel = RhinoElnerio.UI.SettingsDialog.TryGetBundledWheel();
+            RhinoElnerio.AI.DesktopRuntimeSetup.Prepare(RhinoElnerio.AI.AgentCliClient.FindPython(), RhinoElnerio.UI.SettingsDialog.GetPluginResourcesDir(),
+                wheel, typeof(RhinoElnerio.UI.SettingsDialog).Assembly.GetName().Version.ToString(3));
+            return RhinoElnerio.AI.DesktopRuntimeSetup.GetLaunchSpec(wheel).Python;
+        });
+
+        /// <summary>The Desktop runtime's Python, the runtime prepared once per test run under this folder.</summary>
+        internal static string DesktopRuntimePython => s_runtime.Value;
     }
 }

@@ -329,7 +329,7 @@ namespace RhinoElnerio.AI
             }
         }
 
-        private static string FindPython()
+        internal static string FindPython()
         {
             var candidates = new System.Collections.Generic.List<string> { "python", "python3" };
 
