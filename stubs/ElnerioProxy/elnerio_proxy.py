@@ -16,35 +16,20 @@ Run:  python3 elnerio_proxy.py [--port N]   (prints `listening on http://127.0.0
 
 import argparse
 import json
+import os
 import sys
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+
+sys.path.insert(0, os.path.dirname(os.path.dirname(os.path.realpath(__file__))))
+from http_stand_in import StandInHandler, serve  # noqa: E402
 
 REFUSAL = json.dumps({"detail": "Trial or subscription check refused."}).encode("utf-8")
 
 
-class Handler(BaseHTTPRequestHandler):
-    protocol_version = "HTTP/1.1"
+class Handler(StandInHandler):
     server_version = "ElnerioProxyStandIn/1.0"
 
-    def log_message(self, fmt, *args):
-        sys.stderr.write("%s %s\n" % (self.log_date_time_string(), fmt % args))
-
-    def drain_body(self):
-        if "chunked" in (self.headers.get("Transfer-Encoding") or "").lower():
-            while True:
-                size = int(self.rfile.readline().split(b";")[0].strip() or b"0", 16)
-                if size == 0:
-                    while self.rfile.readline() not in (b"\r\n", b"\n", b""):
-                        pass
-                    return
-                self.rfile.read(size)
-                self.rfile.readline()
-        length = int(self.headers.get("Content-Length") or 0)
-        if length > 0:
-            self.rfile.read(length)
-
     def refuse(self):
-        self.drain_body()
+        self.read_body()
         self.send_response(401)
         self.send_header("Content-Type", "application/json")
         self.send_header("Content-Length", str(len(REFUSAL)))
@@ -59,15 +44,7 @@ def main():
     ap = argparse.ArgumentParser(description="Stand-in for the hosted Elnerio proxy (always refuses, 401).")
     ap.add_argument("--port", type=int, default=0, help="port on 127.0.0.1 (0 = pick a free one)")
     args = ap.parse_args()
-    server = ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
-    server.daemon_threads = True
-    print("listening on http://127.0.0.1:%d" % server.server_address[1], flush=True)
-    try:
-        server.serve_forever()
-    except KeyboardInterrupt:
-        pass
-    finally:
-        server.server_close()
+    serve(Handler, args.port)
 
 
 if __name__ == "__main__":
