@@ -73,7 +73,7 @@ def list_tools():
 def call_tool(params):
     try:
         reply = call_rhino(params.get("name"), params.get("arguments") or {})
-    except (OSError, ConnectionError) as e:
+    except OSError as e:
         return {"content": [{"type": "text", "text": NOT_RUNNING + " (" + str(e) + ")"}], "isError": True}
     return {"content": [{"type": "text", "text": json.dumps(reply)}], "isError": reply.get("success") is False}
 
@@ -95,7 +95,7 @@ def handle(message):
             result = call_tool(params)
         else:
             return {"jsonrpc": "2.0", "id": message["id"], "error": {"code": -32601, "message": "Method not found: %s" % method}}
-    except (OSError, ConnectionError) as e:
+    except OSError as e:
         return {"jsonrpc": "2.0", "id": message["id"], "error": {"code": -32603, "message": NOT_RUNNING + " (" + str(e) + ")"}}
     return {"jsonrpc": "2.0", "id": message["id"], "result": result}
 

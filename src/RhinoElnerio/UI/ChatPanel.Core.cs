@@ -280,7 +280,7 @@ namespace RhinoElnerio.UI
             // The chat page ships in Resources/ and speaks the same bridge as the compatibility page.
             try
             {
-                string page = File.ReadAllText(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Resources", "chat.html"));
+                string page = File.ReadAllText(Path.Combine(SettingsDialog.GetPluginResourcesDir(), "chat.html"));
                 File.WriteAllText(ChatHtmlTempFile, useTitleBridge ? page.Replace("var webView2=false", "var webView2=true") : page, Encoding.UTF8);
                 _webView.Url = new Uri(ChatHtmlTempFile);
             }
