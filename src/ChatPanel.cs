@@ -626,7 +626,7 @@ namespace RhinoElnerio.UI
 
         private string InjectModeHandoff(string prompt)
         {
-            if (string.IsNullOrWhiteSpace(_pendingModeHandoffSummary))
+            if (string.IsNullOrWhiteSpace(prompt) || string.IsNullOrWhiteSpace(_pendingModeHandoffSummary))
                 return prompt;
             string summary = _pendingModeHandoffSummary;
             _pendingModeHandoffSummary = null;

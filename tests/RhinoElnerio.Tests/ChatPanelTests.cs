@@ -79,6 +79,38 @@ namespace RhinoElnerio.Tests
         }
 
         [Fact]
+        public void EmptySendAfterAModeSwitchSendsNothingAndTheNextMessageCarriesTheContext()
+        {
+            using var provider = new StandInServer("AiProvider/ai_provider.py");
+            var panel = OpenPanel(ChatOrchestratorTests.Byok(provider));
+            try
+            {
+                TypeAndSend(panel, "add_point {\"location\":[7,7,7]}");
+                PumpUntil(() => Field<Button>(panel, "_nativeSendButton").Text == "Send" && Transcript(panel).Contains("Tool result: "), "the first turn");
+                var modes = Field<DropDown>(panel, "_nativeModeDropdown");
+                modes.SelectedIndex = 2;
+                modes.SelectedIndex = 0;
+                int points = ChatOrchestratorTests.CountPoints(), posts = provider.Posts;
+
+                TypeAndSend(panel, "");
+                for (int i = 0; i < 100; i++) { RhinoApp.PumpOnce(); System.Threading.Thread.Sleep(10); }
+                Assert.Equal(posts, provider.Posts);
+                Assert.Equal(points, ChatOrchestratorTests.CountPoints());
+
+                // Only the carried-over context names a tool, so the reply to this message runs it.
+                TypeAndSend(panel, "what now?");
+                PumpUntil(() =>
+                {
+                    var text = Transcript(panel);
+                    int you = text.IndexOf("You: what now?");
+                    return you >= 0 && text.IndexOf("Tool result: ", you) > 0;
+                }, "the reply");
+                Assert.Equal(points + 1, ChatOrchestratorTests.CountPoints());
+            }
+            finally { panel.Dispose(); }
+        }
+
+        [Fact]
         public void OptedInTurnSendsItsTraceAndTheGoodButtonItsRatingWhereTheSettingPoints()
         {
             using var provider = new StandInServer("AiProvider/ai_provider.py");

@@ -13,6 +13,10 @@ namespace RhinoElnerio.Tests
     internal sealed class StandInServer : IDisposable
     {
         private readonly Process _process;
+        private int _posts;
+
+        /// <summary>How many POST requests the stand-in has logged so far.</summary>
+        internal int Posts => System.Threading.Volatile.Read(ref _posts);
 
         internal int Port { get; }
         internal string BaseUrl => "http://127.0.0.1:" + Port;
@@ -28,7 +32,7 @@ namespace RhinoElnerio.Tests
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
             };
             _process = Process.Start(start);
-            _process.ErrorDataReceived += (s, e) => { };
+            _process.ErrorDataReceived += (s, e) => { if (e.Data?.Contains("\"POST ") == true) System.Threading.Interlocked.Increment(ref _posts); };
             _process.BeginErrorReadLine();
             var line = _process.StandardOutput.ReadLine() ?? "";
             var port = Regex.Match(line, @"listening on http://127\.0\.0\.1:(\d+)");
