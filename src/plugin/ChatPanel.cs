@@ -907,7 +907,8 @@ namespace RhinoElnerio.UI
                 var useScriptedHint = _ghSubMode == "scripted" || IsAlgorithmicGhPrompt(effectiveData);
                 if (useScriptedHint && _ghSubMode != "scripted")
                     ShowSystemMessageUi("Using scripted strategy (algorithmic request).");
-                await HandleUserMessageAsync((useScriptedHint ? ByokGhScriptedPrefix : ByokGhModePrefix) + effectiveData, "gh", useScriptedHint ? "gh_scripted_via_chat" : "gh_via_chat");
+                var ghPrefix = string.IsNullOrWhiteSpace(effectiveData) ? "" : useScriptedHint ? ByokGhScriptedPrefix : ByokGhModePrefix;
+                await HandleUserMessageAsync(ghPrefix + effectiveData, "gh", useScriptedHint ? "gh_scripted_via_chat" : "gh_via_chat");
             }
             else
             {

@@ -106,6 +106,14 @@ namespace RhinoElnerio.Tests
                     return you >= 0 && text.IndexOf("Tool result: ", you) > 0;
                 }, "the reply");
                 Assert.Equal(points + 1, ChatOrchestratorTests.CountPoints());
+
+                PumpUntil(() => Field<Button>(panel, "_nativeSendButton").Text == "Send", "the end of the turn");
+                modes.SelectedIndex = 1; // Grasshopper
+                posts = provider.Posts;
+                TypeAndSend(panel, "");
+                for (int i = 0; i < 100; i++) { RhinoApp.PumpOnce(); System.Threading.Thread.Sleep(10); }
+                Assert.Equal(posts, provider.Posts);
+                modes.SelectedIndex = 0; // the mode is saved for the next panel
             }
             finally { panel.Dispose(); }
         }
