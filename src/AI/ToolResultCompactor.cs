@@ -333,10 +333,11 @@ namespace RhinoElnerio.AI
             try
             {
                 var parsed = JObject.Parse(raw);
-                var output = parsed["output"]?.ToString() ?? parsed["result"]?.ToString();
+                var key = parsed["output"] != null ? "output" : "result";
+                var output = parsed[key]?.ToString();
                 if (output != null && output.Length > 500)
                 {
-                    parsed["output"] = output.Substring(0, 500) + "\n[...truncated, " + output.Length + " chars total]";
+                    parsed[key] = output.Substring(0, 500) + "\n[...truncated, " + output.Length + " chars total]";
                     return JsonHelper.ToJson(parsed, Formatting.None);
                 }
                 return raw;
