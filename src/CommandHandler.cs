@@ -44,6 +44,13 @@ namespace RhinoElnerio
             }
 
             // Stage 3: containment — both axis points must lie on the profile plane.
+            // A line lies in many planes; use the one through the line and the axis.
+            if (profile.IsLinear(tol))
+            {
+                Point3d a = profile.PointAtStart, b = profile.PointAtEnd;
+                bool startOnLine = new Line(a, b).DistanceTo(axisStart, false) <= tol;
+                profilePlane = new Plane(a, b, startOnLine ? axisEnd : axisStart);
+            }
             double distToStart = Math.Abs(profilePlane.DistanceTo(axisStart));
             double distToEnd = Math.Abs(profilePlane.DistanceTo(axisEnd));
 
@@ -127,7 +134,7 @@ namespace RhinoElnerio
             double tol = Doc.ModelAbsoluteTolerance;
             double angleTol = Doc.ModelAngleToleranceRadians;
 
-            var surface = NurbsSurface.CreateNetworkSurface(uCurves, 1, 0, vCurves, 1, 0, tol, angleTol, tol, out var errorCode);
+            var surface = NurbsSurface.CreateNetworkSurface(uCurves, 1, 0, vCurves, 1, 0, tol, tol, angleTol, out var errorCode);
             if (surface == null || errorCode != 0)
             {
                 throw new InvalidOperationException($"Network surface failed (error code {errorCode}).");
