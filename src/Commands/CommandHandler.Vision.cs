@@ -394,6 +394,7 @@ namespace RhinoElnerio
             if (!File.Exists(imagePath)) throw new ArgumentException($"Image file not found: '{imagePath}'");
 
             int gridStep = p["sample_grid"]?.Value<int>() ?? 10;
+            if (gridStep <= 0) throw new ArgumentException($"sample_grid must be a positive integer, got {gridStep}.");
             double scale = p["scale"]?.Value<double>() ?? 1.0;
             Point3d origin = p["origin"] != null ? GetPoint(p["origin"])! : Point3d.Origin;
             string? preset = p["preset"]?.ToString()?.ToLowerInvariant();
