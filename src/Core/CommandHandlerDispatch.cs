@@ -494,7 +494,10 @@ namespace RhinoElnerio
             => ResolveToGuid(ExtractGuidString(Require(p, key)), key);
 
         private static Guid[] GetGuids(JObject p, string key)
-            => Require(p, key).Select(t => ResolveToGuid(ExtractGuidString(t), key)).ToArray();
+        {
+            var v = Require(p, key);
+            return (v as JArray ?? new JArray(v)).Select(t => ResolveToGuid(ExtractGuidString(t), key)).ToArray();
+        }
         private static T GetOptional<T>(JObject p, string key, T defaultValue)
         {
             var value = p[key];

@@ -104,7 +104,7 @@ public static partial class CommandHandler
         if (idsToken is not null)
         {
             Doc.Objects.UnselectAll();
-            foreach (var idToken in idsToken)
+            foreach (var idToken in idsToken as JArray ?? new JArray(idsToken))
             {
                 var obj = FindObjectOrThrow(new Guid(idToken.ToString()));
                 obj.Select(true);

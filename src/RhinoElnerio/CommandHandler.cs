@@ -604,7 +604,7 @@ public static partial class CommandHandler
         string fileName = SanitizePath(Require(p, "path").ToString());
 
         var idsToken = p["object_ids"];
-        if (idsToken != null && idsToken.HasValues)
+        if (idsToken != null && (idsToken.HasValues || idsToken.Type == JTokenType.String))
         {
             var ids = GetGuids(p, "object_ids");
             Doc.Objects.UnselectAll();

@@ -198,9 +198,9 @@ namespace RhinoElnerio
                 // ── Object Management ──
                 ["delete_objects"] = p =>
                 {
-                    if (p["object_ids"] is JArray arr)
+                    if (p["object_ids"] is JToken ids)
                     {
-                        foreach (var t in arr)
+                        foreach (var t in ids as JArray ?? new JArray(ids))
                         {
                             var g = GetGuid(new JObject { ["id"] = t.Value<string>() }, "id");
                             Doc.Objects.Delete(g, true);
