@@ -368,7 +368,7 @@ namespace RhinoElnerio
             double r = Require(p, "radius").Value<double>();
             double h = Require(p, "height").Value<double>();
 
-            var plane = new Plane(center, Vector3d.ZAxis);
+            var plane = new Plane(center + Vector3d.ZAxis * h, -Vector3d.ZAxis);
             var cone = new Cone(plane, h, r);
             Guid id = Doc.Objects.AddBrep(cone.ToBrep(true));
             Doc.Views.Redraw();

@@ -592,11 +592,12 @@ namespace Rhino.Geometry
         public bool IsValid => Radius > 0 && Height != 0;
         public Brep ToBrep(bool capBottom)
         {
-            var c = new Circle(Plane, Radius);
-            var bb = c.BoundingBox; bb.Union(Plane.Origin + Plane.Normal * Height);
+            // The apex is at the plane's origin, the base circle a height along its normal.
+            var c = new Circle(new Plane(Plane.Origin + Plane.Normal * Height, Plane.XAxis, Plane.YAxis), Radius);
+            var bb = c.BoundingBox; bb.Union(Plane.Origin);
             double slant = Math.Sqrt(Radius * Radius + Height * Height);
             double area = Math.PI * Radius * slant + (capBottom ? Math.PI * Radius * Radius : 0);
-            return Brep.FromSolid(bb, capBottom ? Math.PI * Radius * Radius * Math.Abs(Height) / 3 : 0, area, Plane.Origin + Plane.Normal * (Height / 4), capBottom ? 2 : 1);
+            return Brep.FromSolid(bb, capBottom ? Math.PI * Radius * Radius * Math.Abs(Height) / 3 : 0, area, Plane.Origin + Plane.Normal * (Height * 3 / 4), capBottom ? 2 : 1);
         }
     }
 
