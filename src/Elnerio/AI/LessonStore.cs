@@ -182,7 +182,16 @@ namespace RhinoElnerio.AI
                     return JsonConvert.DeserializeObject<List<Lesson>>(json) ?? new List<Lesson>();
                 }
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                try
+                {
+                    string backupPath = LessonsPath + "." + DateTime.UtcNow.ToString("yyyyMMddHHmmss") + ".bak";
+                    File.Copy(LessonsPath, backupPath, false);
+                    Rhino.RhinoApp.WriteLine($"[Rhino Elnerio] Could not read lessons file; a copy was kept at \"{backupPath}\"");
+                }
+                catch (Exception) { }
+            }
             return new List<Lesson>();
         }
 
