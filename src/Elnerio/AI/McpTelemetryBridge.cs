@@ -191,7 +191,7 @@ namespace RhinoElnerio.AI
                     // otherwise script_mode exec/create markers indicate
                     // 'script'; otherwise the session defaults to 'chat'.
                     string callMode = InferMcpMode(command);
-                    if (callMode == "gh")
+                    if (callMode == "gh" || expanded.Any(e => InferMcpMode(e.ToolName) == "gh"))
                         _sessionMode = "gh";
                     else if (_sessionMode == "chat" && callMode == "script")
                         _sessionMode = "script";
@@ -418,7 +418,7 @@ namespace RhinoElnerio.AI
             if (string.IsNullOrWhiteSpace(command)) return "chat";
             string c = command.Trim().ToLowerInvariant();
             if (c == "execute_python" || c == "execute_csharp") return "script";
-            if (c.Contains("grasshopper") || c.StartsWith("gh_")) return "gh";
+            if (c.Contains("grasshopper") || c.StartsWith("gh_") || c.Contains("_gh_")) return "gh";
             return "chat";
         }
 
