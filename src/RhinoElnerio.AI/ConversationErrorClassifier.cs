@@ -87,7 +87,7 @@ namespace RhinoElnerio.AI
             if (failures.Count == 0)
                 return null;
 
-            var grouped = events.GroupBy(e => e.ToolName ?? "");
+            var grouped = events.Where(e => failures.Any(f => f.ToolName == e.ToolName)).GroupBy(e => e.ToolName ?? "");
             if (grouped.Any(group =>
                 group.Count() >= 2 &&
                 group.Select(ev => JsonConvert.SerializeObject(ev.KeyParams ?? new Dictionary<string, object>())).Distinct(StringComparer.Ordinal).Count() > 1))
