@@ -366,7 +366,7 @@ namespace RhinoElnerio.AI
                 case "recovery":
                     return new Correction
                     {
-                        Id = ("auto_" + pattern.Id).Substring(0, Math.Min(20, ("auto_" + pattern.Id).Length)),
+                        Id = "auto_" + pattern.Id,
                         TriggerTool = pattern.TriggerTool,
                         TriggerError = pattern.TriggerError ?? "unknown",
                         Context = $"Auto-captured: {pattern.TriggerTool} fails with {pattern.TriggerError}, " +
@@ -383,7 +383,7 @@ namespace RhinoElnerio.AI
                 case "ordering":
                     return new Correction
                     {
-                        Id = ("auto_" + pattern.Id).Substring(0, Math.Min(20, ("auto_" + pattern.Id).Length)),
+                        Id = "auto_" + pattern.Id,
                         TriggerTool = pattern.RecoveryTool,
                         TriggerError = "ordering",
                         Context = $"Auto-captured: {pattern.RecoveryAction} " +
@@ -398,7 +398,7 @@ namespace RhinoElnerio.AI
                 case "parameter":
                     return new Correction
                     {
-                        Id = ("auto_" + pattern.Id).Substring(0, Math.Min(20, ("auto_" + pattern.Id).Length)),
+                        Id = "auto_" + pattern.Id,
                         TriggerTool = pattern.TriggerTool,
                         TriggerError = pattern.TriggerError ?? "parameter_out_of_range",
                         Context = $"Auto-captured parameter pattern for {pattern.TriggerTool}: {pattern.RecoveryAction} " +
