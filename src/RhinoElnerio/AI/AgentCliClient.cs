@@ -741,6 +741,8 @@ namespace RhinoElnerio.AI
             {
                 if (_process != null && !_process.HasExited)
                 {
+                    if (string.Equals(_process.StartInfo.FileName, "cmd.exe", System.StringComparison.OrdinalIgnoreCase))
+                        CodexClient.KillTree(_process.Id);
                     _process.Kill();
                 }
             }

@@ -316,9 +316,26 @@ namespace RhinoElnerio.AI
             try
             {
                 if (_process != null && !_process.HasExited)
+                {
+                    if (string.Equals(_process.StartInfo.FileName, "cmd.exe", StringComparison.OrdinalIgnoreCase))
+                        KillTree(_process.Id);
                     _process.Kill();
+                }
             }
             catch { }
+        }
+
+        internal static void KillTree(int pid)
+        {
+            var psi = new ProcessStartInfo("taskkill", "/T /F /PID " + pid.ToString(CultureInfo.InvariantCulture))
+            {
+                UseShellExecute = false,
+                CreateNoWindow = true
+            };
+            using (var killer = Process.Start(psi))
+            {
+                killer?.WaitForExit();
+            }
         }
 
         public void Dispose()
