@@ -57,7 +57,8 @@ public static partial class CommandHandler
         var name = Require(p, "name").ToString();
         var layer = Doc.Layers.FindName(name);
         if (layer == null) throw new Exception($"Layer '{name}' not found.");
-        Doc.Layers.Delete(layer.Index, true);
+        if (!Doc.Layers.Delete(layer.Index, true))
+            throw new InvalidOperationException($"Layer '{name}' could not be deleted.");
         return new { deletedLayer = name };
     }
     static object SetLayerColor(JObject p)
@@ -129,6 +130,7 @@ public static partial class CommandHandler
         var mat = new Material { DiffuseColor = System.Drawing.Color.FromArgb(r, g, b), Name = $"Material_{layerName}" };
         int matIdx = Doc.Materials.Add(mat);
         layer.RenderMaterialIndex = matIdx;
+        Doc.Layers.Modify(layer, layer.Index, true);
         Doc.Views.Redraw();
         return new { layer = layerName, materialIndex = matIdx };
     }
