@@ -251,6 +251,7 @@ namespace RhinoElnerio
             var name = (Require(p, "name"))!.ToString();
             var ids = GetGuids(p, "ids");
             int groupIndex = Doc.Groups.Add(name);
+            if (groupIndex < 0) throw new ArgumentException($"Group '{name}' could not be created.");
             foreach (var id in ids)
             {
                 FindObjectOrThrow(id);
@@ -323,7 +324,7 @@ namespace RhinoElnerio
             var remainingGroups = currentGroups.Where(g => g != groupIndex).ToArray();
             obj.Attributes.RemoveFromAllGroups();
             foreach (var g in remainingGroups)
-                Doc.Groups.AddToGroup(g, id);
+                obj.Attributes.AddToGroup(g);
             obj.CommitChanges();
 
             return new { group = groupName, objectId = id.ToString() };
