@@ -97,7 +97,9 @@ namespace RhinoElnerio
                 }
             }
 
-            // Level 4: large-shift fallback with a relaxed tolerance.
+            // Level 4: large-shift probe with a relaxed tolerance. Its result is
+            // only reported in the diagnostics and never replaces the originals.
+            bool largeShiftSucceeds = false;
             if (result == null || result.Length == 0)
             {
                 var bigNudge = Transform.Translation(1.0, 1.0, 0);
@@ -107,7 +109,8 @@ namespace RhinoElnerio
                     copy.Transform(bigNudge);
                     return copy;
                 }).ToArray();
-                result = booleanFunc(setA, bigShiftedB, Math.Max(tol * 10.0, 0.01));
+                var bigShiftResult = booleanFunc(setA, bigShiftedB, Math.Max(tol * 10.0, 0.01));
+                largeShiftSucceeds = bigShiftResult != null && bigShiftResult.Length > 0;
             }
 
             // All levels failed — diagnose and throw
@@ -123,7 +126,7 @@ namespace RhinoElnerio
                     $"{operationName} failed — source objects have NOT been deleted. " +
                     $"[DIAG: first({idsA.Length}): solid={solidA}, bb=[{bbA.Min.X:F1},{bbA.Min.Y:F1},{bbA.Min.Z:F1}]-[{bbA.Max.X:F1},{bbA.Max.Y:F1},{bbA.Max.Z:F1}]; " +
                     $"second({idsB.Length}): solid={solidB}, bb=[{bbB.Min.X:F1},{bbB.Min.Y:F1},{bbB.Min.Z:F1}]-[{bbB.Max.X:F1},{bbB.Max.Y:F1},{bbB.Max.Z:F1}]; " +
-                    $"coaxial={coaxialContained}, tol={tol}]");
+                    $"coaxial={coaxialContained}, tol={tol}, largeShiftSucceeds={largeShiftSucceeds}]");
             }
 
             // Success — delete originals only after we have a result
