@@ -121,6 +121,11 @@ public static partial class CommandHandler
         if (fillets is null || fillets.Length == 0)
             throw new InvalidOperationException("Fillet curves failed.");
         var ids = fillets.Select(c => Doc.Objects.AddCurve(c).ToString()).ToList();
+        if (trim || join)
+        {
+            Doc.Objects.Delete(idA, quiet: true);
+            Doc.Objects.Delete(idB, quiet: true);
+        }
         Doc.Views.Redraw();
         return new { ids };
     }
