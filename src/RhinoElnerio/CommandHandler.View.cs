@@ -63,8 +63,7 @@ public static partial class CommandHandler
         var view = Doc.Views.ActiveView;
         if (view is null) throw new InvalidOperationException("No active viewport.");
         var viewport = view.ActiveViewport;
-        viewport.SetCameraLocation(cameraLocation, true);
-        viewport.SetCameraTarget(target, true);
+        viewport.SetCameraLocations(target, cameraLocation);
         if (lensLength.HasValue)
             viewport.Camera35mmLensLength = lensLength.Value;
         view.Redraw();
