@@ -570,18 +570,31 @@ public static partial class CommandHandler
         var objA = FindObjectOrThrow(idA).Geometry;
         var objB = FindObjectOrThrow(idB).Geometry;
 
-        // Start from bounding box centers; refine with closest points for curve pairs and breps
+        // Start from bounding box centers; refine with closest points for curves, meshes and breps
         var ptA = objA.GetBoundingBox(true).Center;
         var ptB = objB.GetBoundingBox(true).Center;
 
         if (objA is Curve crvA && objB is Curve crvB)
         {
-            if (crvA.ClosestPoint(crvB.PointAtStart, out double tA) &&
-                crvB.ClosestPoint(crvA.PointAt(tA), out double tB))
+            if (crvA.ClosestPoints(crvB, out Point3d cA, out Point3d cB))
             {
-                ptA = crvA.PointAt(tA);
-                ptB = crvB.PointAt(tB);
+                ptA = cA;
+                ptB = cB;
             }
+        }
+        else if (objA is Curve crvC && crvC.ClosestPoints(new[] { AsClosestTarget(objB) }, out Point3d onCrvA, out Point3d onObjB, out _))
+        {
+            ptA = onCrvA;
+            ptB = onObjB;
+        }
+        else if (objB is Curve crvD && crvD.ClosestPoints(new[] { AsClosestTarget(objA) }, out Point3d onCrvB, out Point3d onObjA, out _))
+        {
+            ptA = onObjA;
+            ptB = onCrvB;
+        }
+        else if (objA is Mesh meshA && objB is Mesh meshB)
+        {
+            ClosestMeshPoints(meshA, meshB, ref ptA, ref ptB);
         }
         else if (objA is Brep brepA)
         {
@@ -597,6 +610,37 @@ public static partial class CommandHandler
             point_a = new[] { ptA.X, ptA.Y, ptA.Z },
             point_b = new[] { ptB.X, ptB.Y, ptB.Z },
         };
+    }
+
+    private static GeometryBase AsClosestTarget(GeometryBase g)
+    {
+        return g is Mesh m ? Brep.CreateFromMesh(m, true) : g;
+    }
+
+    private static void ClosestMeshPoints(Mesh a, Mesh b, ref Point3d ptA, ref Point3d ptB)
+    {
+        var brepB = Brep.CreateFromMesh(b, true);
+        double best = double.MaxValue;
+        for (int i = 0; i < a.TopologyEdges.Count; i++)
+        {
+            var edge = new LineCurve(a.TopologyEdges.EdgeLine(i));
+            if (edge.ClosestPoints(new GeometryBase[] { brepB }, out Point3d onA, out Point3d onB, out _) && onA.DistanceTo(onB) < best)
+            {
+                best = onA.DistanceTo(onB);
+                ptA = onA;
+                ptB = onB;
+            }
+        }
+        foreach (var v in b.Vertices.ToPoint3dArray())
+        {
+            var onA = a.ClosestPoint(v);
+            if (onA.DistanceTo(v) < best)
+            {
+                best = onA.DistanceTo(v);
+                ptA = onA;
+                ptB = v;
+            }
+        }
     }
 
     private static object ExportFile(JObject p)
@@ -619,7 +663,11 @@ public static partial class CommandHandler
         }
         else
         {
+            Doc.Objects.UnselectAll();
+            foreach (var obj in Doc.Objects)
+                obj.Select(true);
             bool ok = RhinoApp.RunScript($"_-Export \"{fileName}\" _Enter", false);
+            Doc.Objects.UnselectAll();
             if (!ok) throw new InvalidOperationException($"Export to '{fileName}' failed.");
             return new { path = fileName, exported = Doc.Objects.Count };
         }

@@ -159,6 +159,63 @@ namespace Rhino.Geometry
             if (!ClosestPoint(testPoint, out t)) return false;
             return maximumDistance <= 0 || PointAt(t).DistanceTo(testPoint) <= maximumDistance;
         }
+        // Nearest points of two polylines: the nearest pair over all segment pairs.
+        public bool ClosestPoints(Curve otherCurve, out Point3d pointOnThisCurve, out Point3d pointOnOtherCurve)
+        {
+            pointOnThisCurve = pointOnOtherCurve = Point3d.Unset;
+            double best = double.MaxValue;
+            for (int i = 0; i + 1 < Pts.Count; i++)
+                for (int j = 0; j + 1 < otherCurve.Pts.Count; j++)
+                {
+                    SegmentClosest(new Line(Pts[i], Pts[i + 1]), new Line(otherCurve.Pts[j], otherCurve.Pts[j + 1]), out var a, out var b);
+                    if (a.DistanceTo(b) < best) { best = a.DistanceTo(b); pointOnThisCurve = a; pointOnOtherCurve = b; }
+                }
+            return best < double.MaxValue;
+        }
+        // Curves are measured exactly; other geometry against points sampled along this curve.
+        public bool ClosestPoints(IEnumerable<GeometryBase> geometry, out Point3d pointOnCurve, out Point3d pointOnObject, out int whichGeometry)
+        {
+            pointOnCurve = pointOnObject = Point3d.Unset; whichGeometry = -1;
+            double best = double.MaxValue; int k = -1;
+            foreach (var g in geometry)
+            {
+                k++;
+                Point3d a = Point3d.Unset, b = Point3d.Unset;
+                if (g is Curve c) ClosestPoints(c, out a, out b);
+                else if (g is Brep brep)
+                {
+                    double bd = double.MaxValue;
+                    foreach (var p in SamplePoints(64)) { var q = brep.ClosestPoint(p); if (q.DistanceTo(p) < bd) { bd = q.DistanceTo(p); a = p; b = q; } }
+                }
+                if (a.IsValid && b.IsValid && a.DistanceTo(b) < best) { best = a.DistanceTo(b); pointOnCurve = a; pointOnObject = b; whichGeometry = k; }
+            }
+            return whichGeometry >= 0;
+        }
+        private IEnumerable<Point3d> SamplePoints(int perSegment)
+        {
+            for (int i = 0; i + 1 < Pts.Count; i++)
+                for (int s = 0; s <= perSegment; s++) yield return Pts[i] + (Pts[i + 1] - Pts[i]) * ((double)s / perSegment);
+        }
+        private static void SegmentClosest(Line p, Line q, out Point3d onP, out Point3d onQ)
+        {
+            Vector3d d1 = p.Direction, d2 = q.Direction, r = p.From - q.From;
+            double a = d1 * d1, e = d2 * d2, f = d2 * r, s = 0, t = 0;
+            if (a <= 1e-12 && e > 1e-12) t = RhinoMath.Clamp(f / e, 0, 1);
+            else if (a > 1e-12)
+            {
+                double c = d1 * r;
+                if (e <= 1e-12) s = RhinoMath.Clamp(-c / a, 0, 1);
+                else
+                {
+                    double b = d1 * d2, denom = a * e - b * b;
+                    s = denom > 1e-12 ? RhinoMath.Clamp((b * f - c * e) / denom, 0, 1) : 0;
+                    t = (b * s + f) / e;
+                    if (t < 0) { t = 0; s = RhinoMath.Clamp(-c / a, 0, 1); }
+                    else if (t > 1) { t = 1; s = RhinoMath.Clamp((b - c) / a, 0, 1); }
+                }
+            }
+            onP = p.PointAt(s); onQ = q.PointAt(t);
+        }
 
         public double[] DivideByCount(int segmentCount, bool includeEnds, out Point3d[] points)
         {
@@ -1066,6 +1123,7 @@ namespace Rhino.Geometry
         public bool SetVertex(int index, Point3d vertex) { Items[index] = new Point3f((float)vertex.X, (float)vertex.Y, (float)vertex.Z); return true; }
         public bool SetVertex(int index, double x, double y, double z) => SetVertex(index, new Point3d(x, y, z));
         public void Clear() => Items.Clear();
+        public Point3d[] ToPoint3dArray() => Items.Select(p => (Point3d)p).ToArray();
         public IEnumerator<Point3f> GetEnumerator() => Items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -1109,6 +1167,27 @@ namespace Rhino.Geometry
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
+    // The mesh's distinct edges, built from its faces.
+    public class MeshTopologyEdgeList
+    {
+        private readonly List<Line> _edges = new List<Line>();
+        internal MeshTopologyEdgeList(Mesh mesh)
+        {
+            var seen = new HashSet<(int, int)>();
+            foreach (var f in mesh.Faces)
+            {
+                var idx = f.IsQuad ? new[] { f.A, f.B, f.C, f.D } : new[] { f.A, f.B, f.C };
+                for (int i = 0; i < idx.Length; i++)
+                {
+                    int a = idx[i], b = idx[(i + 1) % idx.Length];
+                    if (seen.Add((Math.Min(a, b), Math.Max(a, b)))) _edges.Add(new Line(mesh.Vertices[a], mesh.Vertices[b]));
+                }
+            }
+        }
+        public int Count => _edges.Count;
+        public Line EdgeLine(int topologyEdgeIndex) => _edges[topologyEdgeIndex];
+    }
+
     public class MeshingParameters
     {
         public static MeshingParameters Default => new MeshingParameters();
@@ -1126,6 +1205,7 @@ namespace Rhino.Geometry
         public MeshVertexList Vertices => _vertices;
         public MeshFaceList Faces => _faces;
         public MeshNormalList Normals => _normals;
+        public MeshTopologyEdgeList TopologyEdges => new MeshTopologyEdgeList(this);
         public override bool IsValid => _vertices.Count > 0 && _faces.Count > 0 && _faces.All(f => f.A < _vertices.Count && f.B < _vertices.Count && f.C < _vertices.Count && f.D < _vertices.Count);
         protected override IEnumerable<Point3d> BoxPoints() => _vertices.Select(p => (Point3d)p);
         protected override void ApplyTransform(Transform xf)
