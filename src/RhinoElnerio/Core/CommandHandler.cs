@@ -160,7 +160,7 @@ namespace RhinoElnerio
                     var cid = GetGuid(p, "curve_id");
                     // AI can send: "section_or_profile" as string, object, or array
                     var rawProfile = p["section_or_profile"];
-                    string profile = "circle"; // safe fallback
+                    string profile = "curve"; // safe fallback
                     if (rawProfile is Newtonsoft.Json.Linq.JArray arr && arr.Count > 0)
                     {
                         var first = arr[0];
@@ -190,9 +190,9 @@ namespace RhinoElnerio
                         profileGeom = obj.Geometry;
                     }
                     var ext = Extrusion.Create(profileGeom as Curve, dist, true);
-                    if (ext != null) Doc.Objects.Add(ext);
+                    var extId = ext != null ? Doc.Objects.Add(ext) : Guid.Empty;
                     Doc.Views.Redraw();
-                    return new { id = cid.ToString(), extrusion_created = ext != null };
+                    return new { id = (ext != null ? extId : cid).ToString(), extrusion_created = ext != null };
                 },
 
                 // ── Object Management ──
@@ -306,7 +306,7 @@ namespace RhinoElnerio
                     if (p["points"] is JArray pts && pts.Count >= 3)
                     {
                         var ps = pts.Select(GetPoint).ToArray();
-                        var c = PolylineCurve.CreateControlPointCurve(ps);
+                        var c = new PolylineCurve(ps[ps.Length - 1].DistanceTo(ps[0]) > 0.01 ? ps.Concat(new[] { ps[0] }) : ps);
                         var id = Doc.Objects.AddCurve(c);
                         Doc.Views.Redraw();
                         return new { id = id.ToString() };
@@ -369,7 +369,7 @@ namespace RhinoElnerio
                     if (p["points"] is JArray roomPts && roomPts.Count >= 3)
                     {
                         var ps = roomPts.Select(GetPoint).ToArray();
-                        var c = PolylineCurve.CreateControlPointCurve(ps);
+                        var c = new PolylineCurve(ps[ps.Length - 1].DistanceTo(ps[0]) > 0.01 ? ps.Concat(new[] { ps[0] }) : ps);
                         var id = Doc.Objects.AddCurve(c);
                         // AddAnnotation can fail silently in headless RhinoCommon.
                         // Always ensure visible text exists as backup.
@@ -463,7 +463,7 @@ namespace RhinoElnerio
                             var closed = pts.Concat(new[] { pts[0] }).ToArray();
                             furnCmds.Add($"CreateLayer Name=\"{layerPath}\"");
                             furnCmds.Add($"CurrentLayer Name=\"{layerPath}\"");
-                            furnCmds.Add("_Circle");
+                            furnCmds.Add("_Polyline");
                             foreach (var pt in closed)
                                 furnCmds.Add($"{pt.X},{pt.Y},{pt.Z}");
                             furnCmds.Add($"0,0,0\n");
@@ -474,19 +474,19 @@ namespace RhinoElnerio
                             new Point3d(0, 0, 0.45), new Point3d(2.5, 0, 0.45), new Point3d(2.5, 0.8, 0.45), new Point3d(0, 0.8, 0.45));
                         furnCmds.Add("CreateLayer Name=\"Furniture::Living_Rug\"");
                         furnCmds.Add("CurrentLayer Name=\"Furniture::Living_Rug\"");
-                        furnCmds.Add("_Circle");
+                        furnCmds.Add("_Polyline");
                         foreach (var pt in new[] { new Point3d(0.3, 0.2, 0), new Point3d(2.2, 0.2, 0), new Point3d(2.2, 0.6, 0), new Point3d(0.3, 0.6, 0) })
                             furnCmds.Add($"{pt.X},{pt.Y},{pt.Z}");
                         furnCmds.Add("0,0,0\n");
                         furnCmds.Add("CreateLayer Name=\"Furniture::Living_CoffeeTable\"");
                         furnCmds.Add("CurrentLayer Name=\"Furniture::Living_CoffeeTable\"");
-                        furnCmds.Add("_Circle");
+                        furnCmds.Add("_Polyline");
                         foreach (var pt in new[] { new Point3d(1.0, 0.3, 0.45), new Point3d(1.8, 0.3, 0.45), new Point3d(1.8, 0.7, 0.45), new Point3d(1.0, 0.7, 0.45) })
                             furnCmds.Add($"{pt.X},{pt.Y},{pt.Z}");
                         furnCmds.Add("0,0,0\n");
                         furnCmds.Add("CreateLayer Name=\"Furniture::Living_Sofa\"");
                         furnCmds.Add("CurrentLayer Name=\"Furniture::Living_Sofa\"");
-                        furnCmds.Add("_Circle");
+                        furnCmds.Add("_Polyline");
                         foreach (var pt in new[] { new Point3d(0.2, 0.15, 0), new Point3d(1.5, 0.15, 0), new Point3d(1.5, 0.75, 0), new Point3d(0.2, 0.75, 0) })
                             furnCmds.Add($"{pt.X},{pt.Y},{pt.Z}");
                         furnCmds.Add("0,0,0\n");
@@ -494,7 +494,7 @@ namespace RhinoElnerio
                         // Kitchen (NE)
                         furnCmds.Add("CreateLayer Name=\"Furniture::Kitchen\"");
                         furnCmds.Add("CurrentLayer Name=\"Furniture::Kitchen\"");
-                        furnCmds.Add("_Circle");
+                        furnCmds.Add("_Polyline");
                         foreach (var pt in new[] { new Point3d(3.5, 2.8, 0.9), new Point3d(4.3, 2.8, 0.9), new Point3d(4.3, 3.3, 0.9), new Point3d(3.5, 3.3, 0.9) })
                             furnCmds.Add($"{pt.X},{pt.Y},{pt.Z}");
                         furnCmds.Add("0,0,0\n");
@@ -502,7 +502,7 @@ namespace RhinoElnerio
                         // Bedroom (NW)
                         furnCmds.Add("CreateLayer Name=\"Furniture::Bedroom\"");
                         furnCmds.Add("CurrentLayer Name=\"Furniture::Bedroom\"");
-                        furnCmds.Add("_Circle");
+                        furnCmds.Add("_Polyline");
                         foreach (var pt in new[] { new Point3d(0.5, 2.7, 0.45), new Point3d(2.3, 2.7, 0.45), new Point3d(2.3, 3.3, 0.45), new Point3d(0.5, 3.3, 0.45) })
                             furnCmds.Add($"{pt.X},{pt.Y},{pt.Z}");
                         furnCmds.Add("0,0,0\n");
@@ -510,7 +510,7 @@ namespace RhinoElnerio
                         // Bathroom (SE)
                         furnCmds.Add("CreateLayer Name=\"Furniture::Bathroom\"");
                         furnCmds.Add("CurrentLayer Name=\"Furniture::Bathroom\"");
-                        furnCmds.Add("_Circle");
+                        furnCmds.Add("_Polyline");
                         foreach (var pt in new[] { new Point3d(3.5, 0.3, 0.1), new Point3d(4.3, 0.3, 0.1), new Point3d(4.3, 0.9, 0.1), new Point3d(3.5, 0.9, 0.1) })
                             furnCmds.Add($"{pt.X},{pt.Y},{pt.Z}");
                         furnCmds.Add("0,0,0\n");
@@ -813,15 +813,16 @@ namespace RhinoElnerio
             plane.ClosestParameter(end, out ea, out eb);
             // Get annotation style from current dimension style
             var dimStyle = Doc.DimStyles.Current;
+            bool vertical = SysMath.Abs(eb - tb) > SysMath.Abs(ea - sa);
             var linearDim = LinearDimension.Create(
-                AnnotationType.Aligned,
+                AnnotationType.Rotated,
                 dimStyle,
                 plane,
                 Vector3d.XAxis,
                 plane.PointAt(sa, tb),
                 plane.PointAt(ea, eb),
-                plane.PointAt((sa + ea) * 0.5, tb + offset),
-                0.0);
+                vertical ? plane.PointAt(sa + offset, (tb + eb) * 0.5) : plane.PointAt((sa + ea) * 0.5, tb + offset),
+                vertical ? SysMath.PI / 2 : 0.0);
             if (linearDim == null) throw new InvalidOperationException("Failed to create linear dimension.");
             var id = Doc.Objects.AddLinearDimension(linearDim);
             Doc.Views.Redraw();
