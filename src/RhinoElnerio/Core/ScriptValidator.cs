@@ -43,8 +43,8 @@ namespace RhinoElnerio
         // Python calls and attributes that reach files, code evaluation, processes or the network.
         private static readonly (Regex Pattern, string Name)[] PythonBlocked =
         {
-            (new Regex(@"(?<![\w.])open\s*\("), "open()"),
-            (new Regex(@"(?<![\w.])exec\b"), "exec"),
+            (new Regex(@"(?<![\w.])(?:open|file)\s*\("), "open()/file()"),
+            (new Regex(@"(?<![\w.])exec(?:file)?\b"), "exec/execfile"),
             (new Regex(@"(?<![\w.])eval\s*\("), "eval()"),
             (new Regex(@"(?<![\w.])__import__\s*\("), "__import__()"),
             (new Regex(@"\bsubprocess\b"), "subprocess"),
@@ -52,6 +52,7 @@ namespace RhinoElnerio
             (new Regex(@"\bsocket\b"), "socket"),
             (new Regex(@"\burllib\d?\b"), "urllib"),
             (new Regex(@"\bctypes\b"), "ctypes"),
+            (new Regex(@"\bfrom\s+System\s+import\s*(?:\([^)]*|[^;\n]*)\b(?:IO|Net)\b"), "System.IO/System.Net"),
         };
 
         // .NET members that reach files, the network, processes or load code; shared by both languages
@@ -68,6 +69,9 @@ namespace RhinoElnerio
             (new Regex(@"\bReflection\b"), "Reflection"),
             (new Regex(@"\bActivator\b"), "Activator"),
             (new Regex(@"\bAssembly\s*\.\s*Load"), "Assembly.Load"),
+            (new Regex(@"\busing\s+\w+\s*=\s*(?:global\s*::\s*)?System\s*;"), "System alias"),
+            (new Regex(@"\bGetType\s*\(\s*[^\s)]"), "GetType(name)"),
+            (new Regex(@"\b(?:GetMethods?|GetConstructors?|InvokeMember)\b"), "GetMethod/InvokeMember"),
         };
 
         // Names the Python tool description says must be imported explicitly (nothing is preloaded).
@@ -81,7 +85,7 @@ namespace RhinoElnerio
         };
 
         private static readonly Regex PythonImport = new Regex(
-            @"^\s*(?:import\s+(?<mods>[\w.]+(?:\s+as\s+\w+)?(?:\s*,\s*[\w.]+(?:\s+as\s+\w+)?)*)|from\s+(?<from>[\w.]+)\s+import\b)",
+            @"(?:^|[;:])\s*(?:import\s+(?<mods>[\w.]+(?:\s+as\s+\w+)?(?:\s*,\s*[\w.]+(?:\s+as\s+\w+)?)*)|from\s+(?<from>[\w.]+)\s+import\b)",
             RegexOptions.Multiline);
 
         /// <summary>Validate an IronPython script for execute_python / generate_script.</summary>
