@@ -14,7 +14,8 @@ namespace RhinoElnerio
             if (string.IsNullOrWhiteSpace(name)) return;
             if (_guidToName.TryGetValue(id, out var oldName))
             {
-                _nameToGuid.Remove(oldName);
+                if (_nameToGuid.TryGetValue(oldName, out var owner) && owner == id)
+                    _nameToGuid.Remove(oldName);
             }
             _guidToName[id] = name;
             _nameToGuid[name] = id;
@@ -24,7 +25,8 @@ namespace RhinoElnerio
         {
             if (_guidToName.TryGetValue(id, out var name))
             {
-                _nameToGuid.Remove(name);
+                if (_nameToGuid.TryGetValue(name, out var owner) && owner == id)
+                    _nameToGuid.Remove(name);
                 _guidToName.Remove(id);
             }
         }
