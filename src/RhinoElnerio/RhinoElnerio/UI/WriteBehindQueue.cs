@@ -29,7 +29,7 @@ namespace RhinoElnerio.UI
                 }
                 try
                 {
-                    _queue.TryAdd(writeAction);
+                    _queue.Add(writeAction);
                 }
                 catch (InvalidOperationException)
                 {
