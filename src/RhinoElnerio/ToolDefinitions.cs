@@ -1086,6 +1086,10 @@ namespace RhinoElnerio.AI
                     {
                         prop["items"] = new JObject { ["type"] = "string" };
                     }
+                    else if (nameLower == "components" || nameLower == "connections")
+                    {
+                        prop["items"] = new JObject { ["type"] = "object" };
+                    }
                     else if (nameLower == "points" || nameLower == "vertices" || nameLower == "faces" || descLower.Contains("array of"))
                     {
                         prop["items"] = new JObject { ["type"] = "array", ["items"] = new JObject { ["type"] = "number" } };
