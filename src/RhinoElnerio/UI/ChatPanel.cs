@@ -16,6 +16,10 @@ namespace RhinoElnerio.UI
     {
         // ─── Persistence helpers — write-behind ──────────────
 
+        // Write-behind worker only: the id the first save of a still-unnamed chat got, and its generation.
+        private string _newChatId;
+        private int _newChatGen = -1;
+
         /// <summary>
         /// Save the current chat to disk via the write-behind queue (non-blocking).
         /// Updates _activeChatId if this is a brand-new chat.
@@ -40,9 +44,12 @@ namespace RhinoElnerio.UI
                 {
                     _writeBehindQueue.Enqueue(() =>
                     {
-                        string id = ChatHistoryStore.Save(snapshot, capturedId);
-                        if (!string.IsNullOrEmpty(id) && capturedId == null)
+                        var saveId = capturedId ?? (_newChatGen == capturedGen ? _newChatId : null);
+                        string id = ChatHistoryStore.Save(snapshot, saveId);
+                        if (!string.IsNullOrEmpty(id) && saveId == null)
                         {
+                            _newChatGen = capturedGen;
+                            _newChatId = id;
                             RunOnUi(() =>
                             {
                                 if (_chatGeneration == capturedGen)
@@ -130,6 +137,7 @@ namespace RhinoElnerio.UI
             }
 
             _activeChatId = chatId;
+            _chatGeneration++;
             _orchestrator?.ClearHistory();
 
             lock (_displayMessagesLock)
@@ -673,7 +681,7 @@ namespace RhinoElnerio.UI
                 return true;
             }
 
-            if (tcs == null)
+            if (tcs == null || tcs.Task.IsCompleted)
             {
                 ShowSystemMessageUi("[MCP relay] No external client is waiting. Type /exit-relay to leave relay mode.");
                 return true;
