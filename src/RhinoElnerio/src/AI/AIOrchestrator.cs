@@ -1158,6 +1158,11 @@ namespace RhinoElnerio.AI
                 int keepStart = 1; // index 0 has context injection
                 int removeCount = _messages.Count - keepRecent;
                 if (removeCount <= keepStart) return;
+                // Tool results must not outlive the tool_use message they answer.
+                while (removeCount < _messages.Count - 1
+                       && _messages[removeCount]["role"]?.ToString() == "user"
+                       && (_messages[removeCount]["content"] as JArray)?.Any(b => b["type"]?.ToString() == "tool_result") == true)
+                    removeCount++;
 
                 var removedMessages = _messages.GetRange(keepStart, removeCount - keepStart);
                 string summary = BuildTrimSummary(removedMessages);
