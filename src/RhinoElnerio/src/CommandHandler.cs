@@ -422,7 +422,8 @@ namespace RhinoElnerio
                 decimal.TryParse(parts[2], out decimal c))
             {
                 // Whole numbers throughout give an integer slider; any decimal point makes it a float slider
-                bool allWhole = parts.All(p => !p.Contains(".") || p.EndsWith(".."));
+                string decSep = System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
+                bool allWhole = parts.All(p => (!p.Contains(".") && !p.Contains(decSep)) || p.EndsWith(".."));
                 slider.Slider.Minimum = a;
                 slider.Slider.Maximum = c;
                 slider.Slider.Type = allWhole ? GH_SliderAccuracy.Integer : GH_SliderAccuracy.Float;
