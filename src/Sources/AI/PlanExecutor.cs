@@ -776,9 +776,17 @@ namespace RhinoElnerio.AI
                     return value.ToString();
                 }
 
+                // A quoted string holding only the reference takes the raw JSON value
+                var end = match.Index + match.Length;
+                if (match.Index > 0 && json[match.Index - 1] == '"' && end < json.Length && json[end] == '"')
+                {
+                    return "\u0001" + JsonHelper.ToJson(value) + "\u0001";
+                }
+
                 return JsonHelper.ToJson(value);
             });
 
+            json = json.Replace("\"\u0001", string.Empty).Replace("\u0001\"", string.Empty);
             return JObject.Parse(json);
         }
 
@@ -828,7 +836,8 @@ namespace RhinoElnerio.AI
                 case "<":
                 case ">=":
                 case "<=":
-                    if (double.TryParse(leftResolved, out var leftNum) && double.TryParse(rightResolved, out var rightNum))
+                    if (double.TryParse(leftResolved, NumberStyles.Float, CultureInfo.InvariantCulture, out var leftNum) &&
+                        double.TryParse(rightResolved, NumberStyles.Float, CultureInfo.InvariantCulture, out var rightNum))
                     {
                         switch (op)
                         {
@@ -852,10 +861,15 @@ namespace RhinoElnerio.AI
             {
                 var refKey = varMatch.Groups[1].Value;
                 var fieldPath = varMatch.Groups[2].Value;
+                if (refKey == "loop" && _vars.ContainsKey("loop_" + fieldPath))
+                {
+                    refKey = "loop_" + fieldPath;
+                    fieldPath = "value";
+                }
                 if (_vars.TryGetValue(refKey, out var data))
                 {
                     var val = data[fieldPath];
-                    return val?.ToString() ?? "null";
+                    return val is JValue jv ? Convert.ToString(jv.Value, CultureInfo.InvariantCulture) : val?.ToString() ?? "null";
                 }
             }
 
