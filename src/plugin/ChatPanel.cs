@@ -103,7 +103,12 @@ namespace RhinoElnerio.UI
                 if (_suppressResponseCallbacks)
                     return;
 
-                _currentResponse.Append(text);
+                bool isFirstDelta;
+                lock (_currentResponse)
+                {
+                    isFirstDelta = _currentResponse.Length == 0;
+                    _currentResponse.Append(text);
+                }
 
                 RunOnUi(() =>
                 {
@@ -113,7 +118,7 @@ namespace RhinoElnerio.UI
                     if (_useNativeUi)
                         return;
 
-                    if (_currentResponse.Length == text.Length)
+                    if (isFirstDelta)
                     {
                         HideThinkingUi();
                         ExecuteJs("startAssistantMessage()");
