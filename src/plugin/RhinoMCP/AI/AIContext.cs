@@ -192,6 +192,8 @@ namespace RhinoElnerio.AI
                 // the user is asking about general methodology. A lightweight scene
                 // summary (object count + units) stays; full serialization is skipped.
                 parts.Add(GetLightweightSceneContext(snap.SceneInfoJson));
+                // The object list was not sent, so the next turn must not treat it as already shown.
+                _lastSceneFingerprint = null;
             }
             else
             {
@@ -277,6 +279,7 @@ namespace RhinoElnerio.AI
 
             // Build candidate context items and fit them into token budget
             var candidates = new List<BudgetedContextItem>();
+            var pendingSkillIds = new Dictionary<BudgetedContextItem, string>();
             var skillToolNames = new HashSet<string>(
                 matchedSkills.SelectMany(sk => sk.Steps?.Select(s => s.Tool) ?? Enumerable.Empty<string>()));
             if (!isGhMode)
@@ -286,6 +289,7 @@ namespace RhinoElnerio.AI
                     var skill = matchedSkills[i];
                     var id = skill.Id;
                     string hint;
+                    bool isNewSkill = false;
                     if (!string.IsNullOrEmpty(id) && _injectedSkillIds.Contains(id))
                     {
                         hint = "[Skill '" + skill.Name + "' already provided — refer to earlier context]";
@@ -296,9 +300,11 @@ namespace RhinoElnerio.AI
                             ? (i == 0 ? "[Primary skill:]\n" : "[Secondary skill:]\n")
                             : "";
                         hint = lead + FormatSkillHint(skill);
-                        if (!string.IsNullOrEmpty(id)) _injectedSkillIds.Add(id);
+                        isNewSkill = !string.IsNullOrEmpty(id);
                     }
-                    candidates.Add(new BudgetedContextItem(95 - i, hint, "skill"));
+                    var skillItem = new BudgetedContextItem(95 - i, hint, "skill");
+                    candidates.Add(skillItem);
+                    if (isNewSkill) pendingSkillIds[skillItem] = id;
                 }
             }
 
@@ -423,6 +429,8 @@ namespace RhinoElnerio.AI
                 if (cost > budget) { omitted++; continue; }
                 parts.Add(c.Content);
                 budget -= cost;
+                if (pendingSkillIds.TryGetValue(c, out var addedSkillId))
+                    _injectedSkillIds.Add(addedSkillId);
             }
             if (omitted > 0)
                 parts.Add($"\n[Note: {omitted} additional context item(s) (lessons, corrections, preferences) truncated due to token budget.]");
@@ -1656,11 +1664,37 @@ namespace RhinoElnerio.AI
                 }
             }
 
+            if (TryEvalArithmetic(substituted, out result))
+                return true;
+
             if (double.TryParse(substituted, System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out result))
                 return true;
 
             return false;
+        }
+
+        // Evaluates a chain of numbers joined by + - * / with usual precedence.
+        private static bool TryEvalArithmetic(string text, out double result)
+        {
+            result = 0;
+            var m = Regex.Match(text, @"^\s*(-?\d+(?:\.\d+)?)((?:\s*[+\-*/]\s*-?\d+(?:\.\d+)?)+)\s*$");
+            if (!m.Success) return false;
+            double sum = 0;
+            double term = double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
+            foreach (Match om in Regex.Matches(m.Groups[2].Value, @"([+\-*/])\s*(-?\d+(?:\.\d+)?)"))
+            {
+                var v = double.Parse(om.Groups[2].Value, CultureInfo.InvariantCulture);
+                switch (om.Groups[1].Value)
+                {
+                    case "*": term *= v; break;
+                    case "/": if (v == 0) return false; term /= v; break;
+                    case "+": sum += term; term = v; break;
+                    case "-": sum += term; term = -v; break;
+                }
+            }
+            result = sum + term;
+            return true;
         }
 
         // ── GH Pattern Loading ──────────────────────────────────────────────
