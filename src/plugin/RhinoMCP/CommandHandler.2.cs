@@ -270,7 +270,7 @@ namespace RhinoElnerio
                             }
                         }
                     }
-                    if (rules is null)
+                    if (rules is null && string.IsNullOrEmpty(standardFilt))
                     {
                         var first = std.Properties().FirstOrDefault();
                         rules = first?.Value as JObject;
