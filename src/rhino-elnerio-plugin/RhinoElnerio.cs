@@ -443,6 +443,11 @@ namespace RhinoElnerio.UI
 				var payload = JsonConvert.SerializeObject(new { command = "export_skills", @params = new { } });
 				var raw = CommandHandler.Handle(payload, "direct");
 				var obj = JObject.Parse(raw);
+				if (obj["success"]?.Value<bool>() == false)
+				{
+					Eto.Forms.MessageBox.Show(this, "Export failed: " + obj["message"], "Export Skills", Eto.Forms.MessageBoxType.Error);
+					return;
+				}
 				string message = obj["result"]?["message"]?.ToString() ?? "Export complete.";
 
 				Eto.Forms.MessageBox.Show(this, message, "Export Skills", Eto.Forms.MessageBoxType.Information);

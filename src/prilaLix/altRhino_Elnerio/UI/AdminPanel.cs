@@ -234,7 +234,13 @@ namespace RhinoElnerio.UI
                     command = "export_skills",
                     @params = new { }
                 }), "direct");
-                var result = JObject.Parse(response)["result"];
+                var reply = JObject.Parse(response);
+                var result = reply["result"];
+                if (reply["success"]?.Value<bool>() == false)
+                {
+                    MessageBox.Show(this, $"Export failed: {reply["message"]}", "Export Skills", MessageBoxType.Error);
+                    return;
+                }
                 var message = result?["message"]?.ToString() ?? "Export complete.";
                 MessageBox.Show(this, message, "Export Skills", MessageBoxType.Information);
             }
