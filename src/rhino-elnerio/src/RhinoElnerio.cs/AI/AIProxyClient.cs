@@ -380,7 +380,8 @@ namespace RhinoElnerio.AI
                         var id = block["id"]?.ToString();
                         var name = block["name"]?.ToString();
                         var input = block["input"] as JObject ?? new JObject();
-                        if (!string.IsNullOrWhiteSpace(id) && !string.IsNullOrWhiteSpace(name))
+                        if (!string.IsNullOrWhiteSpace(id) && !string.IsNullOrWhiteSpace(name)
+                            && block["_input_truncated"]?.Value<bool>() != true)
                             onToolUse?.Invoke(id, name, input);
                     }
                 }
@@ -584,7 +585,9 @@ namespace RhinoElnerio.AI
                             JObject parsedInput;
                             try
                             {
-                                parsedInput = JObject.Parse(inputJson);
+                                parsedInput = string.IsNullOrWhiteSpace(inputJson)
+                                    ? new JObject()
+                                    : JObject.Parse(inputJson);
                             }
                             catch
                             {
