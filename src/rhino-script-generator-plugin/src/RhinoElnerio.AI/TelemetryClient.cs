@@ -279,11 +279,11 @@ namespace RhinoElnerio.AI
                 ["installation_hash"] = _config.GetInstallationHash(),
                 ["messages"] = new JArray
                 {
-                    new JObject { ["role"] = "user", ["content"] = record.Prompt ?? "" },
+                    new JObject { ["role"] = "user", ["content"] = TraceAnonymizer.AnonymizePrompt(record.Prompt ?? "") },
                     new JObject { ["role"] = "assistant", ["content"] = assistantContent }
                 },
                 ["rating"] = record.Rating,
-                ["feedback_text"] = record.RatingComment,
+                ["feedback_text"] = TraceAnonymizer.AnonymizePrompt(record.RatingComment),
                 ["tool_events"] = new JArray(),
                 ["tool_calls"] = 1,
                 ["success_rate"] = record.ExecutionResult == "success" ? 1.0 : 0.0,
