@@ -33,6 +33,7 @@ namespace RhinoElnerio.AI
                 LoadUserTechniques();
                 MergeRemoteTechniques();
                 _techniques = FilterActiveOnly(_techniques);
+                LoadBuiltInStats();
                 RhinoApp.WriteLine(string.Format("[Rhino Elnerio] Loaded {0} techniques.", _techniques.Count));
             }
         }
@@ -286,6 +287,31 @@ namespace RhinoElnerio.AI
                 }
                 if (changed)
                     PersistBuiltInStats();
+            }
+        }
+
+        private static void LoadBuiltInStats()
+        {
+            try
+            {
+                var statsPath = Path.Combine(
+                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                    "RhinoElnerio", "technique_stats.json");
+                if (!File.Exists(statsPath)) return;
+                var statsMap = JsonConvert.DeserializeObject<Dictionary<string, int[]>>(File.ReadAllText(statsPath));
+                if (statsMap == null) return;
+                foreach (var t in _techniques)
+                {
+                    if (t.Id != null && statsMap.TryGetValue(t.Id, out var s) && s != null && s.Length >= 2)
+                    {
+                        t.SuccessCount = s[0];
+                        t.FailureCount = s[1];
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                // 统计加载失败不影响主流程
             }
         }
 
