@@ -88,6 +88,18 @@ namespace RhinoElnerio.Tests
 
             Assert.True((bool)message["content"][0]["_input_truncated"]);
             Assert.Empty(reported);
+
+            // A tool without parameters streams no argument text and is still reported.
+            var noArgs = new AIProxyClient(config, new SseHandler(
+                Data(@"{""type"":""message_start"",""message"":{""model"":""m""}}"),
+                Data(@"{""type"":""content_block_start"",""index"":0,""content_block"":{""type"":""tool_use"",""id"":""t2"",""name"":""get_scene_info"",""input"":{}}}"),
+                Data(@"{""type"":""content_block_delta"",""index"":0,""delta"":{""type"":""input_json_delta"",""partial_json"":""""}}"),
+                Data(@"{""type"":""content_block_stop"",""index"":0}"),
+                Data(@"{""type"":""message_delta"",""delta"":{""stop_reason"":""tool_use""}}"),
+                Data(@"{""type"":""message_stop""}")));
+            noArgs.SendStreamingAsync("system", new List<JObject> { new JObject { ["role"] = "user", ["content"] = "hi" } },
+                new List<JObject>(), t => { }, (id, name, input) => reported.Add(name)).GetAwaiter().GetResult();
+            Assert.Equal(new[] { "get_scene_info" }, reported);
         }
 
         [Fact]

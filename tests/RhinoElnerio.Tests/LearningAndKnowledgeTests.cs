@@ -108,6 +108,8 @@ namespace RhinoElnerio.Tests
             Assert.Equal(5, all.Count(p => (bool)p["promoted"] && ((DateTime)p["promoted_date"]).ToUniversalTime().Date == DateTime.UtcNow.Date));
             Assert.Contains(Mine(), p => !(bool)p["promoted"] && (int)p["occurrence_count"] == 3);
             Assert.Contains(CorrectionStore.GetAll(), c => (c.TriggerTool ?? "").Contains("_rib_"));
+            var ribs = CorrectionStore.GetAll().Where(c => (c.TriggerTool ?? "").Contains("_rib_")).ToList();
+            Assert.Equal(ribs.Count, ribs.Select(c => c.Id).Distinct().Count());
         }
 
         [Fact]
@@ -231,6 +233,11 @@ namespace RhinoElnerio.Tests
 
             var unrelated = context.BuildContextFromSnapshot(context.CaptureSceneSnapshot(), "what colour is the background");
             Assert.DoesNotContain("pipe", unrelated, StringComparison.OrdinalIgnoreCase);
+
+            // After a how-to question the scene's objects were not sent, so the next turn does not call them unchanged.
+            var fresh = new AIContext();
+            fresh.BuildContextFromSnapshot(fresh.CaptureSceneSnapshot(), "how do I pipe a rail?");
+            Assert.DoesNotContain("Scene unchanged since last turn", fresh.BuildContextFromSnapshot(fresh.CaptureSceneSnapshot(), "pipe the handle rail"));
         }
 
         [Fact]

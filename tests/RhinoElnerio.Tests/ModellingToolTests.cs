@@ -28,6 +28,30 @@ namespace RhinoElnerio.Tests
             var pieces = split["result"]["ids"].Select(t => (string)t).ToList();
             Assert.Equal(2, pieces.Count);
             Assert.All(pieces, id => Assert.True(Tools.Exists(id)));
+
+            // Two skew lines are nearest where one passes over the other, one unit apart.
+            var a = Tools.Id(Tools.Call("add_line", @"{""from"":[0,0,0],""to"":[10,0,0]}"));
+            var b = Tools.Id(Tools.Call("add_line", @"{""from"":[0,5,1],""to"":[10,-5,1]}"));
+            Assert.Equal(1.0, (double)Tools.Call("distance_between", $@"{{""id_a"":""{a}"",""id_b"":""{b}""}}")["result"]["distance"], 6);
+
+            // A line parallel to the axis revolves into a cylinder.
+            var wall = Tools.Id(Tools.Call("add_line", @"{""from"":[2,0,0],""to"":[2,0,5]}"));
+            var revolved = Tools.Call("revolve", $@"{{""profile_id"":""{wall}"",""axis_start"":[0,0,0],""axis_end"":[0,0,1]}}");
+            Assert.True(Tools.Exists((string)revolved["result"]?["result"]), revolved.ToString());
+
+            // A fillet replaces the two curves it trims.
+            var la = Tools.Id(Tools.Call("add_line", @"{""from"":[0,0,0],""to"":[10,0,0]}"));
+            var lb = Tools.Id(Tools.Call("add_line", @"{""from"":[10,0,0],""to"":[10,10,0]}"));
+            Assert.True((bool)Tools.Call("fillet_curves", $@"{{""id_a"":""{la}"",""id_b"":""{lb}"",""radius"":1}}")["success"]);
+            Assert.False(Tools.Exists(la));
+
+            // A room boundary is closed; an extrusion answers with its own id and keeps the curve's shape.
+            var room = Tools.Id(Tools.Call("add_room_boundary", @"{""points"":[[0,0,0],[4,0,0],[4,3,0],[0,3,0]]}"));
+            Assert.True((bool)Tools.Call("get_object_info", $@"{{""id"":""{room}""}}")["result"]["is_closed"]);
+            var rect = Tools.Id(Tools.Call("add_polyline", @"{""points"":[[0,0,0],[4,0,0],[4,1,0],[0,1,0],[0,0,0]]}"));
+            var ext = Tools.Id(Tools.Call("create_extrusion", $@"{{""curve_id"":""{rect}"",""distance"":5}}"));
+            Assert.NotEqual(rect, ext);
+            Assert.Equal(1.0, (double)BoxOf(ext)["max"][1], 6);
         }
 
         [Fact]
@@ -50,6 +74,13 @@ namespace RhinoElnerio.Tests
             var applied = Tools.Call("apply_transform", $@"{{""ids"":[""{box}""],""matrix"":[1,0,0,1, 0,1,0,2, 0,0,1,3, 0,0,0,1]}}");
             Assert.True((bool)applied["success"], applied.ToString());
             Assert.Equal(new[] { 1.0, 12, 3 }, Coords(BoxOf(box)["min"]));
+
+            // Boxes that do not meet have no intersection, and both stay.
+            var a = Tools.Id(Tools.Call("add_box", @"{""corner"":[0,0,0],""x"":2,""y"":2,""z"":2}"));
+            var b = Tools.Id(Tools.Call("add_box", @"{""corner"":[-2.3,-2.3,0],""x"":2,""y"":2,""z"":2}"));
+            var apart = Tools.Call("boolean_intersection", $@"{{""first_set"":[""{a}""],""second_set"":[""{b}""]}}");
+            Assert.False((bool)apart["success"], apart.ToString());
+            Assert.True(Tools.Exists(a) && Tools.Exists(b));
         }
 
         [Fact]
@@ -61,6 +92,7 @@ namespace RhinoElnerio.Tests
             var point = Tools.Id(Tools.Call("add_point", @"{""location"":[1,1,1]}"));
             var obj = Doc.Objects.FindId(Guid.Parse(point));
             Assert.Equal(layer, Doc.Layers[obj.Attributes.LayerIndex].Name);
+            Assert.False((bool)Tools.Call("delete_layer", $@"{{""name"":""{layer}""}}")["success"]);
             Tools.Call("set_current_layer", @"{""name"":""Default""}");
 
             Assert.Equal("OBJECT_NOT_FOUND", (string)Tools.Call("set_current_layer", @"{""name"":""No such layer""}")["errorCode"]);
@@ -80,6 +112,11 @@ namespace RhinoElnerio.Tests
             Tools.Call("create_group", $@"{{""ids"":[""{a}"",""{b}""],""name"":""{name}""}}");
             var group = Tools.Call("list_groups")["result"]["groups"].Single(g => (string)g["name"] == name);
             Assert.Equal(new[] { a, b }.OrderBy(s => s), group["objects"].Select(t => (string)t).OrderBy(s => s));
+            // Leaving a second group keeps the first; a name in use makes no new group.
+            Tools.Call("create_group", $@"{{""ids"":[""{a}""],""name"":""{name}-2""}}");
+            Tools.Call("remove_from_group", $@"{{""group_name"":""{name}-2"",""object_id"":""{a}""}}");
+            Assert.Contains(a, Tools.Call("list_groups")["result"]["groups"].Single(g => (string)g["name"] == name)["objects"].Select(t => (string)t));
+            Assert.False((bool)Tools.Call("create_group", $@"{{""ids"":[""{b}""],""name"":""{name}""}}")["success"]);
 
             Tools.Call("set_user_text", $@"{{""id"":""{a}"",""key"":""role"",""value"":""column""}}");
             Assert.Equal("column", (string)Tools.Call("get_user_text", $@"{{""id"":""{a}"",""key"":""role""}}")["result"]["value"]);
@@ -90,6 +127,17 @@ namespace RhinoElnerio.Tests
             Assert.Equal(new[] { b }, selected.Select(o => (string)o["Id"]));
             Tools.Call("deselect_all");
             Assert.Empty(Tools.Call("get_selected_objects")["result"]["objects"]);
+
+            // One id given as a plain string; a name passed on to another object still finds it after the first is deleted.
+            Tools.Call("select_objects", $@"{{""ids"":""{b}""}}");
+            Assert.Equal(new[] { b }, Tools.Call("get_selected_objects")["result"]["objects"].Select(o => (string)o["Id"]));
+            Tools.Call("deselect_all");
+            Tools.Call("set_object_name", $@"{{""id"":""{a}"",""name"":""{name}-p""}}");
+            Tools.Call("set_object_name", $@"{{""id"":""{b}"",""name"":""{name}-p""}}");
+            Tools.Call("delete_object", $@"{{""id"":""{a}""}}");
+            Tools.Call("select_objects", $@"{{""ids"":[""{name}-p""]}}");
+            Assert.Equal(new[] { b }, Tools.Call("get_selected_objects")["result"]["objects"].Select(o => (string)o["Id"]));
+            Tools.Call("deselect_all");
         }
 
         [Fact]

@@ -50,6 +50,8 @@ namespace RhinoElnerio.Tests
             Assert.Equal(1118.0, (double)violation["required"]);
             Assert.Equal(1000.0, (double)violation["actual"]);
             Assert.True((bool)results[1]["compliant"], results[1].ToString());
+            // A standard the category does not hold is refused, not checked against another one.
+            Assert.False((bool)Call("validate_against_code", new JObject { ["object_ids"] = new JArray(narrow), ["code_type"] = "stairs", ["standard"] = "ada" })["success"]);
 
             // A door's clear width runs along its longer plan side, not through its thickness.
             var doorCheck = Call("validate_against_code", new JObject

@@ -55,6 +55,17 @@ namespace RhinoElnerio.Tests
             Assert.Equal(5, box.Min.X, 6);
             var xs = ids.Skip(1).Select(id => ((Point)RhinoDoc.ActiveDoc.Objects.FindId(id).Geometry).Location.X);
             Assert.Equal(new[] { 0.0, 2.0, 4.0 }, xs);
+
+            // A whole-string reference passes the earlier step's value itself; a condition reads the loop variable.
+            var refs = Plan(@"[
+                {""id"":""b"",""tool"":""add_box"",""args"":{""corner"":[0,0,0],""x"":1,""y"":2,""z"":3}},
+                {""id"":""bb"",""tool"":""get_bounding_box"",""args"":{""id"":""$b.id""}},
+                {""tool"":""add_point"",""args"":{""location"":""$bb.max""}},
+                {""loop"":{""from"":0,""to"":3,""var"":""i""},""steps"":[{""if"":""$loop.i >= 1"",""then"":[{""tool"":""add_point"",""args"":{""location"":[""$loop.i"",9,9]}}]}]}]");
+            Assert.True((bool)refs["success"], refs.ToString());
+            var pts = refs["result"]["object_ids"].Skip(1).Select(t => ((Point)RhinoDoc.ActiveDoc.Objects.FindId(System.Guid.Parse((string)t)).Geometry).Location).ToList();
+            Assert.Equal(new Point3d(1, 2, 3), pts[0]);
+            Assert.Equal(new[] { 1.0, 2.0 }, pts.Skip(1).Select(pt => pt.X));
         }
 
         [Fact]

@@ -443,6 +443,13 @@ namespace RhinoElnerio.Tests
             rhino.Type("click " + watch);
             at = rhino.WaitFor("Session exported to: ", at);
 
+            // A failed export is reported as failed.
+            Directory.CreateDirectory(Path.Combine(rhino.AppDataDir, "exports"));
+            File.WriteAllText(Path.Combine(rhino.AppDataDir, "exports", "skills"), ""); // a file where the folder goes
+            rhino.Type("click " + export);
+            at = rhino.WaitFor("[MessageBox Error] Export Skills: ", at);
+            File.Delete(Path.Combine(rhino.AppDataDir, "exports", "skills"));
+
             rhino.Type("click " + export);
             at = rhino.WaitFor("[MessageBox Information] Export Skills: Exported 1 skills to: ", at);
             rhino.Type("click " + toRepo);

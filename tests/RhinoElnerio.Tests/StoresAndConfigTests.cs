@@ -29,7 +29,13 @@ namespace RhinoElnerio.Tests
         [Fact]
         public void SavedLessonIsMatchedByAMessageThatMentionsIt()
         {
+            // A lessons file that cannot be read is kept as a copy before the save replaces it.
+            const string unreadable = "{\"lessons\":[]}";
+            Directory.CreateDirectory(TestEnvironment.AppDataDir);
+            File.WriteAllText(Path.Combine(TestEnvironment.AppDataDir, "lessons.json"), unreadable);
+            typeof(LessonStore).GetField("_cache", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
             var lesson = LessonStore.Save("tip", "fillet edges", "Fillet radius must be smaller than the shortest edge", new[] { "fillet" });
+            Assert.Contains(Directory.GetFiles(TestEnvironment.AppDataDir, "lessons.json.*.bak"), f => File.ReadAllText(f) == unreadable);
 
             var matches = LessonStore.Match("Please fillet the edges of this box");
 
