@@ -569,13 +569,13 @@ namespace RhinoElnerio.UI
                 _loadingIconTimer?.Dispose();
                 _panelResizeTimer?.Dispose();
                 _webViewRepaintTimer?.Dispose();
-                if (_r8ResizeHandler != null)
+                if (_chromeResizeHandler != null)
                 {
-                    SizeChanged -= _r8ResizeHandler;
-                    _r8ResizeHandler = null;
+                    SizeChanged -= _chromeResizeHandler;
+                    _chromeResizeHandler = null;
                 }
-                _r8ResizeTimer?.Dispose();
-                _r8ResizeTimer = null;
+                _chromeResizeTimer?.Dispose();
+                _chromeResizeTimer = null;
                 UninstallForegroundHook();
                 StopEscapePoller();
                 UnwireOrchestratorEvents(_orchestrator);

@@ -169,8 +169,8 @@ namespace RhinoElnerio.UI
         private System.Threading.Timer _webViewRepaintTimer;
         private System.Threading.Timer _panelResizeTimer;
         private System.Threading.Timer _escapePoller;
-        private System.Threading.Timer _r8ResizeTimer;
-        private EventHandler<EventArgs> _r8ResizeHandler;
+        private System.Threading.Timer _chromeResizeTimer;
+        private EventHandler<EventArgs> _chromeResizeHandler;
 
         // ─── Native Eto shell ────────────────────────────────
 
@@ -557,7 +557,7 @@ namespace RhinoElnerio.UI
         // Rhino 8 on Windows hosts the panel in WPF; these clear the margins and constraints that
         // leave a frame around it. Elsewhere there is nothing to fix and they return at once.
 
-        private static void R8StripElement(object element, object zero)
+        private static void StripChromeElement(object element, object zero)
         {
             if (!s_isWindows || element == null || zero == null)
                 return;
@@ -573,7 +573,7 @@ namespace RhinoElnerio.UI
             }
         }
 
-        private static void R8StripUpward(object element, object zero, int maxLevels)
+        private static void StripChromeUpward(object element, object zero, int maxLevels)
         {
             if (!s_isWindows)
                 return;
@@ -583,11 +583,11 @@ namespace RhinoElnerio.UI
                 try { current = current.GetType().GetProperty("Parent", BindingFlags.Public | BindingFlags.Instance)?.GetValue(current); }
                 catch { current = null; }
                 if (current != null)
-                    R8StripElement(current, zero);
+                    StripChromeElement(current, zero);
             }
         }
 
-        private static void R8FixGridConstraints(object element)
+        private static void FixGridConstraints(object element)
         {
             if (!s_isWindows || element == null)
                 return;
@@ -611,7 +611,7 @@ namespace RhinoElnerio.UI
             Set("VerticalAlignment", t => Enum.Parse(t, "Stretch"));
         }
 
-        private static void R8StripWinFormsChrome(object controlObject)
+        private static void StripWinFormsChrome(object controlObject)
         {
             if (!s_isWindows)
                 return;

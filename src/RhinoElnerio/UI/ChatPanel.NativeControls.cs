@@ -17,7 +17,7 @@ namespace RhinoElnerio.UI
     {
         private const string McpLockedInputText = "MCP Desktop active — click MCP button to unlock chat, or press Esc to cancel";
 
-        // ---------------- R2: native rating panel ----------------
+        // ---------------- native rating panel ----------------
 
         private void BuildNativeRatingPanel()
         {
@@ -618,7 +618,7 @@ namespace RhinoElnerio.UI
 
         private void ScheduleHostChromeFix()
         {
-            ApplyR8ChromeFix();
+            ApplyChromeFix();
             // Multiple deferred passes catch timing/rebind cases.
             int[] delays = { 120, 300, 600, 1500, 3000 };
             foreach (int delayMs in delays)
@@ -632,7 +632,7 @@ namespace RhinoElnerio.UI
                         RunOnUi(() =>
                         {
                             if (!_isDisposed)
-                                ApplyR8ChromeFix();
+                                ApplyChromeFix();
                         });
                     }
                     finally
@@ -643,23 +643,23 @@ namespace RhinoElnerio.UI
             }
 
             // Re-apply the chrome fix 100 ms after the last resize.
-            _r8ResizeTimer = null;
-            _r8ResizeHandler = (s, e) =>
+            _chromeResizeTimer = null;
+            _chromeResizeHandler = (s, e) =>
             {
                 ScheduleWebViewRepaint();
-                _r8ResizeTimer?.Dispose();
-                _r8ResizeTimer = new System.Threading.Timer(_ =>
+                _chromeResizeTimer?.Dispose();
+                _chromeResizeTimer = new System.Threading.Timer(_ =>
                 {
-                    try { RunOnUi(() => { if (!_isDisposed) ApplyR8ChromeFix(); }); }
-                    finally { _r8ResizeTimer?.Dispose(); _r8ResizeTimer = null; }
+                    try { RunOnUi(() => { if (!_isDisposed) ApplyChromeFix(); }); }
+                    finally { _chromeResizeTimer?.Dispose(); _chromeResizeTimer = null; }
                 }, null, 100, Timeout.Infinite);
             };
-            SizeChanged += _r8ResizeHandler;
+            SizeChanged += _chromeResizeHandler;
         }
 
-        /// <summary>R8 chrome fix: clears padding and WPF margins on the panel, its hosted web view
+        /// <summary>Chrome fix: clears padding and WPF margins on the panel, its hosted web view
         /// and their parents, and fixes the hosting grid constraints.</summary>
-        private void ApplyR8ChromeFix()
+        private void ApplyChromeFix()
         {
             try
             {
@@ -673,21 +673,21 @@ namespace RhinoElnerio.UI
 
                 object zero = Activator.CreateInstance(thicknessType, new object[] { 0d });
 
-                R8StripElement(ControlObject, zero);
-                R8StripUpward(ControlObject, zero, 15);
+                StripChromeElement(ControlObject, zero);
+                StripChromeUpward(ControlObject, zero, 15);
 
                 object webObj = _webView?.ControlObject;
                 if (webObj != null)
                 {
-                    R8StripElement(webObj, zero);
-                    R8StripUpward(webObj, zero, 15);
+                    StripChromeElement(webObj, zero);
+                    StripChromeUpward(webObj, zero, 15);
                 }
 
-                R8FixGridConstraints(ControlObject);
+                FixGridConstraints(ControlObject);
                 if (webObj != null)
-                    R8FixGridConstraints(webObj);
+                    FixGridConstraints(webObj);
 
-                R8StripWinFormsChrome(ControlObject);
+                StripWinFormsChrome(ControlObject);
             }
             catch (System.Exception)
             {
