@@ -99,7 +99,7 @@ public partial class ChatPanel : Panel
             if (result["success"]?.Value<bool>() == true)
             {
                 var rObj = result["result"] as JObject;
-                int creted = rObj?["components_created"]?.Value<int>() ?? 0;
+                int created = rObj?["components_created"]?.Value<int>() ?? 0;
                 int made = rObj?["connections_made"]?.Value<int>() ?? 0;
 
                 var warnings = rObj?["warnings"] as JArray;
@@ -109,7 +109,7 @@ public partial class ChatPanel : Panel
                 {
                     var errorList = solverErrors.Select(e => e?.ToString()).Where(e => !string.IsNullOrWhiteSpace(e)).Select(e => e!).ToList();
                     string errorSummary = string.Join("; ", errorList.Take(3));
-                    string? solveError = $"Definition created ({creted} components, {made} connections) but {errorList.Count} component{(errorList.Count == 1 ? " is" : "s are")} failing (red): {errorSummary}";
+                    string? solveError = $"Definition created ({created} components, {made} connections) but {errorList.Count} component{(errorList.Count == 1 ? " is" : "s are")} failing (red): {errorSummary}";
                     ExecuteJs($"showGHSolveError({JsonEncode(solveError)})");
                     _lastGHDefinitionSolved = true;
                     SubmitGhSolveTrace("partial", errorSummary);
@@ -122,7 +122,7 @@ public partial class ChatPanel : Panel
                 }
                 else
                 {
-                    string? solveMsg = $"Definition created: {creted} components, {made} connections.";
+                    string? solveMsg = $"Definition created: {created} components, {made} connections.";
                     if (warnings is not null && warnings.Count > 0)
                         solveMsg += $"\nWarnings: {string.Join("; ", warnings)}";
                     ExecuteJs($"showGHSolveSuccess({JsonEncode(solveMsg)})");
@@ -214,7 +214,7 @@ public partial class ChatPanel : Panel
         public string Note;
     }
 
-    private struct R8RECT
+    private struct RECT
     {
         public int Left;
         public int Top;
