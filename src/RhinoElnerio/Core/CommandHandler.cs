@@ -415,7 +415,7 @@ namespace RhinoElnerio
 
                 ["analyze_building_code"] = p =>
                 {
-                    var section = ((object)p["section"])?.ToString();
+                    var section = p["section"]?.ToString();
                     var code = LoadBuildingCodes();
                     if (!string.IsNullOrEmpty(section))
                     {
@@ -427,8 +427,8 @@ namespace RhinoElnerio
 
                 ["configure_ap_interior_set"] = p =>
                 {
-                    var concept = ((object)Require(p, "concept"))?.ToString() ?? "modern";
-                    var palette = ((object)p["palette"])?.ToString() ?? "warm_minimalist";
+                    var concept = Require(p, "concept")?.ToString() ?? "modern";
+                    var palette = p["palette"]?.ToString() ?? "warm_minimalist";
                     var generateImages = p["generate_images"] != null && p["generate_images"].Value<bool>();
 
                     // Design parameters based on concept and palette

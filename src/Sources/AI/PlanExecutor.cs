@@ -301,7 +301,7 @@ namespace RhinoElnerio.AI
             _recoveryCount++;
 
             // Clone args for mutation
-            var recoveredArgs = (JObject)((JToken)args).DeepClone();
+            var recoveredArgs = (JObject)args.DeepClone();
 
             // Step 1: run recovery command (e.g., diagnose)
             if (!string.IsNullOrEmpty(action.RecoveryCommand))
