@@ -231,7 +231,7 @@ namespace RhinoElnerio.AI
                 + "--color never "
                 + portOverride
                 + "-c windows.sandbox='unelevated' "
-                + "-c mcp_optional_startup_grace_ms=" + 30000.ToString() + " "
+                + "-c mcp_optional_startup_grace_ms=" + CodexConfigWriter.StartupGraceMs.ToString() + " "
                 + "-c mcp_servers.rhino.enabled_tools=['get_context_and_recipes','discover_tools','execute_tool','execute_plan','get_elnerio_status','get_mcp_connection_status'] "
                 + "-c mcp_servers.rhino.tools.get_context_and_recipes.approval_mode='approve' "
                 + "-c mcp_servers.rhino.tools.discover_tools.approval_mode='approve' "

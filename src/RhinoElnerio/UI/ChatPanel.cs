@@ -29,8 +29,8 @@ namespace RhinoElnerio.UI
             List<ChatMessage> snapshot = null;
             lock (_displayMessagesLock)
             {
-                if (_displayMessages.Count > 500)
-                    _displayMessages.RemoveRange(0, _displayMessages.Count - 500);
+                if (_displayMessages.Count > MaxDisplayMessages)
+                    _displayMessages.RemoveRange(0, _displayMessages.Count - MaxDisplayMessages);
                 if (_displayMessages.Count > 0)
                     snapshot = _displayMessages.ConvertAll(m => new ChatMessage
                         { Role = m.Role, Text = m.Text, Name = m.Name, Status = m.Status, Script = m.Script });
