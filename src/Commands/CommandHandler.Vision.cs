@@ -21,10 +21,7 @@ using GhObj = Grasshopper.Kernel.GH_DocumentObject;
 using GhComp = Grasshopper.Kernel.GH_Component;
 using GhParam = Grasshopper.Kernel.IGH_Param;
 using GhTypes = Grasshopper.Kernel.Types;
-using GhTypesGh = Grasshopper.Kernel.Types.Transforms;
-using GhDataAccess = Grasshopper.Kernel.GH_ComponentParamServer;
 using GhContainers = Grasshopper.Kernel.Special;
-using GhUser = Grasshopper.Kernel.Special.GH_NumberSlider;
 using GhPanel = Grasshopper.Kernel.Special.GH_Panel;
 
 namespace RhinoElnerio
