@@ -290,13 +290,15 @@ namespace RhinoElnerio.AI
             }
         }
 
+        private static string StatsPath => Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            "RhinoElnerio", "technique_stats.json");
+
         private static void LoadBuiltInStats()
         {
             try
             {
-                var statsPath = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                    "RhinoElnerio", "technique_stats.json");
+                var statsPath = StatsPath;
                 if (!File.Exists(statsPath)) return;
                 var statsMap = JsonConvert.DeserializeObject<Dictionary<string, int[]>>(File.ReadAllText(statsPath));
                 if (statsMap == null) return;
@@ -319,10 +321,7 @@ namespace RhinoElnerio.AI
         {
             try
             {
-                var appDir = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                    "RhinoElnerio");
-                var statsPath = Path.Combine(appDir, "technique_stats.json");
+                var statsPath = StatsPath;
                 var statsMap = new Dictionary<string, int[]>();
                 foreach (var t in _techniques)
                 {
