@@ -306,7 +306,7 @@ namespace RhinoElnerio
                     if (p["points"] is JArray pts && pts.Count >= 3)
                     {
                         var ps = pts.Select(GetPoint).ToArray();
-                        var c = new PolylineCurve(ps[ps.Length - 1].DistanceTo(ps[0]) > 0.01 ? ps.Concat(new[] { ps[0] }) : ps);
+                        var c = new PolylineCurve(ClosedLoop(ps));
                         var id = Doc.Objects.AddCurve(c);
                         Doc.Views.Redraw();
                         return new { id = id.ToString() };
@@ -369,7 +369,7 @@ namespace RhinoElnerio
                     if (p["points"] is JArray roomPts && roomPts.Count >= 3)
                     {
                         var ps = roomPts.Select(GetPoint).ToArray();
-                        var c = new PolylineCurve(ps[ps.Length - 1].DistanceTo(ps[0]) > 0.01 ? ps.Concat(new[] { ps[0] }) : ps);
+                        var c = new PolylineCurve(ClosedLoop(ps));
                         var id = Doc.Objects.AddCurve(c);
                         // AddAnnotation can fail silently in headless RhinoCommon.
                         // Always ensure visible text exists as backup.
@@ -399,7 +399,7 @@ namespace RhinoElnerio
                     if (p["points"] is JArray cpArr && cpArr.Count >= 3)
                     {
                         var pts = cpArr.Select(GetPoint).ToArray();
-                        var outline = pts[pts.Length - 1].DistanceTo(pts[0]) > 0.01 ? pts.Concat(new[] { pts[0] }) : pts;
+                        var outline = ClosedLoop(pts);
                         var c = new PolylineCurve(outline);
                         var breps = Brep.CreatePlanarBreps(c, Doc.ModelAbsoluteTolerance);
                         if (breps != null)
@@ -801,6 +801,10 @@ namespace RhinoElnerio
             Doc.Views.Redraw();
             return new { id = id.ToString() };
         }
+
+        // The points as a closed loop: the first point again at the end unless the last one already meets it.
+        static IEnumerable<Point3d> ClosedLoop(Point3d[] pts)
+            => pts[pts.Length - 1].DistanceTo(pts[0]) > 0.01 ? pts.Concat(new[] { pts[0] }) : pts;
 
         static object AddLinearDimension(JObject p)
         {
