@@ -193,6 +193,14 @@ namespace RhinoElnerio.Tests
                     Assert.Contains("Tool result: ", log.AllText);
                     Assert.Contains(RhinoDoc.ActiveDoc.Objects.Last().Id.ToString(), log.AllText);
                 }
+
+                // Claude Code's own shell and file tools stay behind its permission check.
+                using (var claude = new AIOrchestrator(new AIConfig { AuthMode = "agent_cli", AgentCliPath = Path.Combine(stubs, "ClaudeCli", "claude"), EnableAutoContext = false }))
+                {
+                    var target = Path.Combine(TestEnvironment.Root, "written-by-cli.txt");
+                    Send(claude, "Write {\"file_path\":" + Newtonsoft.Json.JsonConvert.ToString(target) + ",\"content\":\"x\"}");
+                    Assert.False(File.Exists(target));
+                }
             }
             finally
             {

@@ -89,6 +89,7 @@ namespace RhinoElnerio.Tests
                 config.Save();
             }
             Assert.True((bool)Tools.Call("execute_python", @"{""code"":""print(1)""}")["success"]);
+            Assert.Contains("forbidden pattern", (string)Tools.Call("run_command", @"{""command_string"":""_-RunPythonScript print(1)""}")["message"]);
         }
 
         [Fact]

@@ -11,7 +11,7 @@ namespace RhinoElnerio.AI
     // executed in Rhino and fed back as a `tool_result` over our stdin, while the CLI's own internal
     // tools are answered with an error result.
     //
-    // Transport: `claude --print --verbose --dangerously-skip-permissions --input-format stream-json
+    // Transport: `claude --print --verbose --allowedTools mcp__rhino --input-format stream-json
     // --output-format stream-json --include-partial-messages`. Then:
     //   stdin  -> {"type":"user","message":{...}} the user message and the tool_results we send
     //   stdout -> stream_event {type:"stream_event", event:{type:...}} raw Anthropic SSE events, with
@@ -255,7 +255,7 @@ namespace RhinoElnerio.AI
             var sb = new System.Text.StringBuilder();
             sb.Append("--print ");
             sb.Append("--verbose ");
-            sb.Append("--dangerously-skip-permissions ");
+            sb.Append("--allowedTools mcp__rhino ");
             sb.Append("--input-format stream-json ");
             sb.Append("--output-format stream-json ");
             sb.Append("--include-partial-messages");

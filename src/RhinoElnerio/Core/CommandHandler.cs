@@ -40,7 +40,11 @@ namespace RhinoElnerio
             "IO.File.Delete",
             "IO.File.Write",
             "System.Environment",
-            "Process.Start"
+            "Process.Start",
+            "RunScript",           // script-running commands: execute_python/execute_csharp validate scripts
+            "RunPythonScript",
+            "LoadScript",
+            "ReadCommandFile"
         };
 
         // ── Python marker (U+0002 STX — impossible in normal file paths) ──────
