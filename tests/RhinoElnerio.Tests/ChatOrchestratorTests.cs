@@ -177,9 +177,10 @@ namespace RhinoElnerio.Tests
             {
                 Assert.NotNull(plugin.ActiveMcpPort);
                 var stubs = Path.Combine(StandInServer.RepoRoot, "stubs");
+                var claudeConfig = new AIConfig { AuthMode = "agent_cli", AgentCliPath = Path.Combine(stubs, "ClaudeCli", "claude"), EnableAutoContext = false };
                 foreach (var config in new[]
                 {
-                    new AIConfig { AuthMode = "agent_cli", AgentCliPath = Path.Combine(stubs, "ClaudeCli", "claude"), EnableAutoContext = false },
+                    claudeConfig,
                     new AIConfig { AuthMode = "codex", CodexCliPath = Path.Combine(stubs, "CodexCli", "codex"), EnableAutoContext = false },
                 })
                 {
@@ -195,7 +196,7 @@ namespace RhinoElnerio.Tests
                 }
 
                 // Claude Code's own shell and file tools stay behind its permission check.
-                using (var claude = new AIOrchestrator(new AIConfig { AuthMode = "agent_cli", AgentCliPath = Path.Combine(stubs, "ClaudeCli", "claude"), EnableAutoContext = false }))
+                using (var claude = new AIOrchestrator(claudeConfig))
                 {
                     var target = Path.Combine(TestEnvironment.Root, "written-by-cli.txt");
                     Send(claude, "Write {\"file_path\":" + Newtonsoft.Json.JsonConvert.ToString(target) + ",\"content\":\"x\"}");
